@@ -1,0 +1,21 @@
+#pragma warning disable 1591
+
+namespace TuneItYourself.Droid {
+	
+	
+	/// <summary>Class containing all app resources.</summary>
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "12.1.0.11")]
+	public partial class Resource {
+		
+		public partial class Style {
+			
+			static Style() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Style() {
+			}
+		}
+	}
+}
+#pragma warning restore 1591

@@ -1,0 +1,10 @@
+namespace TuneItYourself.Interfaces
+{
+    /// <summary>
+    /// Each platform returns its own base URL.
+    /// </summary>
+    public interface IBaseUrl
+    {
+        string Get();
+    }
+}

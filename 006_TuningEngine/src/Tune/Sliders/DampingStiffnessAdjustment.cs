@@ -1,0 +1,42 @@
+using Newtonsoft.Json;
+
+namespace TuningEngine.Tune.Sliders
+{
+    /// <summary>
+    /// Front and rear damping stiffness slider percentages.
+    /// </summary>
+    public class DampingStiffnessAdjustment
+    {
+        [JsonProperty("Percent_Front")]
+        public decimal Percent_Front { get; set; }
+
+
+        [JsonProperty("Percent_Rear")]
+        public decimal Percent_Rear { get; set; }
+
+
+        /// <summary>
+        /// Copies both values; the clone shares no state with this instance.
+        /// </summary>
+        public DampingStiffnessAdjustment Clone()
+        {
+            return new DampingStiffnessAdjustment()
+            {
+                Percent_Front = Percent_Front,
+                Percent_Rear = Percent_Rear
+            };
+        }
+
+        /// <summary>
+        /// Multi-line text, one value per line, each ending in CRLF, for the combined debug dump.
+        /// </summary>
+        public string ToDebugString()
+        {
+            string rtnString = "DAMPING STIFFNESS SLIDER\r\n";
+            rtnString += string.Format("Percent_Front: {0}\r\n", Percent_Front);
+            rtnString += string.Format("Percent_Rear: {0}\r\n", Percent_Rear);
+
+            return rtnString;
+        }
+    }
+}
