@@ -2,14 +2,14 @@ namespace TelemetryEngine.Extensions
 {
 	public static class MathExtensions
 	{
-		public static decimal RadiansToDegrees(decimal radians)
+		public static decimal RadiansToDegrees(this decimal radians)
 		{
 			// This is 180/π. The float overloads use the same constant rounded to single
 			// precision.
 			return radians * 57.2957795130823m;
 		}
 
-		public static float RadiansToDegrees(float radians)
+		public static float RadiansToDegrees(this float radians)
 		{
 			return radians * 57.29578f;
 		}
@@ -24,22 +24,22 @@ namespace TelemetryEngine.Extensions
 			return degrees * 0.017453292f;
 		}
 
-		public static decimal KelvinToC(decimal kelvin)
+		public static decimal KelvinToC(this decimal kelvin)
 		{
 			return kelvin - 273.15m;
 		}
 
-		public static decimal KelvinToC(float kelvin)
+		public static decimal KelvinToC(this float kelvin)
 		{
 			return KelvinToC((decimal)kelvin);
 		}
 
-		public static decimal KelvinToC(ushort kelvin)
+		public static decimal KelvinToC(this ushort kelvin)
 		{
 			return KelvinToC((decimal)kelvin);
 		}
 
-		public static float KPaToPSI(float kpa)
+		public static float KPaToPSI(this float kpa)
 		{
 			return kpa * 0.145038f;
 		}

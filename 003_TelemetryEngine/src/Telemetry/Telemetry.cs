@@ -20,6 +20,7 @@ namespace TelemetryEngine.Telemetry
 		public Driver[] RaceOrder { get; set; } = new Driver[64];
 		public Track Track { get; set; } = new Track();
 		public Car Car { get; set; } = new Car();
+		public bool IsValidStateForTelemetry { get; set; } = false;
 		public bool IsValidStateForRSCloud { get; set; } = false;
 		public SessionInfo SessionInfo { get; set; } = new SessionInfo();
 		public int DPad { get; set; }
@@ -57,6 +58,7 @@ namespace TelemetryEngine.Telemetry
 				DPad = this.DPad,
 				Drivers = new Dictionary<string, Driver>(),
 				IsValidStateForRSCloud = this.IsValidStateForRSCloud,
+				IsValidStateForTelemetry = this.IsValidStateForTelemetry,
 				JoyPad = this.JoyPad,
 				JoyPad2 = this.JoyPad2,
 				RaceOrder = null,

@@ -30,7 +30,7 @@ namespace TelemetryEngine.Tuning
         {
             if (
                 telemetry.SessionInfo.GameState != GameStates.Playing
-                || telemetry.SessionInfo.SessionType == SessionTypes.Undefined
+                || telemetry.SessionInfo.SessionType == SessionTypes.None
                 || telemetry.SessionInfo.RaceState != RaceStates.Racing
 
                 )

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TelemetryEngine.Extensions;
 using TelemetryEngine.Telemetry;
-using static TelemetryEngine.Tuning.Enums;
 
 namespace TelemetryEngine.Tuning
 {

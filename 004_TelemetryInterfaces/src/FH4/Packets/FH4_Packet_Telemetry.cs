@@ -631,8 +631,8 @@ namespace TelemetryInterfaces.FH4.Packets
             telemetry.Car.RearLeft.TyreIsLocked = this.WheelRotationSpeedRadians_RL < 0.1f && this.SpeedKPH > 0; // This is a hack, use tyre pressure
             telemetry.Car.RearRight.TyreIsLocked = this.WheelRotationSpeedRadians_RR < 0.1f && this.SpeedKPH > 0; // This is a hack, use tyre pressure
 
-            telemetry.SessionInfo.GameState = IsRaceOn ? GameStates.Racing : GameStates.Menus;
-            telemetry.SessionInfo.RaceState = IsRaceOn ? RaceStates.Racing : RaceStates.NotStarted;
+            telemetry.SessionInfo.GameState = IsRaceOn ? GameStates.Playing : GameStates.Menu;
+            telemetry.SessionInfo.RaceState = IsRaceOn ? RaceStates.Racing : RaceStates.Starting;
             telemetry.SessionInfo.SessionType = IsRaceOn ? SessionTypes.Race : SessionTypes.Practice;
             telemetry.Car.CarID = _carOrdinal.ToString();
             telemetry.Car.CarName = "Car " + _carOrdinal.ToString();
@@ -668,7 +668,7 @@ namespace TelemetryInterfaces.FH4.Packets
             {
                 currentLapNum = LapNumber;
                 currentLapTime = (decimal)CurrentLapTime;
-                if (telemetry.SessionInfo.SessionInfoFlags.HasFlag(SessionInfoFlags.SessionResetting)) telemetry.SessionInfo.SessionInfoFlags ^= SessionInfoFlags.SessionResetting;
+                if (telemetry.SessionInfo.SessionInfoFlags.HasFlag(SessionInfoFlags.SessionUsesRaceTimeGeneratedLaps)) telemetry.SessionInfo.SessionInfoFlags ^= SessionInfoFlags.SessionUsesRaceTimeGeneratedLaps;
             }
             else // LapNumber == 1 && CurrentLapTime == 0
             {
@@ -677,7 +677,7 @@ namespace TelemetryInterfaces.FH4.Packets
                 // less gives lap 0. The resetting flag marks this mode for the steps below.
                 currentLapNum = (int)((CurrentRaceTime <= 0) ? 0 : Math.Floor(CurrentRaceTime / 60.0f) + 1.0);
                 currentLapTime = (decimal)CurrentRaceTime;
-                telemetry.SessionInfo.SessionInfoFlags |= SessionInfoFlags.SessionResetting;
+                telemetry.SessionInfo.SessionInfoFlags |= SessionInfoFlags.SessionUsesRaceTimeGeneratedLaps;
             }
 
             driver.CurrentLapNum = currentLapNum;
@@ -693,7 +693,7 @@ namespace TelemetryInterfaces.FH4.Packets
             // average speed. For example, 108 km/h / 3.6 = 30 m/s, and over a 0.5 s step that adds
             // 15 m. Steps of 1 s or more, and zero or negative steps, add nothing. In every other
             // case the packet distance replaces the stored value.
-            if (this.DistanceTraveled == 0 && telemetry.SessionInfo.SessionInfoFlags.HasFlag(SessionInfoFlags.SessionResetting))
+            if (this.DistanceTraveled == 0 && telemetry.SessionInfo.SessionInfoFlags.HasFlag(SessionInfoFlags.SessionUsesRaceTimeGeneratedLaps))
             {
                 // If we don't have a DistanceTraveled calculate the distance traveled in timespan using estimated speed in KM/H; convert to KM/S to meters
                 if (deltaTimeMonitor > 0 && deltaTimeMonitor < 1)
@@ -709,8 +709,8 @@ namespace TelemetryInterfaces.FH4.Packets
             // The packet's last lap time is applied first. In synthesized mode the call below
             // replaces it with (lap - 1) * 60, so lap 3 reports 120.
             driver.UpdatePreviousLap((decimal)this.LastLapTime);
-            driver.UpdateCurrentLap(currentLapNum, 1, RacePosition, currentLapTime, 0, 0, 0, false, false, "", "", TyreSymbolColors.Gray);
-            if (currentLapNum > 1 && telemetry.SessionInfo.SessionInfoFlags.HasFlag(SessionInfoFlags.SessionResetting))
+            driver.UpdateCurrentLap(currentLapNum, 1, RacePosition, currentLapTime, 0, 0, 0, false, false, "", "", TyreSymbolColors.White);
+            if (currentLapNum > 1 && telemetry.SessionInfo.SessionInfoFlags.HasFlag(SessionInfoFlags.SessionUsesRaceTimeGeneratedLaps))
                 driver.UpdatePreviousLap((decimal)((currentLapNum - 1) * 60));
             // Only the first race-order slot is filled, because this feed tracks a single player.
             telemetry.RaceOrder[0] = driver;

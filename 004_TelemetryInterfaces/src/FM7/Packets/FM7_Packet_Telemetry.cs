@@ -701,13 +701,13 @@ namespace TelemetryInterfaces.FM7.Packets
             //Session info
 
             //Game state
-            telemetry.SessionInfo.GameState = this.IsRaceOn ? GameStates.Racing : GameStates.Menus;
+            telemetry.SessionInfo.GameState = this.IsRaceOn ? GameStates.Playing : GameStates.Menu;
 
             //Race state
-            telemetry.SessionInfo.RaceState = this.IsRaceOn ? RaceStates.RaceStarted : RaceStates.NotStarted;
+            telemetry.SessionInfo.RaceState = this.IsRaceOn ? RaceStates.Racing : RaceStates.Starting;
 
             //SessionType
-            telemetry.SessionInfo.SessionType = this.IsRaceOn ? SessionTypes.Race : SessionTypes.WaitingToStart;
+            telemetry.SessionInfo.SessionType = this.IsRaceOn ? SessionTypes.Race : SessionTypes.None;
 
             //Car ID
             telemetry.Car.CarID = _carOrdinal.ToString();
@@ -741,7 +741,7 @@ namespace TelemetryInterfaces.FM7.Packets
 
             dr.UpdatePreviousLap((decimal)this.LastLapTime);
             dr.UpdateCurrentLap(this.LapNumber, 1, this.RacePosition, 
-                (decimal)this.CurrentLapTime, 0, 0, 0, false, false, "", "", TyreSymbolColors.Undefined);
+                (decimal)this.CurrentLapTime, 0, 0, 0, false, false, "", "", TyreSymbolColors.White);
             
             //Update the race order
             telemetry.RaceOrder[0] = dr;

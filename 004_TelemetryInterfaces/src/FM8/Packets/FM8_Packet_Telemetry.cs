@@ -669,9 +669,9 @@ namespace TelemetryInterfaces.FM8.Packets
             telemetry.Car.FrontRight.FM7_IsOnRumbleStrip = IsOnRumbleStrip_FR;
             telemetry.Car.RearLeft.FM7_IsOnRumbleStrip = IsOnRumbleStrip_RL;
             telemetry.Car.RearRight.FM7_IsOnRumbleStrip = IsOnRumbleStrip_RR;
-            telemetry.Car.FM7_YawDegrees = RadiansToDegrees(Yaw);
-            telemetry.Car.FM7_PitchDegrees = RadiansToDegrees(Pitch);
-            telemetry.Car.FM7_RollDegrees = RadiansToDegrees(Roll);
+            telemetry.Car.FM7_YawDegrees = Yaw.RadiansToDegrees();
+            telemetry.Car.FM7_PitchDegrees = Pitch.RadiansToDegrees();
+            telemetry.Car.FM7_RollDegrees = Roll.RadiansToDegrees();
             // Slip flags per drivetrain. Driven wheels get three bands: chassis, then diff from
             // tuning_Diff, then driver from tuning_Driver. Undriven wheels get only two bands,
             // because their first band runs up to tuning_Driver and they never set the TuneDiff
@@ -743,10 +743,10 @@ namespace TelemetryInterfaces.FM8.Packets
             // Session attributes
             if (IsRaceOn || CarID == 0)
             {
-                telemetry.SessionInfo.GameState = IsRaceOn ? TelemetryEngine.Telemetry.GameStates.Racing : TelemetryEngine.Telemetry.GameStates.Menus;
+                telemetry.SessionInfo.GameState = IsRaceOn ? TelemetryEngine.Telemetry.GameStates.Playing : TelemetryEngine.Telemetry.GameStates.Menu;
                 // Distance at or below 0 is treated as still on the grid.
-                telemetry.SessionInfo.RaceState = IsRaceOn ? (DistanceTraveled <= 0.0f ? RaceStates.Grid : RaceStates.Started) : RaceStates.Finished;
-                telemetry.SessionInfo.SessionType = IsRaceOn ? SessionTypes.Race : SessionTypes.Unknown;
+                telemetry.SessionInfo.RaceState = IsRaceOn ? (DistanceTraveled <= 0.0f ? RaceStates.Starting : RaceStates.Racing) : RaceStates.Finished;
+                telemetry.SessionInfo.SessionType = IsRaceOn ? SessionTypes.Race : SessionTypes.None;
             }
             // Ids of 0 become empty strings. The display names still carry the number, such as
             // "Car 0".
@@ -783,7 +783,7 @@ namespace TelemetryInterfaces.FM8.Packets
             // start.
             usDriver.LapDistance = (decimal)DistanceTraveled - (decimal)distanceAtLapStart;
             usDriver.UpdatePreviousLap((decimal)LastLapTime);
-            usDriver.UpdateCurrentLap(LapNumber, 1, RacePosition, 0, 0, 0, 0, false, false, "", "", TyreSymbolColors.Unknown);
+            usDriver.UpdateCurrentLap(LapNumber, 1, RacePosition, 0, 0, 0, 0, false, false, "", "", TyreSymbolColors.White);
             // Only one driver is known, so the player always takes race order slot 0.
             telemetry.RaceOrder[0] = usDriver;
             // X is negated, matching the sign flip used for lateral g.
