@@ -1,27 +1,14 @@
 using System;
 using TuneItYourself.Models;
-using TuneItYourself.Pages;
 using TuneItYourself.Database;
-using TuneItYourself.Loggers;
 using TelemetryInterfaces;
-using TelemetryEngine.Packets;
 using Plugin.StoreReview;
-using TuneItYourself.Misc;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Essentials;
 using TuneItYourself.Services;
 using TuneItYourself.Helpers;
-using TuningEngine.Database;
-using TuningEngine.DataSerialization;
-using TuningEngine.DataTransferPackages.Measurements;
 using TuningEngine.Enums;
-using TuningEngine.Loggers;
-using TuningEngine.Managers;
-using SharedModels;
-using RSCloudPub;
-using DatabaseLayer;
-using TuningEngine.BillingManager;
 using Plugin.InAppBilling;
 using Xamarin.Forms.Xaml;
 

@@ -5,7 +5,6 @@ using Xamarin.Forms;
 using Xamarin.Essentials;
 
 using TuneItYourself.Services;
-using TuneItYourself.Helpers.Operations;
 using Plugin.StoreReview;
 
 namespace TuneItYourself

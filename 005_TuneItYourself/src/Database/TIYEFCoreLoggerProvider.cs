@@ -1,4 +1,3 @@
-using EnginePublic;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using TuneItYourself.Controls;
 using TuneItYourself.Database.Models;
 using TuneItYourself.Database.Models.Extensions;
 using TuneItYourself.Helpers;

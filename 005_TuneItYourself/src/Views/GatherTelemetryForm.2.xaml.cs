@@ -9,9 +9,6 @@ using TelemetryInterfaces;
 using TelemetryInterfaces.CustomEventArgs;
 using TuningEngine;
 using TuningEngine.Enums;
-using TuningEngine.Helpers;
-using TuningEngine.Models;
-using TuningEngine.Reports;
 using TuneItYourself.Models;
 
 

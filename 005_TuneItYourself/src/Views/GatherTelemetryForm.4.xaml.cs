@@ -1,7 +1,5 @@
 using RSCloudPublic;
 using RSCloudPublic.Enums;
-using RSCloudPublic.Objects;
-using RSCloudPublic.Packets;
 using System;
 using TelemetryEngine;
 using TelemetryEngine.Telemetry;

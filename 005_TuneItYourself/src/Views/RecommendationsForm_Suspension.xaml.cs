@@ -5,17 +5,12 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using TuningEngine.Enums;
-using TuningEngine.Sections.Chassis;
 using TuneItYourself.Services;
-using TuneItYourself.Sections;
 using TuneItYourself.Models;
 using TuningEngine;
-using TuningEngine.Sections.Engine;
-using TuningEngine.Sections.PowerTrain;
 using Rg.Plugins.Popup.Contracts;
 using Rg.Plugins.Popup.Services;
 using static TuneItYourself.Models.TuneResultsVisibility;
-using TelemetryInterfaces.UDP;
 using TuneItYourself.Database;
 using Microsoft.EntityFrameworkCore;
 using System.ComponentModel.DataAnnotations.Schema;
@@ -25,7 +20,6 @@ using System.IO;
 using Newtonsoft.Json;
 using Microsoft.Extensions.Logging;
 using Plugin.InAppBilling;
-using AppPurchase = TuneItYourself.Sections.Base.AppPurchase;
 
 using AeroOptimisations = TuningEngine.Enums.AeroOptimisations;
 

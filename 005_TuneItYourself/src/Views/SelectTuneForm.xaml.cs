@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using TuneItYourself.Enums;
 using TuneItYourself.Models;
-using TuneItYourself.Protocols;
 using TuneItYourself.Services;
 using TuningEngine.Enums;
 using Xamarin.Forms;

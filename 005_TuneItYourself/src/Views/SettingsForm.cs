@@ -3,10 +3,8 @@ using System.Threading.Tasks;
 using TuneItYourself.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using TuneItYourself.Extensions;
 using TuningEngine.Enums;
 using TuneItYourself.Interfaces;
-using static TuneItYourself.Services.Application;
 
 namespace TuneItYourself.Views
 {

@@ -10,11 +10,7 @@ using Xamarin.Essentials;
 using Xamarin.Forms.PlatformConfiguration;
 
 using TuningEngine.Enums;
-using TuningEngine.Classes;
-using TelemetryEngine.Calculators;
-using TelemetryEngine.TelemetryCalcs;
 using TelemetryInterfaces;
-using TelemetryAdapter;
 using TuneItYourself.Models;
 using TuneItYourself.Helpers;
 using TuneItYourself.Services;

@@ -1,8 +1,6 @@
 using System;
 
-using RSCloudPublic.ApiModels;
 using RSCloudPublic.BindingModels;
-using RSCloudPublic.ValidationRules;
 
 using TuneItYourself.Helpers;
 using TuneItYourself.Interfaces;
