@@ -125,33 +125,33 @@ namespace TuneItYourself.Models
             {
                 switch (this.TuningStep_Chassis)
                 {
-                    case TuningEngine.Enums.TuningSteps_Chassis.NotStarted:
+                    case TuningEngine.Enums.TuningSteps_Chassis.DataEntry:
                         {
-                            return TuningEngine.Enums.TuningSteps_Chassis.TrackCharacteristics_Optimise;
+                            return TuningEngine.Enums.TuningSteps_Chassis.TrackAnalysis;
                         }
-                    case TuningEngine.Enums.TuningSteps_Chassis.TrackCharacteristics_Optimise:
+                    case TuningEngine.Enums.TuningSteps_Chassis.TrackAnalysis:
                         {
                             if (this.UserParams.OptimiseForOffroad)
                             {
-                                return TuningEngine.Enums.TuningSteps_Chassis.Suspension_Optimise;
+                                return TuningEngine.Enums.TuningSteps_Chassis.Suspension;
                             }
-                            return TuningEngine.Enums.TuningSteps_Chassis.RideHeight_Optimise;
+                            return TuningEngine.Enums.TuningSteps_Chassis.RideHeight;
                         }
-                    case TuningEngine.Enums.TuningSteps_Chassis.RideHeight_Optimise:
+                    case TuningEngine.Enums.TuningSteps_Chassis.RideHeight:
                         {
-                            return TuningEngine.Enums.TuningSteps_Chassis.Suspension_Optimise;
+                            return TuningEngine.Enums.TuningSteps_Chassis.Suspension;
                         }
-                    case TuningEngine.Enums.TuningSteps_Chassis.Suspension_Optimise:
+                    case TuningEngine.Enums.TuningSteps_Chassis.Suspension:
                         {
-                            return TuningEngine.Enums.TuningSteps_Chassis.Braking_Optimise;
+                            return TuningEngine.Enums.TuningSteps_Chassis.Brakes;
                         }
-                    case TuningEngine.Enums.TuningSteps_Chassis.Braking_Optimise:
+                    case TuningEngine.Enums.TuningSteps_Chassis.Brakes:
                         {
-                            return TuningEngine.Enums.TuningSteps_Chassis.Complete;
+                            return TuningEngine.Enums.TuningSteps_Chassis.TuneComplete;
                         }
                     default:
                         {
-                            return TuningEngine.Enums.TuningSteps_Chassis.Complete;
+                            return TuningEngine.Enums.TuningSteps_Chassis.TuneComplete;
                         }
                 }
             }
@@ -275,7 +275,7 @@ namespace TuneItYourself.Models
                 await svc.SaveTuneParams(this, bSyncWithRSCloud);
             }
 
-            if (this.TuningMode != TuningModes.Offline)
+            if (this.TuningMode != TuningModes.None)
             {
                 // This keeps the reference to the calculator's Tune object. If a new calculator is
                 // created, Tune returns a different object, and the comparison runs against the
@@ -288,11 +288,11 @@ namespace TuneItYourself.Models
         {
             switch (step)
             {
-                case TuningEngine.Enums.TuningSteps_Chassis.NotStarted:
+                case TuningEngine.Enums.TuningSteps_Chassis.DataEntry:
                     {
                         return Resources.Strings.TuneStatus_NotStarted;
                     }
-                case TuningEngine.Enums.TuningSteps_Chassis.Complete:
+                case TuningEngine.Enums.TuningSteps_Chassis.TuneComplete:
                     {
                         return Resources.Strings.TuneStatus_Optimised;
                     }
@@ -307,11 +307,11 @@ namespace TuneItYourself.Models
         {
             switch (step)
             {
-                case TuningEngine.Enums.TuningSteps_Gearing.NotStarted:
+                case TuningEngine.Enums.TuningSteps_Gearing.Step0_DataEntry:
                     {
                         return Resources.Strings.TuneStatus_NotStarted;
                     }
-                case TuningEngine.Enums.TuningSteps_Gearing.Optimised:
+                case TuningEngine.Enums.TuningSteps_Gearing.TuneComplete:
                     {
                         return Resources.Strings.TuneStatus_Optimised;
                     }
@@ -326,27 +326,27 @@ namespace TuneItYourself.Models
         {
             switch (step)
             {
-                case TuningEngine.Enums.TuningSteps_Chassis.NotStarted:
+                case TuningEngine.Enums.TuningSteps_Chassis.DataEntry:
                     {
                         return "Data Entry";
                     }
-                case TuningEngine.Enums.TuningSteps_Chassis.TrackCharacteristics_Optimise:
+                case TuningEngine.Enums.TuningSteps_Chassis.TrackAnalysis:
                     {
                         return "Track Analysis";
                     }
-                case TuningEngine.Enums.TuningSteps_Chassis.RideHeight_Optimise:
+                case TuningEngine.Enums.TuningSteps_Chassis.RideHeight:
                     {
                         return "Ride Height Analysis";
                     }
-                case TuningEngine.Enums.TuningSteps_Chassis.Suspension_Optimise:
+                case TuningEngine.Enums.TuningSteps_Chassis.Suspension:
                     {
                         return "Suspension Analysis";
                     }
-                case TuningEngine.Enums.TuningSteps_Chassis.Braking_Optimise:
+                case TuningEngine.Enums.TuningSteps_Chassis.Brakes:
                     {
                         return "Braking Analysis";
                     }
-                case TuningEngine.Enums.TuningSteps_Chassis.Complete:
+                case TuningEngine.Enums.TuningSteps_Chassis.TuneComplete:
                     {
                         return "Tune Complete";
                     }
@@ -361,19 +361,19 @@ namespace TuneItYourself.Models
         {
             switch (step)
             {
-                case TuningEngine.Enums.TuningSteps_Chassis.TrackCharacteristics_Optimise:
+                case TuningEngine.Enums.TuningSteps_Chassis.TrackAnalysis:
                     {
                         return "Complete a short session to analyse the track characteristics.";
                     }
-                case TuningEngine.Enums.TuningSteps_Chassis.RideHeight_Optimise:
+                case TuningEngine.Enums.TuningSteps_Chassis.RideHeight:
                     {
                         return "Complete a short session to check the ride height of the vehicle.";
                     }
-                case TuningEngine.Enums.TuningSteps_Chassis.Suspension_Optimise:
+                case TuningEngine.Enums.TuningSteps_Chassis.Suspension:
                     {
                         return "Complete a longer session to check the suspension of your vehicle.";
                     }
-                case TuningEngine.Enums.TuningSteps_Chassis.Braking_Optimise:
+                case TuningEngine.Enums.TuningSteps_Chassis.Brakes:
                     {
                         return "Complete a short session to check the braking efficency of your vehicle.";
                     }
@@ -390,10 +390,10 @@ namespace TuneItYourself.Models
         /// </summary>
         public void ResetInitialAnalysis()
         {
-            this.TuningMode = TuningModes.Offline;
+            this.TuningMode = TuningModes.None;
             this.UserParams.CarID = string.Empty;
             this.UserParams.DriveType = DriveTypes.RWD;
-            this.UserParams.CarClass = FM7_CarClasses.Unknown;
+            this.UserParams.CarClass = FM7_CarClasses.E;
             this.UserParams.MaxRPM = 0;
             this.UserParams.Power = 0;
             this.UserParams.PowerRPM = 0;
@@ -407,7 +407,7 @@ namespace TuneItYourself.Models
 
         public void ResetGearingAnalysis()
         {
-            this.TuningStep_Gearing = TuningSteps_Gearing.NotStarted;
+            this.TuningStep_Gearing = TuningSteps_Gearing.Step0_DataEntry;
             this.UserParams.TargetTopSpeed = 0;
             this.UserParams.TargetTopSpeedRPM = 0;
             this.UserParams.TargetTopSpeedAdjustment = 0;
@@ -433,15 +433,15 @@ namespace TuneItYourself.Models
         /// </summary>
         public void ResetChassisAnalysis()
         {
-            this.TuningStep_Chassis = TuningSteps_Chassis.NotStarted;
+            this.TuningStep_Chassis = TuningSteps_Chassis.DataEntry;
 
             this.Sliders = new TuneAdjustment(); //reset back to its default
 
             this.ChassisCalculator = null; //reset the calculator so it starts fresh
             // This only widens the range that HandleError_UnableToUseResults narrows. CarClass
             // itself is kept.
-            this.UserParams.MinCarClass = FM7_CarClasses.G;
-            this.UserParams.MaxCarClass = FM7_CarClasses.S2;
+            this.UserParams.MinCarClass = FM7_CarClasses.D;
+            this.UserParams.MaxCarClass = FM7_CarClasses.X;
         }
 
         public void ResetCalculators()
@@ -523,7 +523,7 @@ namespace TuneItYourself.Models
                 }
 
                 trace.Add("  - checking for optimised tune..");
-                if (this.TuningStep_Gearing == TuningSteps_Gearing.Optimised)
+                if (this.TuningStep_Gearing == TuningSteps_Gearing.TuneComplete)
                 {
                     //already optimised
                     trace.Add("  - already completed. OPTIMISED = TRUE");
@@ -534,7 +534,7 @@ namespace TuneItYourself.Models
                     trace.Add("  - target top speed is zero, ie first run of gearing test. OPTIMISED = FALSE");
                     // A first run only sets the step to Complete. It stays below Optimised, so the
                     // block below still runs and sets the first real targets.
-                    this.TuningStep_Gearing = TuningSteps_Gearing.Complete;
+                    this.TuningStep_Gearing = TuningSteps_Gearing.TuneComplete;
                 }
 
                 else if (this.UserParams.TargetTopSpeed > 0)
@@ -560,7 +560,7 @@ namespace TuneItYourself.Models
 
                         if (speedDelta <= speedThreshold && rpmDelta <= rpmThreshold)
                         {
-                            this.TuningStep_Gearing = TuningSteps_Gearing.Optimised;
+                            this.TuningStep_Gearing = TuningSteps_Gearing.TuneComplete;
                             trace.Add("      - deltas within threshold, OPTIMISED = TRUE");
                         }
                         else
@@ -577,7 +577,7 @@ namespace TuneItYourself.Models
                 // This is only set to true by the ratio comparisons below. A run that hit the
                 // thresholds above has already moved the step to Optimised and skips that block.
                 bool bOptimised = false;
-                if (this.TuningStep_Gearing != TuningSteps_Gearing.Optimised)
+                if (this.TuningStep_Gearing != TuningSteps_Gearing.TuneComplete)
                 {
                     // The run count feeds the "worse than last run" rule, which only applies after
                     // more than 3 runs.
@@ -737,7 +737,7 @@ namespace TuneItYourself.Models
         public void UpdateGearingFinaliseFromBest()
         {
             //finalise to best results
-            this.TuningStep_Gearing = TuningSteps_Gearing.Optimised; //finalise
+            this.TuningStep_Gearing = TuningSteps_Gearing.TuneComplete; //finalise
             this.UserParams.TargetTopSpeed = this.UserParams.BestTargetTopSpeed;
             this.UserParams.TargetTopSpeedRPM = this.UserParams.BestTargetTopSpeedRPM;
             this.UserParams.TargetTopSpeedAdjustment = 0;
@@ -907,7 +907,7 @@ namespace TuneItYourself.Models
             RSCloudPublic.ViewModels.TIY_CalculatedTuneResultViewModel tuneResult = new RSCloudPublic.ViewModels.TIY_CalculatedTuneResultViewModel();
             // Only sections that have started are exported. An untouched section leaves the view
             // model's default values in place.
-            if (this.TuningStep_Chassis > TuningSteps_Chassis.NotStarted)
+            if (this.TuningStep_Chassis > TuningSteps_Chassis.DataEntry)
             {
                 tuneResult.User_BalanceAdjustment = this.UserParams.BalanceAdjustment;
                 tuneResult.User_DifferentialAdjustment = this.UserParams.DifferentialAdjustment;
@@ -947,7 +947,7 @@ namespace TuneItYourself.Models
                 tuneResult.Tyres_Pressure_RearBAR = this.Tune.Tyres.Pressure_RearBAR;
                 tuneResult.Tyres_Pressure_RearPSI = this.Tune.Tyres.Pressure_RearPSI;
             }
-            if (this.TuningStep_Gearing > TuningSteps_Gearing.NotStarted)
+            if (this.TuningStep_Gearing > TuningSteps_Gearing.Step0_DataEntry)
             {
                 var calc = this.GearCalculator;
                 tuneResult.Gear_1st = calc.Ratio_1st;

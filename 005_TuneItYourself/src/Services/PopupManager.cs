@@ -406,16 +406,16 @@ namespace TuneItYourself.Services
             // GearTuningProcessInfo and the completion popups have to be requested directly.
             switch(step)
             {
-                case TuningEngine.Enums.TuningSteps_Chassis.Ride:
+                case TuningEngine.Enums.TuningSteps_Chassis.RideHeight:
                     { BeginShowPopup(page, CustomPopup.RideHeightAnalysisInfo); break; }
 
                 case TuningEngine.Enums.TuningSteps_Chassis.Suspension:
                     { BeginShowPopup(page, CustomPopup.SuspensionAnalysisInfo); break; }
 
-                case TuningEngine.Enums.TuningSteps_Chassis.Braking:
+                case TuningEngine.Enums.TuningSteps_Chassis.Brakes:
                     { BeginShowPopup(page, CustomPopup.BrakingAnalysisInfo); break; }
 
-                case TuningEngine.Enums.TuningSteps_Chassis.Tracks:
+                case TuningEngine.Enums.TuningSteps_Chassis.TrackAnalysis:
                     { BeginShowPopup(page, CustomPopup.TrackAnalysisInfo); break; }
             }
         }

@@ -562,10 +562,10 @@ namespace TuneItYourself.Services
 
                     // Intro maps to NotStarted, Completed to Complete, and every other step to
                     // InProgress.
-                    tune.ChassisState = (currentTune.TuningStep_Chassis == TuningEngine.Enums.TuningSteps_Chassis.Completed) ? RSCloudPublic.Enums.TIY_TuneState.Complete :
-                        (currentTune.TuningStep_Chassis == TuningEngine.Enums.TuningSteps_Chassis.Intro) ? RSCloudPublic.Enums.TIY_TuneState.NotStarted : RSCloudPublic.Enums.TIY_TuneState.InProgress;
-                    tune.GearState = (currentTune.TuningStep_Gearing == TuningEngine.Enums.TuningSteps_Gearing.Completed) ? RSCloudPublic.Enums.TIY_TuneState.Complete :
-                        (currentTune.TuningStep_Gearing == TuningEngine.Enums.TuningSteps_Gearing.Intro) ? RSCloudPublic.Enums.TIY_TuneState.NotStarted : RSCloudPublic.Enums.TIY_TuneState.InProgress;
+                    tune.ChassisState = (currentTune.TuningStep_Chassis == TuningEngine.Enums.TuningSteps_Chassis.TuneComplete) ? RSCloudPublic.Enums.TIY_TuneState.Complete :
+                        (currentTune.TuningStep_Chassis == TuningEngine.Enums.TuningSteps_Chassis.DataEntry) ? RSCloudPublic.Enums.TIY_TuneState.NotStarted : RSCloudPublic.Enums.TIY_TuneState.InProgress;
+                    tune.GearState = (currentTune.TuningStep_Gearing == TuningEngine.Enums.TuningSteps_Gearing.TuneComplete) ? RSCloudPublic.Enums.TIY_TuneState.Complete :
+                        (currentTune.TuningStep_Gearing == TuningEngine.Enums.TuningSteps_Gearing.Step0_DataEntry) ? RSCloudPublic.Enums.TIY_TuneState.NotStarted : RSCloudPublic.Enums.TIY_TuneState.InProgress;
 
                     tune.SerialisedCalculatedTuneResult = (tuneResult != null) ? JsonConvert.SerializeObject(tuneResult) : null;
                 }

@@ -333,7 +333,7 @@ namespace TuneItYourself.Views
 
 
                 // Update Speed
-                lblSpeed.Text = _units == Units.Units_Imperial ?
+                lblSpeed.Text = _units == Units.Imperial ?
                     ((int)(telemetry.Car.SpeedKPH * 0.621371m)).ToString() + " mph" :
                     ((int)telemetry.Car.SpeedKPH).ToString() + " km/h";
 
@@ -376,7 +376,7 @@ namespace TuneItYourself.Views
                 lblPreviousLap.Text = "-:--.---";
                 lblCurrentLap.Text = "-:--.---";
                 lblGear.Text = "N";
-                lblSpeed.Text = _units == Units.Units_Imperial ? "0 mph" : "0 km/h";
+                lblSpeed.Text = _units == Units.Imperial ? "0 mph" : "0 km/h";
                 layoutPage.BackgroundColor = _bgColor;
             });
         }

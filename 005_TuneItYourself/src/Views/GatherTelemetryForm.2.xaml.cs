@@ -41,8 +41,8 @@ namespace TuneItYourself.Views
             // Race-time-only mode applies only to the two Horizon titles; every other game always
             // counts laps.
             bool bUsingRaceTimeOnly = false;
-            if((App.GameInterface == GameIDs.Forza_Horizon_4 ||
-                App.GameInterface == GameIDs.Forza_Horizon_5) &&
+            if((App.GameInterface == GameIDs.FH4 ||
+                App.GameInterface == GameIDs.FH5) &&
                 telemetry.SessionInfo.SessionInfoFlags.HasFlag(SessionInfoFlags.IsRaceTimeOnly))
             {
                 bUsingRaceTimeOnly = true;
@@ -57,9 +57,9 @@ namespace TuneItYourself.Views
 
 
             // Any game not matched here falls back to the FM7 demo car ID.
-            string checkForCarID = App.GameInterface == GameIDs.Forza_Horizon_4 ? App.DemoCarID_FH4 :
-                                    App.GameInterface == GameIDs.Forza_Horizon_5 ? App.DemoCarID_FH5 :
-                                    App.GameInterface == GameIDs.Forza_Motorsport_8 ? App.DemoCarID_FM8 :
+            string checkForCarID = App.GameInterface == GameIDs.FH4 ? App.DemoCarID_FH4 :
+                                    App.GameInterface == GameIDs.FH5 ? App.DemoCarID_FH5 :
+                                    App.GameInterface == GameIDs.FM8 ? App.DemoCarID_FM8 :
                                     App.DemoCarID_FM7;
 
             // An empty or "0" car ID means the game has not reported a car yet, so it is never
@@ -243,7 +243,7 @@ namespace TuneItYourself.Views
                                 bAutoProcess = true;
                         }
                     }
-                    else if (_currentTune.TuningMode == TuningModes.Gearing)
+                    else if (_currentTune.TuningMode == TuningModes.Gears)
                     {
                         // Gearing overrides the baseline: any driving time at all is enough.
                         if (telemetry.TuningResults.ElapsedDrivingTime > 0)
@@ -251,7 +251,7 @@ namespace TuneItYourself.Views
                             bCanProcessResult = true;
                         }
                     }
-                    else if (_currentTune.TuningMode == TuningModes.Power)
+                    else if (_currentTune.TuningMode == TuningModes.Initial)
                     {
                         // Power mode keeps whatever enabled state the button already had.
                         bCanProcessResult = btnProcess.IsEnabled;
@@ -321,11 +321,11 @@ namespace TuneItYourself.Views
                         }
                     }
 
-                    if (_currentTune.TuningMode == TuningModes.Gearing)
+                    if (_currentTune.TuningMode == TuningModes.Gears)
                     {
                         // Standard units convert km/h to mph; for example, 300 km/h × 0.621371
                         // rounds to 186.
-                        lblGearingTopSpeedValue.Text = Math.Round(_currentTune.UserParams.Units == Units.Standard ? telemetry.TuningResults.TopSpeedKPH * 0.621371M : telemetry.TuningResults.TopSpeedKPH).ToString();
+                        lblGearingTopSpeedValue.Text = Math.Round(_currentTune.UserParams.Units == Units.Imperial ? telemetry.TuningResults.TopSpeedKPH * 0.621371M : telemetry.TuningResults.TopSpeedKPH).ToString();
 
                         if (telemetry.TuningResults.ElapsedDrivingTime > 0)
                         {
@@ -454,7 +454,7 @@ namespace TuneItYourself.Views
         /// </summary>
         private void Cancel_Clicked(object sender, EventArgs e)
         {
-            if (_currentTune.TuningMode == TuningModes.Power)
+            if (_currentTune.TuningMode == TuningModes.Initial)
             {
                 Xamarin.Forms.Application.Current.MainPage = new MainPage();
             }
@@ -462,7 +462,7 @@ namespace TuneItYourself.Views
             {
                 Xamarin.Forms.Application.Current.MainPage = new TuneResultsForm(_currentTune, TuneResultsForm.TuneState.PartialTune);
             }
-            else if (_currentTune.TuningMode == TuningModes.Gearing)
+            else if (_currentTune.TuningMode == TuningModes.Gears)
             {
                 Xamarin.Forms.Application.Current.MainPage = new TuneMenuPage(_currentTune);
             }

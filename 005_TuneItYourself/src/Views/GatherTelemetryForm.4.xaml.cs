@@ -121,7 +121,7 @@ namespace TuneItYourself.Views
                         case TuningSteps_Chassis.Suspension:
                             Application.Current.MainPage = new RecommendationsForm_Suspension(_currentTune, false);
                             break;
-                        case TuningSteps_Chassis.Braking:
+                        case TuningSteps_Chassis.Brakes:
                             Application.Current.MainPage = new RecommendationsForm_Braking(_currentTune, false);
                             break;
                         default:
@@ -129,11 +129,11 @@ namespace TuneItYourself.Views
                             break;
                     }
                 }
-                else if (_currentTune.TuningMode == TuningModes.Gearing)
+                else if (_currentTune.TuningMode == TuningModes.Gears)
                 {
                     // Gearing always restarts at the top speed step, whatever step was active,
                     // before the calculator is refreshed from the new results.
-                    _currentTune.TuningStep_Gearing = TuningSteps_Gearing.TopSpeed;
+                    _currentTune.TuningStep_Gearing = TuningSteps_Gearing.Step1_GearRatios;
                     _currentTune.UpdateGearingCalculator(_lastTelemetry.TuningResults);
                     // The info popup is awaited so the driver sees it before the results page
                     // replaces this one.

@@ -59,17 +59,17 @@ namespace TuneItYourself.Views
 
             // currentTune is dereferenced here without a null check, so the parameterless
             // constructor, which passes null, throws.
-            if (currentTune.TuningMode == TuningModes.CalibrationMode)
+            if (currentTune.TuningMode == TuningModes.Initial)
             {
                 lblStep.Text = "Vehicle Check";
                 // The coasting speed band follows the user's units: 20–60 mph for imperial,
                 // otherwise 30–100 km/h.
-                lblStepDesc.Text = "Take your vehicle for a test drive.\r\nChange through each gear, revving out the first 2 gears as far as possible.\r\nRelease the throttle and coast in a straight line for 5 seconds between " + (_currentTune.UserParams.Units == Units.imperial ? "20 mph" : "30 km/h") + " and " + (_currentTune.UserParams.Units == Units.imperial ? "60 mph" : "100 km/h") + ".\r\n";
+                lblStepDesc.Text = "Take your vehicle for a test drive.\r\nChange through each gear, revving out the first 2 gears as far as possible.\r\nRelease the throttle and coast in a straight line for 5 seconds between " + (_currentTune.UserParams.Units == Units.Imperial ? "20 mph" : "30 km/h") + " and " + (_currentTune.UserParams.Units == Units.Imperial ? "60 mph" : "100 km/h") + ".\r\n";
                 gridInit.IsVisible = true;
                 btnProcess.Text = "Done";
                 lblSuspensionHint.IsVisible = false;
             }
-            else if (currentTune.TuningMode == TuningModes.GearingTuning)
+            else if (currentTune.TuningMode == TuningModes.Gears)
             {
                 lblStep.Text = "Gear Ratio Check";
 
@@ -82,8 +82,8 @@ namespace TuneItYourself.Views
                 lblStep.Text = _currentTune?.GetStepLabel(_currentTune.TuningStep_Chassis) ?? "Telemetry Gathering Step Name";
                 lblStepDesc.Text = _currentTune?.GetStepDesc(_currentTune.TuningStep_Chassis) ?? "Telemetry Gathering Step Description";
                 gridInit.IsVisible = false;
-                gridTrackAnalysis.IsVisible = _currentTune.TuningStep_Chassis == TuningSteps_Chassis.TrackConfiguration;
-                gridRideHeight.IsVisible = _currentTune.TuningStep_Chassis == TuningSteps_Chassis.DynamicRideHeight;
+                gridTrackAnalysis.IsVisible = _currentTune.TuningStep_Chassis == TuningSteps_Chassis.TrackAnalysis;
+                gridRideHeight.IsVisible = _currentTune.TuningStep_Chassis == TuningSteps_Chassis.RideHeight;
                 gridSuspension.IsVisible = _currentTune.TuningStep_Chassis == TuningSteps_Chassis.Suspension;
                 gridBraking.IsVisible = _currentTune.TuningStep_Chassis == TuningSteps_Chassis.Brakes;
             }
@@ -122,7 +122,7 @@ namespace TuneItYourself.Views
 
         protected override async void OnAppearing()
         {
-            if ((_currentTune.UserParams.GameID == GameIDs.FM7 || _currentTune.UserParams.GameID == GameIDs.FM8) && _currentTune.TuningMode == TuningModes.GeneralTuning && _currentTune.TuningStep_Chassis != TuningSteps_Chassis.Brakes)
+            if ((_currentTune.UserParams.GameID == GameIDs.FM7 || _currentTune.UserParams.GameID == GameIDs.FM8) && _currentTune.TuningMode == TuningModes.Chassis && _currentTune.TuningStep_Chassis != TuningSteps_Chassis.Brakes)
             {
                 // Suspension needs at least two laps and other lap-based steps need one. Brakes is
                 // excluded above, so it never asks for a lap count.
@@ -182,10 +182,10 @@ namespace TuneItYourself.Views
             base.OnAppearing();
 
             // Don't await this
-            if (_currentTune.TuningMode == TuningModes.GearingTuning)
+            if (_currentTune.TuningMode == TuningModes.Gears)
                 PopupManager.BeginShowPopup(this, PopupManager.CustomPopup.GearTuningInfo);
 
-            else if (_currentTune.TuningMode == TuningModes.GeneralTuning)
+            else if (_currentTune.TuningMode == TuningModes.Chassis)
                 PopupManager.BeginShowPopupForNextChassisStepAsync(this, _currentTune.TuningStep_Chassis);
 
             // Runs on every appearance, after the reader has started.

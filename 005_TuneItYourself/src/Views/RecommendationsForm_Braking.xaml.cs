@@ -204,8 +204,8 @@ namespace TuneItYourself.Views
             
                 await _currentTune.Save(false);
 
-                // Last tuning step completed TuningSteps_Chassis.Completed
-                if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.Completed)
+                // Last tuning step completed TuningSteps_Chassis.TuneComplete
+                if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.TuneComplete)
                 {
                     Application.Current.MainPage = new TuneResultsForm(_currentTune, TuneResultsForm.TuneState.CompletedTune);
                     return;
@@ -229,10 +229,10 @@ namespace TuneItYourself.Views
                         case TuningSteps_Chassis.RideHeight:
                             Application.Current.MainPage = new RecommendationsForm_RideHeight(_currentTune, true);
                             break;
-                        case TuningSteps_Chassis.SpringsAndDamping:
+                        case TuningSteps_Chassis.Suspension:
                             Application.Current.MainPage = new RecommendationsForm_Suspension(_currentTune, true);
                             break;
-                        case TuningSteps_Chassis.Braking:
+                        case TuningSteps_Chassis.Brakes:
                             // Reopening braking as an initial recommendation goes through the same
                             // OnAppearing check, which returns to recording if nothing changed.
                             Application.Current.MainPage = new RecommendationsForm_Braking(_currentTune, true);

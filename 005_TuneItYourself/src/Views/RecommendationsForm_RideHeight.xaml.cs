@@ -245,7 +245,7 @@ namespace TuneItYourself.Views
                 await PopupManager.ShowPopup(this, PopupManager.CustomPopup.RideHeightCompleteInfo);
 
                 // Display Tune Results Form
-                if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.Complete)
+                if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.TuneComplete)
                 {
                     // Completed Tune Results
                     Application.Current.MainPage = new TuneResultsForm(_currentTune, TuneResultsForm.TuneState.CompletedTune);

@@ -255,7 +255,7 @@ namespace TuneItYourself.Views
 		/// <summary>
 		/// Digital Aero Optimisation
 		/// </summary>
-		AeroOptimisations _aeroOptimisation = AeroOptimisations.High;
+		AeroOptimisations _aeroOptimisation = AeroOptimisations.Grip;
 
 		/// <summary>
 		/// Empty Constructor, needed when using XAML and navigation. Do not remove
@@ -541,7 +541,7 @@ namespace TuneItYourself.Views
 				{
 					// All means every chassis step is done, so the completed results are shown
 					// instead of another recommendation page.
-					case TuningSteps_Chassis.All:
+					case TuningSteps_Chassis.TuneComplete:
 						{
 							// Tuning complete - goto results
 							Application.Current.MainPage = new TuneResultsForm(_currentTune, TuneResultsForm.TuneState.CompletedTune);

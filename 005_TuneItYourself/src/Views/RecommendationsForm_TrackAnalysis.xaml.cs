@@ -155,7 +155,7 @@ namespace TuneItYourself.Views
                 _currentTune.TuningStep_Chassis = _currentTune.NextStep;
                 await _currentTune.Save(false);
 
-                if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.TuneResults) {
+                if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.TuneComplete) {
                     Application.Current.MainPage = new TuneResultsForm(_currentTune, TuneResultsForm.TuneState.CompletedTune);
                 }
                 else {

@@ -353,7 +353,7 @@ namespace TuneItYourself.Views
                     {
                         // Forced into a normal run because the telemetry page is where the initial
                         // run is gathered.
-                        tune.TuningMode = TuningEngine.Enums.TuningModes.NormalRun;
+                        tune.TuningMode = TuningEngine.Enums.TuningModes.Initial;
                         Application.Current.MainPage = new GatherTelemetryForm(tune);
                     }
                     else
@@ -472,7 +472,7 @@ namespace TuneItYourself.Views
                 tune.UserParams.TuneName = tune.UserParams.TuneName + " - Copy";
                 tune.ResetChassisAnalysis();
                 tune.ResetGearingAnalysis();
-                tune.TuningMode = TuningEngine.Enums.TuningModes.NormalRun;
+                tune.TuningMode = TuningEngine.Enums.TuningModes.Initial;
 
                 // save it for the new tune
                 await _storageSvc.SaveTuneParams(tune, false);

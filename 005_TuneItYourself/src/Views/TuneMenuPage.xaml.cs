@@ -93,13 +93,13 @@ namespace TuneItYourself.Views
             PageTitle = TuneParams.TuneName;
 
             // update chassis step label
-            if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.BaseBalance)
+            if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.TrackAnalysis)
                 lblChassisStep.Text = "Track Analysis";
-            else if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.CalcRideHeight)
+            else if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.RideHeight)
                 lblChassisStep.Text = "Ride Height";
-            else if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.CalcSuspension)
+            else if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.Suspension)
                 lblChassisStep.Text = "Suspension";
-            else if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.CalcBrakes)
+            else if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.Brakes)
                 lblChassisStep.Text = "Brakes";
             else
                 lblChassisStep.Text = "Chassis";
@@ -179,12 +179,12 @@ namespace TuneItYourself.Views
         {
             Chassis_AssessmentString = _currentTune.GetTuneStatus(_currentTune.TuningStep_Chassis);
             // Done shows green, CurrentTune shows black, and every in-progress step shows blue.
-            lblChassisStepDesc.TextColor = this._currentTune.TuningStep_Chassis == TuningSteps_Chassis.Done ? Xamarin.Forms.Color.Green : 
-                                              this._currentTune.TuningStep_Chassis == TuningSteps_Chassis.CurrentTune ? Color.Black : Color.Blue;
+            lblChassisStepDesc.TextColor = this._currentTune.TuningStep_Chassis == TuningSteps_Chassis.TuneComplete ? Xamarin.Forms.Color.Green : 
+                                              this._currentTune.TuningStep_Chassis == TuningSteps_Chassis.DataEntry ? Color.Black : Color.Blue;
 
             Gearing_AssessmentString = _currentTune.GetTuneStatus(_currentTune.TuningStep_Gearing);
-            lblGearingStepDesc.TextColor = this._currentTune.TuningStep_Gearing == TuningSteps_Gearing.Done ? Xamarin.Forms.Color.Green : 
-                                              this._currentTune.TuningStep_Gearing == TuningSteps_Gearing.CurrentTune ? Color.Black : Color.Blue;
+            lblGearingStepDesc.TextColor = this._currentTune.TuningStep_Gearing == TuningSteps_Gearing.TuneComplete ? Xamarin.Forms.Color.Green : 
+                                              this._currentTune.TuningStep_Gearing == TuningSteps_Gearing.Step0_DataEntry ? Color.Black : Color.Blue;
 
         }
 
@@ -238,12 +238,12 @@ namespace TuneItYourself.Views
             _currentTune.TuningMode = TuningModes.Gears;
 
             // gears - if user has entered gear user values and tune is done, skip right to results page
-            if (_currentTune.HasUserValues_Gearing && _currentTune.TuningStep_Gearing == TuningSteps_Gearing.Done)
+            if (_currentTune.HasUserValues_Gearing && _currentTune.TuningStep_Gearing == TuningSteps_Gearing.TuneComplete)
             {
                 // if tune is done, edit tune page
                 Application.Current.MainPage = new TuneResultsForm_Gears(_currentTune,
-                                                  _currentTune.TuningStep_Gearing == TuningSteps_Gearing.Done ? TuneResultsForm_Gears.TuneState.Done :
-                                                  _currentTune.TuningStep_Gearing == TuningSteps_Gearing.CurrentTune ? TuneResultsForm_Gears.TuneState.CurrentTune : 
+                                                  _currentTune.TuningStep_Gearing == TuningSteps_Gearing.TuneComplete ? TuneResultsForm_Gears.TuneState.CompletedTune :
+                                                  _currentTune.TuningStep_Gearing == TuningSteps_Gearing.Step0_DataEntry ? TuneResultsForm_Gears.TuneState.BaseTune : 
                                                                                                                      TuneResultsForm_Gears.TuneState.BaseTune);
             }
             else
@@ -252,7 +252,7 @@ namespace TuneItYourself.Views
                 _currentTune.TuningMode = TuningModes.Gears;
                 // Starting or resuming an unfinished gear tune always restarts at the top-speed
                 // step, and the step is saved before telemetry is gathered.
-                _currentTune.TuningStep_Gearing = TuningSteps_Gearing.CalcTopSpeed;
+                _currentTune.TuningStep_Gearing = TuningSteps_Gearing.Step1_GearRatios;
                 await _currentTune.Save(false);
                 Application.Current.MainPage = new GatherTelemetryForm(_currentTune);
 
@@ -267,12 +267,12 @@ namespace TuneItYourself.Views
             _currentTune.TuningMode = TuningModes.Chassis;
 
             // chassis - if user has entered chassis user values and tune is not done yet, skip right to results page
-            if( _currentTune.TuningStep_Chassis != TuningSteps_Chassis.CurrentTune && _currentTune.HasUserValues_Chassis)
+            if( _currentTune.TuningStep_Chassis != TuningSteps_Chassis.DataEntry && _currentTune.HasUserValues_Chassis)
             {                
                 // if tune is done, edit tune page
                 Application.Current.MainPage = new TuneResultsForm(_currentTune,
-                                                  _currentTune.TuningStep_Chassis == TuningSteps_Chassis.Done ? TuneResultsForm.TuneState.Done :
-                                                  _currentTune.TuningStep_Chassis == TuningSteps_Chassis.CurrentTune ? TuneResultsForm.TuneState.CurrentTune : TuneResultsForm.TuneState.BaseTune);
+                                                  _currentTune.TuningStep_Chassis == TuningSteps_Chassis.TuneComplete ? TuneResultsForm.TuneState.CompletedTune :
+                                                  _currentTune.TuningStep_Chassis == TuningSteps_Chassis.DataEntry ? TuneResultsForm.TuneState.BaseTune : TuneResultsForm.TuneState.BaseTune);
             }
             else
             {
@@ -280,7 +280,7 @@ namespace TuneItYourself.Views
                 _currentTune.TuningMode = TuningModes.Chassis;
                 // Without chassis values, or at CurrentTune, the chassis tune restarts from
                 // BaseBalance and is saved before the results form opens.
-                _currentTune.TuningStep_Chassis = TuningSteps_Chassis.BaseBalance;
+                _currentTune.TuningStep_Chassis = TuningSteps_Chassis.TrackAnalysis;
                 await _currentTune.Save(false);
                 Application.Current.MainPage = new TuneResultsForm(_currentTune, TuneResultsForm.TuneState.BaseTune);
             }

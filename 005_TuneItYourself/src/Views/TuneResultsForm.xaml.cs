@@ -53,7 +53,7 @@ namespace TuneItYourself.Views
             Section_Geometry_AntiGeometrySquat = true,
         };
 
-        private AeroOptimisations _aeroOptimisation = AeroOptimisations.Handling;
+        private AeroOptimisations _aeroOptimisation = AeroOptimisations.Grip;
         public bool AeroOptimisationChanged => _aeroOptimisation != _currentTune.UserParams.AeroOptimisation;
         public AeroOptimisations UIAeroOptimisation { get; set; }
 
@@ -110,8 +110,8 @@ namespace TuneItYourself.Views
                 sliderWeather.Maximum = 2;
             }
             else if (_currentTune.UserParams.GameID == GameIDs.FH5) {
-                lblWeatherMin.Text = FormatWeatherAdjustment(FH5_Weather.Hot);
-                lblWeatherMax.Text = FormatWeatherAdjustment(FH5_Weather.Storm);
+                lblWeatherMin.Text = FormatWeatherAdjustment(FH5_Weather.Summer);
+                lblWeatherMax.Text = FormatWeatherAdjustment(FH5_Weather.Spring);
                 sliderWeather.Maximum = 3;
             }
             else {
@@ -135,19 +135,19 @@ namespace TuneItYourself.Views
 
             // Button text for a partial tune depends on the next chassis step, and only in Detail
             // mode. A partial tune in any other mode keeps the XAML text.
-            if (_tuneState == TuneState.PartialTune && currentTune.TuningMode == TuningModes.Detail) {
+            if (_tuneState == TuneState.PartialTune && currentTune.TuningMode == TuningModes.Chassis) {
                 // Step until the user is due to visit BrakeAdjustmentCalibrationPage or TuneCompletedPage
-                if (currentTune.TuningStep_Chassis == TuningSteps_Chassis.CompleteTune ||
-                   currentTune.TuningStep_Chassis == TuningSteps_Chassis.BalanceAndAero_Stage1) {
+                if (currentTune.TuningStep_Chassis == TuningSteps_Chassis.TuneComplete ||
+                   currentTune.TuningStep_Chassis == TuningSteps_Chassis.TrackAnalysis) {
                     btnVehicleAnalysis.Text = "Start Track Analysis";
                 }
-                else if (currentTune.TuningStep_Chassis == TuningSteps_Chassis.SpringRateAdjustment) {
+                else if (currentTune.TuningStep_Chassis == TuningSteps_Chassis.Suspension) {
                     btnVehicleAnalysis.Text = "Start Suspension Analysis";
                 }
-                else if (currentTune.TuningStep_Chassis == TuningSteps_Chassis.BrakeAdjustmentCalibration) {
+                else if (currentTune.TuningStep_Chassis == TuningSteps_Chassis.Brakes) {
                     btnVehicleAnalysis.Text = "Start Brake Analysis";
                 }
-                else if (currentTune.TuningStep_Chassis == TuningSteps_Chassis.RideHeightAdjustment) {
+                else if (currentTune.TuningStep_Chassis == TuningSteps_Chassis.RideHeight) {
                     btnVehicleAnalysis.Text = "Start Ride Height Analysis";
                 }
                 else {
@@ -228,10 +228,10 @@ namespace TuneItYourself.Views
         private string FormatWeatherAdjustment(FH5_Weather value)
         {
             switch (value) {
-                case FH5_Weather.Hot: return "Hot";
-                case FH5_Weather.Wet: return "Wet";
-                case FH5_Weather.Dry: return "Dry";
-                case FH5_Weather.Storm: return "Storm";
+                case FH5_Weather.Summer: return "Hot";
+                case FH5_Weather.Autumn: return "Wet";
+                case FH5_Weather.Winter: return "Dry";
+                case FH5_Weather.Spring: return "Storm";
                 default: return value.ToString();
             }
         }
@@ -290,7 +290,7 @@ namespace TuneItYourself.Views
                 lblDifferentialValue.Text = FormatBalanceAdjustment(_differentialAdjustment);
                 // The value label chooses its weather names from App.GameInterface, while the
                 // min/max labels in the constructor use UserParams.GameID.
-                lblWeatherValue.Text = App.GameInterface == GameIDs.FH4_v1_493
+                lblWeatherValue.Text = App.GameInterface == GameIDs.FH4
                     ? FormatWeatherAdjustment((FH4_Weather)_weatherAdjustment)
                     : App.GameInterface == GameIDs.FH5
                         ? FormatWeatherAdjustment((FH5_Weather)_weatherAdjustment)
@@ -330,9 +330,9 @@ namespace TuneItYourself.Views
                     _currentTune.UserParams.AeroOptimisation = _aeroOptimisation;        // Read this value from _aeroOptimisation
 
                 // Discard future tuning progress once the user adjusts Balance/Differential/Aero at VehicleAnalysisCompletionPage
-                if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.SpringRateAdjustment_Stage1 
-                    || _currentTune.TuningStep_Chassis == TuningSteps_Chassis.BrakeAdjustmentCalibration)
-                        _currentTune.TuningStep_Chassis = TuningSteps_Chassis.SpringRateAdjustment;
+                if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.Suspension 
+                    || _currentTune.TuningStep_Chassis == TuningSteps_Chassis.Brakes)
+                        _currentTune.TuningStep_Chassis = TuningSteps_Chassis.Suspension;
 
             }
 

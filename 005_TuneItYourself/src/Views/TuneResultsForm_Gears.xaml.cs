@@ -75,7 +75,7 @@ namespace TuneItYourself.Views
         {
             _currentTune = currentTune;
             // The title depends only on the gearing step, not on the tuneState argument.
-            if (_currentTune.TuningStep_Gearing == TuningSteps_Gearing.GearingTuningOptimised)
+            if (_currentTune.TuningStep_Gearing == TuningSteps_Gearing.TuneComplete)
             {
                 PageTitle = "Completed Tune Summary";
             }
@@ -97,7 +97,7 @@ namespace TuneItYourself.Views
                 btnVehicleAnalysis.IsVisible = false;
                 btnBack.IsVisible = true;
             }
-            else if (_currentTune.TuningStep_Gearing == TuningSteps_Gearing.GearingTuningOptimised)
+            else if (_currentTune.TuningStep_Gearing == TuningSteps_Gearing.TuneComplete)
             {
                 // at gearing step of the tune, after optimisation
                 lblGearValues.Text = "The optimal gear ratio's are";
@@ -147,7 +147,7 @@ namespace TuneItYourself.Views
             sliderTargetSpeedAdjustment.Value = UserValues.TargetTopSpeedAdjustment;
             // The target speed can be adjusted on a finished tune, or on an in-progress one once
             // gearing is optimised.
-            if (tuneState == TuneState.CompletedTune || _currentTune.TuningStep_Gearing == TuningSteps_Gearing.GearingTuningOptimised)
+            if (tuneState == TuneState.CompletedTune || _currentTune.TuningStep_Gearing == TuningSteps_Gearing.TuneComplete)
             {
                 // allow changing target speed from here on existing tune, and on partially completed one once gearing process complete
                 layoutOverrideTargetSpeed.IsVisible = true;
@@ -185,7 +185,7 @@ namespace TuneItYourself.Views
                 // back to tune menu
                 Back_Clicked(btnBack, new EventArgs());
             }
-            if (_currentTune.TuningStep_Gearing == TuningSteps_Gearing.GearingTuningOptimised)
+            if (_currentTune.TuningStep_Gearing == TuningSteps_Gearing.TuneComplete)
             {
                 // This info popup appears on every visit while gearing is in the optimised step.
                 PopupManager.BeginShowPopup(this, PopupManager.CustomPopup.GearTuningOptimisedInfo);
@@ -303,7 +303,7 @@ namespace TuneItYourself.Views
         {
             // The tune is marked optimised before saving, so the reopened page and the saved tune
             // both show the completed state.
-            _currentTune.TuningStep_Gearing = TuningSteps_Gearing.GearingTuningOptimised;
+            _currentTune.TuningStep_Gearing = TuningSteps_Gearing.TuneComplete;
             // Best-run values are applied only when a best target top speed has been recorded,
             // meaning it is greater than zero.
             if (_currentTune.UserParams.BestTargetTopSpeed > 0)

@@ -318,7 +318,7 @@ namespace TuneItYourself.Views
             // overwritten from App.GameInterface until the save step further down. Roll center and
             // anti-dive/anti-squat values are validated only for Forza_8; for any other game they
             // stay 0 and are saved as 0.
-            if (TuneParams.GameID == GameIDs.Forza_8)
+            if (TuneParams.GameID == GameIDs.FM8)
             {
                 // Roll centers may be negative, from -25 to 25 inclusive, in the displayed unit.
                 if (UIRollCenterFront == null ||
@@ -462,8 +462,8 @@ namespace TuneItYourself.Views
 
             // If changes have been made that invalidate a tuning step, ask user if they wish to continue
             if (TuneParams.RequiresInitialRun == false &&
-                (_currentTune.TuningStep_Chassis != TuningSteps_Chassis.StepNotStarted ||
-                    _currentTune.TuningStep_Gearing != TuningSteps_Gearing.StepNotStarted))
+                (_currentTune.TuningStep_Chassis != TuningSteps_Chassis.DataEntry ||
+                    _currentTune.TuningStep_Gearing != TuningSteps_Gearing.Step0_DataEntry))
             {
                 // Only the fields listed here trigger the reset warning. Changing the tune name,
                 // roll centers, anti-dive or anti-squat never resets tuning progress. Weight and
@@ -570,7 +570,7 @@ namespace TuneItYourself.Views
                 {
                     // A new tune is put into initial race mode before saving, so the saved tune
                     // starts at telemetry gathering.
-                    _currentTune.TuningMode = TuningModes.Mode_Initial_Race;
+                    _currentTune.TuningMode = TuningModes.Initial;
 
                     // Save stuff
                     await _currentTune.Save(false);

@@ -116,5 +116,10 @@ namespace TuningEngine.Enums
         Seven,
         Eight,
         Nine,
+        Ten,
+        /// <summary>
+        /// No gear count known yet.
+        /// </summary>
+        Unknown = 0
     }
 }

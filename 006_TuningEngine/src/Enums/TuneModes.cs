@@ -7,7 +7,11 @@ namespace TuningEngine.Enums
     {
         None,
         Chassis,
-        Gears
+        Gears,
+        /// <summary>
+        /// The initial run that records the car's data before any tuning.
+        /// </summary>
+        Initial
     }
 
     /// <summary>
