@@ -19,8 +19,8 @@ namespace RSCloudPublic.BindingModels
         public string SerialisedCalculatedTuneResult { get; set; }
         public string AppVersion { get; set; }
         public string DeviceID { get; set; }
-        public DateTime Created { get; set; }
-        public DateTime LastUsed { get; set; }
+        public DateTime CreatedDateTimeUTC { get; set; }
+        public DateTime LastUsedDateTimeUTC { get; set; }
         public DateTime LastUpdatedDateTimeUTC { get; set; }
         public DateTime? DeletedDateTimeUTC { get; set; }
         public TIY_TuneState ChassisState { get; set; }
