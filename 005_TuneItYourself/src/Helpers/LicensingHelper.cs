@@ -311,7 +311,7 @@ namespace TuneItYourself.Helpers
                         await ShowAlert("Update Subscription Failed", "An unexpected error occured updating subscription information! " + svc.LastErrorMessage, "Ok");
                     }
                 }
-                _ = await App.RefreshLocalSubscriptionStatus();
+                await App.RefreshLocalSubscriptionStatus();
             }
             catch (Exception ex)
             {
@@ -522,7 +522,7 @@ namespace TuneItYourself.Helpers
                             await ShowAlert("Update License Failed", "An unexpected error occured updating reward licensing information! " + svc.LastErrorMessage, "Ok");
                         }
                     }
-                    _ = await App.RefreshLocalSubscriptionStatus();
+                    await App.RefreshLocalSubscriptionStatus();
                 }
             }
             catch (Exception ex)

@@ -867,16 +867,16 @@ namespace TuneItYourself.Models
             }
 
             var unableToUseResult = this.ChassisCalculator.UnableToUse_Suspension(stiffness);
-            if (!unableToUseResult.unableToUse)
+            if (!unableToUseResult.UnableToTune)
             {
                 await PopupManager.ShowAlert(contentPage, "Unable to use results", error, "Ok");
                 return false;
             }
             // The new class range is written to UserParams. The current calculator is not reset
             // here.
-            this.UserParams.CarClass = unableToUseResult.carClass;
-            this.UserParams.MinCarClass = unableToUseResult.minClass;
-            this.UserParams.MaxCarClass = unableToUseResult.maxClass;
+            this.UserParams.CarClass = unableToUseResult.AccessibleCarClass;
+            this.UserParams.MinCarClass = unableToUseResult.LowerStockBoundaryCarClass;
+            this.UserParams.MaxCarClass = unableToUseResult.UpperStockBoundaryCarClass;
             // This is not awaited, so true is returned while the alert is still showing.
             PopupManager.ShowAlert(contentPage, "Tune has changed", "The tune values shown have been updated, please update your in game tune settings to match.", "Ok");
             return true;

@@ -52,7 +52,7 @@ namespace TuneItYourself.Views
             }
             catch (Exception)
             {
-                Application.Current.MainPage = new MainPage();
+                Xamarin.Forms.Application.Current.MainPage = new MainPage();
             }
         }
 
@@ -72,7 +72,7 @@ namespace TuneItYourself.Views
         public void Back_Clicked(object sender, EventArgs e)
         {
             // Replacing MainPage discards this page rather than popping it.
-            Application.Current.MainPage = new MainPage();
+            Xamarin.Forms.Application.Current.MainPage = new MainPage();
         }
     }
 }
