@@ -35,8 +35,7 @@ namespace TuneItYourself.Views
             // colour.
             _bgColor = layoutPage.BackgroundColor;
 
-            // FH5 uses the FH4 reader and FM8 uses the FM7 reader; any other game falls back to
-            // FM7.
+            // FH5 uses the FH4 reader and FM8 its own; any other game falls back to FM7.
             if (App.GameInterface == GameIDs.FH4)
             {
                 _interfaceReader = new TelemetryInterfaces.FH4.TelemetryReader_FH4(
@@ -51,7 +50,7 @@ namespace TuneItYourself.Views
             }
             else if (App.GameInterface == GameIDs.FM8)
             {
-                _interfaceReader = new TelemetryInterfaces.FM7.TelemetryReader_FM7(
+                _interfaceReader = new TelemetryInterfaces.FM8.TelemetryReader_FM8(
                     TelemetryInterfaces.InterfaceReaderOptions.CaptureRawTelemetry
                     );
             }
@@ -276,11 +275,11 @@ namespace TuneItYourself.Views
                     // Race mode is toggled only when the flag disagrees with the current mode, so
                     // the labels are not re-laid out on every packet. Only FH4 and FH5 reach this
                     // check, so other games always stay in lap mode.
-                    if (!_bRaceTimeOnly && telemetry.SessionInfo.SessionInfoFlags.HasFlag(SessionInfoFlags.Is_Race_Mode))
+                    if (!_bRaceTimeOnly && telemetry.SessionInfo.SessionInfoFlags.HasFlag(SessionInfoFlags.SessionUsesRaceTimeGeneratedLaps))
                     {
                         UpdateDisplayMode(true);
                     }
-                    else if (_bRaceTimeOnly && !telemetry.SessionInfo.SessionInfoFlags.HasFlag(SessionInfoFlags.Is_Race_Mode))
+                    else if (_bRaceTimeOnly && !telemetry.SessionInfo.SessionInfoFlags.HasFlag(SessionInfoFlags.SessionUsesRaceTimeGeneratedLaps))
                     {
                         UpdateDisplayMode(false);
                     }

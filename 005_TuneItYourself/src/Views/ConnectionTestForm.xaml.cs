@@ -119,8 +119,8 @@ namespace TuneItYourself.Views
 
             try
             {
-                // FH5 shares the FH4 reader, and FM8 or any other or null game ID falls through to
-                // the FM7 reader.
+                // FH5 shares the FH4 reader, FM8 has its own, and any other or null game ID falls
+                // through to the FM7 reader.
                 if (_gameID == GameIDs.FH4)
                 {
                     _interfaceReader = new TelemetryReader_FH4(InterfaceReaderOptions.TcpClient);
@@ -131,7 +131,7 @@ namespace TuneItYourself.Views
                 }
                 else if(_gameID == GameIDs.FM8)
                 {
-                    _interfaceReader = new TelemetryReader_FM7(InterfaceReaderOptions.TcpClient);
+                    _interfaceReader = new TelemetryInterfaces.FM8.TelemetryReader_FM8(InterfaceReaderOptions.TcpClient);
                 }
                 else
                 {

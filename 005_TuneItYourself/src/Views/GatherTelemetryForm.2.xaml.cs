@@ -43,7 +43,7 @@ namespace TuneItYourself.Views
             bool bUsingRaceTimeOnly = false;
             if((App.GameInterface == GameIDs.FH4 ||
                 App.GameInterface == GameIDs.FH5) &&
-                telemetry.SessionInfo.SessionInfoFlags.HasFlag(SessionInfoFlags.IsRaceTimeOnly))
+                telemetry.SessionInfo.SessionInfoFlags.HasFlag(SessionInfoFlags.SessionUsesRaceTimeGeneratedLaps))
             {
                 bUsingRaceTimeOnly = true;
             }
@@ -118,9 +118,9 @@ namespace TuneItYourself.Views
 
                 _lapStarted = telemetry.Player.CurrentLapNum > 0;
 
-                // Every race state at or past Countdown is reported as finished, so the order of
+                // Every race state at or past Finished is reported as finished, so the order of
                 // these checks matters.
-                if (telemetry.SessionInfo.RaceState >= RaceStates.Countdown)
+                if (telemetry.SessionInfo.RaceState >= RaceStates.Finished)
                 {
                     msg = "Session has finished.";
                 }
@@ -128,7 +128,7 @@ namespace TuneItYourself.Views
                 {
                     msg = "Receiving Telemetry..";
                 }
-                else if (telemetry.SessionInfo.RaceState == RaceStates.Created)
+                else if (telemetry.SessionInfo.RaceState == RaceStates.Starting)
                 {
                     msg = "Waiting for session to start..";
                 }
@@ -268,7 +268,7 @@ namespace TuneItYourself.Views
                     }
                 });
             }
-            else if (telemetry.SessionInfo.RaceState == RaceStates.DistanceSet_Driving && telemetry.Player.CurrentLapNum > 0)
+            else if (telemetry.SessionInfo.RaceState == RaceStates.Racing && telemetry.Player.CurrentLapNum > 0)
             {
                 // Mid-lap frames: only live hints and progress text are updated here.
                 bool bRefreshHardBraking = false;
