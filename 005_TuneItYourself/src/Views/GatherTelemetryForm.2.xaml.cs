@@ -448,6 +448,11 @@ namespace TuneItYourself.Views
             });
         }
 
+        private void ProcessResult_Clicked(object sender, EventArgs e)
+        {
+            ApplyTelemetryToTune();
+        }
+
         /// <summary>
         /// Where Cancel leads depends on the mode: Power goes to the main page, Chassis to results
         /// as a partial tune, and all other modes go to the tune menu.

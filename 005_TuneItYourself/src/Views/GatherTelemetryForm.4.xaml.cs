@@ -61,9 +61,9 @@ namespace TuneItYourself.Views
                         : _lastTelemetry.Car.DriveTrain == DriveTrainTypes.AWD ? DriveTypes.AWD
                         : DriveTypes.RWD;
                     // An unrecognised class string leaves the previously stored CarClass in place
-                    // instead of failing the whole import.
-                    if (Enum.TryParse(_lastTelemetry.Car.ClassID, out FM7_CarClasses carClass))
-                        _currentTune.UserParams.CarClass = carClass;
+                    // instead of failing the whole import. The game numbers its classes from D = 0.
+                    if (int.TryParse(_lastTelemetry.Car.ClassID, out int carClass))
+                        _currentTune.UserParams.CarClass = FM7_CarClasses.D + carClass;
                     // PeakHorsePower is taken as mechanical horsepower; in metric mode it is
                     // converted to kilowatts by 0.7457 and truncated, so 400 hp becomes 298 kW.
                     _currentTune.UserParams.MaxRPM = _lastTelemetry.TuningResults.PeakRPM;

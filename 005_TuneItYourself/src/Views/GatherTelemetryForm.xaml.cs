@@ -282,12 +282,12 @@ namespace TuneItYourself.Views
             {
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    RefreshTargetLabels();
+                    UpdateLapRequirementLabels();
                 });
             }
             else
             {
-                RefreshTargetLabels();
+                UpdateLapRequirementLabels();
             }
         }
     }
