@@ -429,7 +429,7 @@ namespace TuneItYourself.Models
 
         /// <summary>
         /// Sliders are replaced before the calculator is cleared, so the rebuilt calculator starts
-        /// from the default sliders. The class range is widened back to G through S2.
+        /// from the default sliders. The class range is widened back to D through X, the UserParams defaults.
         /// </summary>
         public void ResetChassisAnalysis()
         {
