@@ -154,7 +154,7 @@ namespace Game
                 _spring[w] = 0.45f + (front ? -0.1f : 0.1f) * gLong + (left ? -0.1f : 0.1f) * gLat
                     + sec.Bump * MathF.Sin(2f * MathF.PI * at / sec.Wave)
                     + (i == 0 && at >= 600f && at < 608f ? 0.6f : 0f)
-                    + (_kerb && left == (sec.Dir < 0) ? 0f : _kerb ? 0.03f * MathF.Sin(2f * MathF.PI * at) : 0f);
+                    + (_kerb && left == (sec.Dir > 0) ? 0.03f * MathF.Sin(2f * MathF.PI * at) : 0f);   // inside wheels on the kerb
                 _spring[w] = Math.Clamp(_spring[w], 0f, 1f);
 
                 // Combined slip: over 1.4 the tyre slides; the fronts as the brakes bite, the outside
