@@ -82,6 +82,8 @@ namespace TuneItYourself.Views
             if (!_currentTune.UserParams.AdjustableAeroInstalled) TuneVisibility.Section_Aero = false;
 
             if (_currentTune.UserParams.GameID == GameIDs.FM8) TuneVisibility.Section_Alignment_SteeringFM8 = true;
+            // Roll centre and anti-geometry are FM8 tune values only.
+            else TuneVisibility.Section_Geometry_RollCenterFront = TuneVisibility.Section_Geometry_RollCenterRear = TuneVisibility.Section_Geometry_AntiGeometryDive = TuneVisibility.Section_Geometry_AntiGeometrySquat = false;
 
             InitializeComponent();
 
