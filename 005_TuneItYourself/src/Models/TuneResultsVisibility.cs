@@ -12,6 +12,10 @@ namespace TuneItYourself.Models
         public bool Section_Alignment { get { return Section_Alignment_Camber || Section_Alignment_ToeAndCaster; } }
         public bool Section_Alignment_Camber { get; set; } = true;
         public bool Section_Alignment_ToeAndCaster { get; set; } = true;
+        /// <summary>
+        /// No tune value sits behind it (Tune.Alignment holds camber, toe and caster), so the results
+        /// template has nothing to show for it.
+        /// </summary>
         public bool Section_Alignment_SteeringFM8 { get; set; }
         public bool Section_TyrePressures { get; set; } = true;
         public bool Section_AntiRollBars { get; set; } = true;
