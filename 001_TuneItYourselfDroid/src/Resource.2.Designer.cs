@@ -4,7 +4,6 @@ namespace TuneItYourself.Droid {
 	
 	
 	/// <summary>Class containing all app resources.</summary>
-	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "12.1.0.11")]
 	public partial class Resource {
 		
 		public partial class Style {

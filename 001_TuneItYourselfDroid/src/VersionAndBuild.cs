@@ -3,6 +3,8 @@ using Android.Content;
 using Android.Content.PM;
 using TuneItYourself.Interfaces;
 
+[assembly: Xamarin.Forms.Dependency(typeof(TuneItYourself.Droid.VersionAndBuild))]
+
 namespace TuneItYourself.Droid
 {
     public class VersionAndBuild : IAppVersionAndBuild
