@@ -27,7 +27,8 @@ namespace TuneItYourself.Views
         TelemetryInterfaces.IInterfaceReader _interfaceReader = null;
         bool _bWifiDisabled = false;
         public string PageTitle { get; set; } = "Connection Test";
-        public bool Busy { get; set; } = true;
+        private bool _busy = true;
+        public bool Busy { get => _busy; set { _busy = value; OnPropertyChanged(); } }
 
         enum InstructionStep
         {
