@@ -61,9 +61,9 @@ namespace TuneItYourself.Views
                         : _lastTelemetry.Car.DriveTrain == DriveTrainTypes.AWD ? DriveTypes.AWD
                         : DriveTypes.RWD;
                     // An unrecognised class string leaves the previously stored CarClass in place
-                    // instead of failing the whole import.
-                    if (Enum.TryParse(_lastTelemetry.Car.ClassID, out FM7_CarClasses carClass))
-                        _currentTune.UserParams.CarClass = carClass;
+                    // instead of failing the whole import. The game numbers its classes from D = 0.
+                    if (int.TryParse(_lastTelemetry.Car.ClassID, out int carClass))
+                        _currentTune.UserParams.CarClass = FM7_CarClasses.D + carClass;
                     // PeakHorsePower is taken as mechanical horsepower; in metric mode it is
                     // converted to kilowatts by 0.7457 and truncated, so 400 hp becomes 298 kW.
                     _currentTune.UserParams.MaxRPM = _lastTelemetry.TuningResults.PeakRPM;
@@ -121,7 +121,7 @@ namespace TuneItYourself.Views
                         case TuningSteps_Chassis.Suspension:
                             Application.Current.MainPage = new RecommendationsForm_Suspension(_currentTune, false);
                             break;
-                        case TuningSteps_Chassis.Braking:
+                        case TuningSteps_Chassis.Brakes:
                             Application.Current.MainPage = new RecommendationsForm_Braking(_currentTune, false);
                             break;
                         default:
@@ -129,11 +129,11 @@ namespace TuneItYourself.Views
                             break;
                     }
                 }
-                else if (_currentTune.TuningMode == TuningModes.Gearing)
+                else if (_currentTune.TuningMode == TuningModes.Gears)
                 {
                     // Gearing always restarts at the top speed step, whatever step was active,
                     // before the calculator is refreshed from the new results.
-                    _currentTune.TuningStep_Gearing = TuningSteps_Gearing.TopSpeed;
+                    _currentTune.TuningStep_Gearing = TuningSteps_Gearing.Step1_GearRatios;
                     _currentTune.UpdateGearingCalculator(_lastTelemetry.TuningResults);
                     // The info popup is awaited so the driver sees it before the results page
                     // replaces this one.

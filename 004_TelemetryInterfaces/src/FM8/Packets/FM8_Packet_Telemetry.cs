@@ -783,7 +783,7 @@ namespace TelemetryInterfaces.FM8.Packets
             // start.
             usDriver.LapDistance = (decimal)DistanceTraveled - (decimal)distanceAtLapStart;
             usDriver.UpdatePreviousLap((decimal)LastLapTime);
-            usDriver.UpdateCurrentLap(LapNumber, 1, RacePosition, 0, 0, 0, 0, false, false, "", "", TyreSymbolColors.White);
+            usDriver.UpdateCurrentLap(LapNumber, 1, RacePosition, (decimal)CurrentLapTime, 0, 0, 0, false, false, "", "", TyreSymbolColors.White);
             // Only one driver is known, so the player always takes race order slot 0.
             telemetry.RaceOrder[0] = usDriver;
             // X is negated, matching the sign flip used for lateral g.
