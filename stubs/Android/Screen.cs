@@ -308,7 +308,8 @@ namespace Android.StandIn
 		}
 
 		private Element FindText(string text) =>
-			Controls().FirstOrDefault(e => e is Button b ? b.Text == text : e is MenuItem m ? m.Text == text : e is Label l && LabelText(l) == text)
+			Controls().FirstOrDefault(e => e is Button b ? b.Text == text : e is MenuItem m ? m.Text == text
+				: e is ImageButton i ? (i.Source as FileImageSource)?.File == text : e is Label l && LabelText(l) == text)
 			?? throw new ScreenError($"no \"{text}\" on the screen");
 
 		private static IEnumerable<Element> Visible(Element element)
