@@ -1,0 +1,106 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using TelemetryInterfaces;
+
+namespace TuneItYourself.Tests
+{
+    /// <summary>
+    /// Runs the app from its start, the built head on the stand-in device, in its own process with its own
+    /// device folder; commands go to its standard input, its screen comes back as text.
+    /// </summary>
+    public sealed class DeviceRun : IDisposable
+    {
+        readonly Process _process;
+        readonly StringBuilder _screen = new StringBuilder();
+
+        public string Folder { get; }
+        public string Documents => Path.Combine(Folder, "Documents");
+
+        public DeviceRun(string settingsJson = null)
+        {
+            Folder = Directory.CreateTempSubdirectory("tiy-device").FullName;
+            Directory.CreateDirectory(Documents);
+            if (settingsJson != null)
+                File.WriteAllText(Path.Combine(Documents, "app.settings"), settingsJson);
+            var start = new ProcessStartInfo("dotnet", "exec \"" + typeof(TuneItYourself.Droid.MainActivity).Assembly.Location + "\"")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            start.Environment["TIY_DEVICE_DIR"] = Folder;
+            _process = Process.Start(start);
+            _process.OutputDataReceived += (s, e) => { lock (_screen) _screen.AppendLine(e.Data); };
+            _process.ErrorDataReceived += (s, e) => { lock (_screen) _screen.AppendLine(e.Data); };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+        }
+
+        public string Screen { get { lock (_screen) return _screen.ToString(); } }
+
+        public void Type(params string[] commands)
+        {
+            foreach (var command in commands)
+                _process.StandardInput.WriteLine(command);
+            _process.StandardInput.Flush();
+        }
+
+        /// <summary>
+        /// Waits until the screen shows the text, at most the given seconds.
+        /// </summary>
+        public bool WaitFor(string text, int seconds = 30)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < until)
+            {
+                if (Screen.Contains(text))
+                    return true;
+                Thread.Sleep(100);
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Plays the stand-in game to the app's port for the given seconds.
+        /// </summary>
+        public static void Drive(string game, double seconds, int carID = 0)
+        {
+            var race = new Game.Race(game, carID == 0 ? Game.Race.DemoCar(game) : carID, 60);
+            using (var udp = new UdpClient())
+            {
+                for (int i = 0; i < seconds * 60; i++)
+                {
+                    var datagram = race.Next();
+                    udp.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, TelemetryReader.Port));
+                    Thread.Sleep(1000 / 60);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Ends the input, so the device closes the app, and gives back the whole screen.
+        /// </summary>
+        public string Finish()
+        {
+            _process.StandardInput.Close();
+            if (!_process.WaitForExit(60000))
+                _process.Kill(true);
+            _process.WaitForExit();
+            return Screen;
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited)
+                _process.Kill(true);
+            _process.Dispose();
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+    }
+}
