@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Threading.Tasks;
 using Plugin.InAppBilling;
 using TuneItYourself;
@@ -53,9 +52,15 @@ namespace TuneItYourself.Tests
                 Assert.True(App.IsAppLicensed);
                 using (var svc = new SubscriptionStateService())
                     Assert.True(await svc.IsLicensed());
-                var licence = helper.GetLicenseInfo((await helper.RestoreAllPurchases()).Single(), "Yearly Subscription");
-                Assert.True(licence.IsActiveSubscription);
-                Assert.Equal(purchase.TransactionDateUtc.AddYears(1).ToLocalTime(), licence.LicenseExpiry);
+
+                // The subscription page shows the restored purchase's licence: active, renewing a year on.
+                var page = new Views.SubscriptionInfoForm();
+                page.SendAppearing();
+                for (int i = 0; i < 100 && !page.HasLicenseYearly; i++)
+                    await Task.Delay(50);
+                Assert.False(page.HasLicenseMonthly);
+                Assert.True(page.LicenseYearly.IsActiveSubscription && page.LicenseYearly.WillRenew && page.LicenseYearly.CanCancelSubscription);
+                Assert.Equal(purchase.TransactionDateUtc.AddYears(1).ToLocalTime(), page.LicenseYearly.LicenseExpiry);
             }
             finally
             {
