@@ -79,6 +79,7 @@ namespace Plugin.InAppBilling
 					TransactionDateUtc = DateTime.UtcNow,
 					State = state,
 					AutoRenewing = type == ItemType.Subscription,
+					IsAcknowledged = false,
 				}));
 		}
 
