@@ -27,6 +27,7 @@ namespace TuneItYourself.Tests
                     return;
                 var device = Path.Combine(Path.GetTempPath(), "tiy-test-device-" + Environment.ProcessId);
                 Directory.CreateDirectory(Path.Combine(device, "Documents"));
+                AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(device, true);
                 Environment.SetEnvironmentVariable("HOME", device);
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(device, ".config"));
                 Xamarin.Forms.Forms.Init(new Android.App.Application(), null);
