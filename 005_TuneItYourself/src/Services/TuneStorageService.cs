@@ -67,8 +67,8 @@ namespace TuneItYourself.Services
                     App.SettingsSvc.Save();
                 }
 
-                // Tunes already marked as synced are not queued again.
-                if(bSyncWithRSCloud && !syncedTune.IsSynced)
+                // Tunes already marked as synced, or saved unchanged (null), are not queued again.
+                if(bSyncWithRSCloud && syncedTune != null && !syncedTune.IsSynced)
                     RSCloudSyncService.QueueUpload(syncedTune, tune);
             }
             catch (Exception e)
@@ -304,7 +304,7 @@ namespace TuneItYourself.Services
                     results.Add($"[INFO] - Found {warningCount} DB Warnings.");
                     foreach (TIYEFCoreLoggerProvider.LogItem item in TIYEFCoreLoggerProvider.RecentHistory)
                     {
-                        results.Add($"       - {item}");
+                        results.Add($"       - {item.Message}");
                         // The limit counts every line in results, not just warnings. With four
                         // status lines already present, 13 warnings are listed before the count
                         // passes 16; if the integrity check listed many errors, only one warning
