@@ -351,7 +351,7 @@ namespace TuneItYourself.Views
                     // if this requires an initial run, we need to go to the telemetry page first and not the last screen
                     if (tune.UserParams.RequiresInitialRun)
                     {
-                        // Forced into a normal run because the telemetry page is where the initial
+                        // Forced into the initial run because the telemetry page is where the initial
                         // run is gathered.
                         tune.TuningMode = TuningEngine.Enums.TuningModes.Initial;
                         Application.Current.MainPage = new GatherTelemetryForm(tune);
