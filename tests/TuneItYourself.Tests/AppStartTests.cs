@@ -31,12 +31,12 @@ namespace TuneItYourself.Tests
         [Fact]
         public void ConnectionTest_ShowsSuccessOnTheFirstDatagram()
         {
-            using (var device = new DeviceRun("{\"SkipIntroVideo\":true,\"LastGameInterface\":3}"))
+            using (var device = new DeviceRun("{\"SkipIntroVideo\":true}"))
             {
                 Assert.True(device.WaitFor("btnTryIt"), device.Screen);
-                device.Type("tap btnTryIt", "tap btnCancel", "tap btnNext", "tap btnNext");
+                device.Type("tap btnTryIt", "tap btnCancel", "tap btnNext", "tap \"Forza Motorsport 2023\"", "tap btnNext");
                 Assert.True(device.WaitFor("Setup instructions for FM8"), device.Screen);
-                Assert.True(device.WaitFor("lblProcessing: \"Waiting for telemetry..\""), device.Screen);
+                Assert.True(device.WaitFor("Waiting to receive telemetry"), device.Screen);
                 // A datagram of another game's size is no success
                 DeviceRun.Drive("FM7", 0.5);
                 device.Type("wait 1");

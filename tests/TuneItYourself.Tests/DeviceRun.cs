@@ -27,7 +27,7 @@ namespace TuneItYourself.Tests
             Directory.CreateDirectory(Documents);
             if (settingsJson != null)
                 File.WriteAllText(Path.Combine(Documents, "app.settings"), settingsJson);
-            var start = new ProcessStartInfo("dotnet", "exec \"" + typeof(TuneItYourself.Droid.MainActivity).Assembly.Location + "\"")
+            var start = new ProcessStartInfo("dotnet", "exec \"" + Head + "\"")
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
@@ -40,6 +40,21 @@ namespace TuneItYourself.Tests
             _process.ErrorDataReceived += (s, e) => { lock (_screen) _screen.AppendLine(e.Data); };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
+        }
+
+        /// <summary>
+        /// The head as its own build left it (its dependencies and native libraries beside it), in this build's configuration.
+        /// </summary>
+        static string Head
+        {
+            get
+            {
+                var tfm = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
+                var root = tfm.Parent;
+                while (!File.Exists(Path.Combine(root.FullName, "TuneItYourself.sln")))
+                    root = root.Parent;
+                return Path.Combine(root.FullName, "001_TuneItYourselfDroid", "bin", tfm.Parent.Name, tfm.Name, "TuneItYourself.Droid.dll");
+            }
         }
 
         public string Screen { get { lock (_screen) return _screen.ToString(); } }

@@ -17,21 +17,9 @@ namespace TuneItYourself.Tests
     [Collection("Device")]
     public class LicensingAndSettingsTests
     {
-        static readonly object _lock = new object();
-
         public LicensingAndSettingsTests()
         {
-            lock (_lock)
-            {
-                if (Xamarin.Forms.Forms.IsInitialized)
-                    return;
-                var device = Path.Combine(Path.GetTempPath(), "tiy-test-device-" + Environment.ProcessId);
-                Directory.CreateDirectory(Path.Combine(device, "Documents"));
-                AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(device, true);
-                Environment.SetEnvironmentVariable("HOME", device);
-                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(device, ".config"));
-                Xamarin.Forms.Forms.Init(new Android.App.Application(), null);
-            }
+            TestDevice.Start();
         }
 
         [Fact]

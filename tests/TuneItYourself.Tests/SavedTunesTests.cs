@@ -20,18 +20,12 @@ namespace TuneItYourself.Tests
     /// <summary>
     /// Saved tunes on a new database in a temp device folder, with Xamarin.Forms on the Android stand-in.
     /// </summary>
+    [Collection("Device")]
     public class SavedTunesTests
     {
         static SavedTunesTests()
         {
-            var storage = Path.Combine(Path.GetTempPath(), "tiy-tests-" + Environment.ProcessId);
-            Directory.CreateDirectory(Path.Combine(storage, "Documents"));
-            Environment.SetEnvironmentVariable("HOME", storage);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(storage, ".config"));
-            if (!Forms.IsInitialized)
-                Forms.Init(null, null);
-            if (Application.Current == null)
-                Looper.Main.Run(() => new App());
+            TestDevice.Start();
             App.SettingsSvc.DontShowPopupAgain((int)PopupManager.CustomPopup.LoadTuneInfo); // the page's help, seen once
         }
 
@@ -46,14 +40,9 @@ namespace TuneItYourself.Tests
             return tune;
         }
 
-        static T Ui<T>(Func<T> read) { T value = default(T); Looper.Main.Run(() => value = read()); return value; }
+        static T Ui<T>(Func<T> read) => TestDevice.Ui(read);
 
-        static void Until(Func<bool> done)
-        {
-            for (int i = 0; i < 200 && !Ui(done); i++)
-                Thread.Sleep(25);
-            Assert.True(Ui(done));
-        }
+        static void Until(Func<bool> done) => TestDevice.Until(done);
 
         static string[] Rows(ListView list) => ((System.Collections.Generic.IEnumerable<SelectTuneForm.SelectableTune>)list.ItemsSource)?.Select(t => t.Name).ToArray();
 
