@@ -560,8 +560,8 @@ namespace TuneItYourself.Services
                 {
                     var tuneResult = currentTune.ToCalculatedTuneResultViewModel();
 
-                    // Intro maps to NotStarted, Completed to Complete, and every other step to
-                    // InProgress.
+                    // DataEntry maps to NotStarted, TuneComplete to Complete, and every other step
+                    // to InProgress.
                     tune.ChassisState = (currentTune.TuningStep_Chassis == TuningEngine.Enums.TuningSteps_Chassis.TuneComplete) ? RSCloudPublic.Enums.TIY_TuneState.Complete :
                         (currentTune.TuningStep_Chassis == TuningEngine.Enums.TuningSteps_Chassis.DataEntry) ? RSCloudPublic.Enums.TIY_TuneState.NotStarted : RSCloudPublic.Enums.TIY_TuneState.InProgress;
                     tune.GearState = (currentTune.TuningStep_Gearing == TuningEngine.Enums.TuningSteps_Gearing.TuneComplete) ? RSCloudPublic.Enums.TIY_TuneState.Complete :

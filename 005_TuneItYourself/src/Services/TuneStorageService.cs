@@ -67,8 +67,8 @@ namespace TuneItYourself.Services
                     App.SettingsSvc.Save();
                 }
 
-                // Tunes already marked as synced are not queued again.
-                if(bSyncWithRSCloud && !syncedTune.IsSynced)
+                // Tunes already marked as synced are not queued again; null means nothing changed.
+                if(bSyncWithRSCloud && syncedTune != null && !syncedTune.IsSynced)
                     RSCloudSyncService.QueueUpload(syncedTune, tune);
             }
             catch (Exception e)
