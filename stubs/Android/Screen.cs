@@ -35,6 +35,7 @@ namespace Android.StandIn
 		internal readonly PlatformNavigation Navigation = new PlatformNavigation();
 		private readonly List<object> _dialogs = new List<object>();
 		private readonly ConditionalWeakTable<ScrollView, object> _hooked = new ConditionalWeakTable<ScrollView, object>();
+		private readonly ConditionalWeakTable<WebView, object> _hookedWeb = new ConditionalWeakTable<WebView, object>();
 		private Application _app;
 		private FormsAppCompatActivity _activity;
 		private Page _mainPage, _shown, _pending;
@@ -107,6 +108,7 @@ namespace Android.StandIn
 					page.IsPlatformEnabled = true;
 					Hook(page);
 					page.SendAppearing();
+					HookWeb(page);
 				}
 			}
 		}
@@ -127,6 +129,35 @@ namespace Android.StandIn
 						((IScrollViewController)view).SetScrolledPosition(e.ScrollX, e.ScrollY);
 					((IScrollViewController)view).SendScrollFinished();
 				};
+			}
+		}
+
+		/// <summary>
+		/// As a web view's renderer: each source set is navigated to (nothing is fetched, the device is offline) and the
+		/// view hears Navigating and Navigated, after the page's appearing.
+		/// </summary>
+		private void HookWeb(Element root)
+		{
+			foreach (var web in new[] { root }.Concat(root.Descendants()).OfType<WebView>())
+			{
+				if (_hookedWeb.TryGetValue(web, out _))
+					continue;
+				_hookedWeb.Add(web, null);
+				void Load()
+				{
+					var source = web.Source;
+					if (source == null)
+						return;
+					var url = source is UrlWebViewSource u ? u.Url : (source as HtmlWebViewSource)?.BaseUrl;
+					Looper.Main.Post(() =>
+					{
+						web.SendNavigating(new WebNavigatingEventArgs(WebNavigationEvent.NewPage, source, url));
+						web.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, source, url,
+							source is UrlWebViewSource ? WebNavigationResult.Failure : WebNavigationResult.Success));
+					});
+				}
+				web.PropertyChanged += (s, e) => { if (e.PropertyName == WebView.SourceProperty.PropertyName) Load(); };
+				Load();
 			}
 		}
 
