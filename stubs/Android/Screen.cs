@@ -445,6 +445,8 @@ namespace Android.StandIn
 							lines.Append(" [selected]");
 					}
 					return lines.ToString();
+				case Layout layout when named && layout.BackgroundColor != Color.Default:
+					return $"{element.GetType().Name}{n}: background {layout.BackgroundColor.ToHex()}{tap}";
 				case Layout _:
 				case BoxView _:
 				case Image _:

@@ -21,9 +21,15 @@ namespace TuneItYourself.Tests
         public string Folder { get; }
         public string Documents => Path.Combine(Folder, "Documents");
 
-        public DeviceRun(string settingsJson = null)
+        readonly bool _ownFolder;
+
+        /// <summary>
+        /// A new device, or the one whose folder is given (as a phone keeps its storage between starts).
+        /// </summary>
+        public DeviceRun(string settingsJson = null, string folder = null)
         {
-            Folder = Directory.CreateTempSubdirectory("tiy-device").FullName;
+            _ownFolder = folder == null;
+            Folder = folder ?? Directory.CreateTempSubdirectory("tiy-device").FullName;
             Directory.CreateDirectory(Documents);
             if (settingsJson != null)
                 File.WriteAllText(Path.Combine(Documents, "app.settings"), settingsJson);
@@ -82,6 +88,23 @@ namespace TuneItYourself.Tests
         }
 
         /// <summary>
+        /// Records the beta testers' reward in the device's database, as a device that earned it has (the app
+        /// creates the database on its first start).
+        /// </summary>
+        public static void RecordBetaTestersReward(string folder)
+        {
+            using (var db = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(folder, "Documents", "TuneItYourself.db")))
+            {
+                db.Open();
+                var insert = db.CreateCommand();
+                insert.CommandText = "INSERT INTO SubscriptionStates (SubscriptionActive, SubscriptionIsCancelled, SubscriptionPeriodEndDateUTC, " +
+                    "SubscriptionLastVerificationUTC, BetaTestersRewardActive) VALUES (0, 0, $never, $never, 1)";
+                insert.Parameters.AddWithValue("$never", "0001-01-01 00:00:00");
+                insert.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
         /// Plays the stand-in game to the app's port for the given seconds.
         /// </summary>
         public static void Drive(string game, double seconds, int carID = 0)
@@ -115,7 +138,8 @@ namespace TuneItYourself.Tests
             if (!_process.HasExited)
                 _process.Kill(true);
             _process.Dispose();
-            try { Directory.Delete(Folder, true); } catch (IOException) { }
+            if (_ownFolder)
+                try { Directory.Delete(Folder, true); } catch (IOException) { }
         }
     }
 }

@@ -11,7 +11,7 @@ using Xunit;
 namespace TuneItYourself.Tests
 {
     // The readers all listen on the app's one port, so these tests take turns
-    [Collection("Telemetry port")]
+    [Collection("Device")]
     public class TelemetryReaderTests : IDisposable
     {
         readonly BlockingCollection<Telemetry> _updates = new BlockingCollection<Telemetry>();
