@@ -429,7 +429,7 @@ namespace TuneItYourself.Models
 
         /// <summary>
         /// Sliders are replaced before the calculator is cleared, so the rebuilt calculator starts
-        /// from the default sliders. The class range is widened back to G through S2.
+        /// from the default sliders. The class range is widened back to D through X.
         /// </summary>
         public void ResetChassisAnalysis()
         {
@@ -532,9 +532,9 @@ namespace TuneItYourself.Models
                 {
                     //first run, nothing to compare to yet
                     trace.Add("  - target top speed is zero, ie first run of gearing test. OPTIMISED = FALSE");
-                    // A first run only sets the step to Complete. It stays below Optimised, so the
+                    // A first run only sets the step to the gear ratios step. It stays below TuneComplete, so the
                     // block below still runs and sets the first real targets.
-                    this.TuningStep_Gearing = TuningSteps_Gearing.TuneComplete;
+                    this.TuningStep_Gearing = TuningSteps_Gearing.Step1_GearRatios;
                 }
 
                 else if (this.UserParams.TargetTopSpeed > 0)

@@ -40,7 +40,7 @@ namespace TuneItYourself.Views
 
         private int? _requestedLapCount = null;
 
-        public GatherTelemetryForm() : this(null) { }
+        public GatherTelemetryForm() : this(new CurrentTune()) { }
 
         public GatherTelemetryForm(CurrentTune currentTune)
         {
@@ -57,8 +57,6 @@ namespace TuneItYourself.Views
             // The process button starts disabled until data has been received.
             btnProcess.IsEnabled = false;
 
-            // currentTune is dereferenced here without a null check, so the parameterless
-            // constructor, which passes null, throws.
             if (currentTune.TuningMode == TuningModes.Initial)
             {
                 lblStep.Text = "Vehicle Check";

@@ -178,7 +178,7 @@ namespace TuneItYourself.Views
         void UpdateLabels()
         {
             Chassis_AssessmentString = _currentTune.GetTuneStatus(_currentTune.TuningStep_Chassis);
-            // Done shows green, CurrentTune shows black, and every in-progress step shows blue.
+            // TuneComplete shows green, DataEntry shows black, and every in-progress step shows blue.
             lblChassisStepDesc.TextColor = this._currentTune.TuningStep_Chassis == TuningSteps_Chassis.TuneComplete ? Xamarin.Forms.Color.Green : 
                                               this._currentTune.TuningStep_Chassis == TuningSteps_Chassis.DataEntry ? Color.Black : Color.Blue;
 
@@ -278,8 +278,8 @@ namespace TuneItYourself.Views
             {
                 // no user values, chassis recalc from base tune, so take the user to the chassis prompt
                 _currentTune.TuningMode = TuningModes.Chassis;
-                // Without chassis values, or at CurrentTune, the chassis tune restarts from
-                // BaseBalance and is saved before the results form opens.
+                // Without chassis values, or at DataEntry, the chassis tune restarts from
+                // TrackAnalysis and is saved before the results form opens.
                 _currentTune.TuningStep_Chassis = TuningSteps_Chassis.TrackAnalysis;
                 await _currentTune.Save(false);
                 Application.Current.MainPage = new TuneResultsForm(_currentTune, TuneResultsForm.TuneState.BaseTune);

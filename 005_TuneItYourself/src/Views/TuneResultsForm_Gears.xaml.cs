@@ -155,9 +155,9 @@ namespace TuneItYourself.Views
             // The page is its own binding context, so the Ratio_* properties feed the XAML labels
             // directly.
             BindingContext = this;
-            // Only gear counts up to the vehicle's NumGears are offered. If TargetNumGears is not
+            // Only known gear counts up to the vehicle's NumGears are offered. If TargetNumGears is not
             // in that list, nothing is selected and the change handler ignores it.
-            valueTargetNumGears.ItemsSource = Enum.GetValues(typeof(FM7_Gears)).Cast<FM7_Gears>().Where(g => g <= _currentTune.UserParams.NumGears).ToList();
+            valueTargetNumGears.ItemsSource = Enum.GetValues(typeof(FM7_Gears)).Cast<FM7_Gears>().Where(g => g != FM7_Gears.Unknown && g <= _currentTune.UserParams.NumGears).ToList();
             valueTargetNumGears.SelectedItem = _currentTune.UserParams.TargetNumGears;
             UpdateLabels();
         }
