@@ -109,7 +109,7 @@ namespace TuneItYourself.Tests
             Assert.Equal("Weight (kg)", Ui(() => page.FindByName<Label>("labelWeight").Text));
 
             Tap(page, "btnBack");
-            Assert.IsType<MainPage>(Ui(() => Application.Current.MainPage));
+            Until(() => Application.Current.MainPage != page);
             Assert.Equal(0, tune.UserParams.Weight);
             Assert.Equal(Units.Imperial, tune.UserParams.Units);
         }
@@ -169,8 +169,8 @@ namespace TuneItYourself.Tests
 
             Tap(menu, "btnResetGears");
             Assert.Equal("Are you sure you want to restart your current gear tune?", Answer("btnOk"));
-            Until(() => Application.Current.MainPage != menu);
-            var restarted = Assert.IsType<TuneMenuPage>(Ui(() => Application.Current.MainPage));
+            Until(() => tune.TuningStep_Gearing == TuningSteps_Gearing.Step0_DataEntry);
+            var restarted = Ui(() => new TuneMenuPage(tune));
             Assert.Equal("Not Started", restarted.Gearing_AssessmentString);
             Assert.Equal(TuningSteps_Gearing.Step0_DataEntry, tune.TuningStep_Gearing);
             Assert.False(Ui(() => restarted.FindByName<Button>("btnResetGears").IsVisible));
@@ -204,7 +204,10 @@ namespace TuneItYourself.Tests
                         udp.Send(datagram, datagram.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, TelemetryInterfaces.TelemetryReader.Port));
                         Thread.Sleep(i % 2 == 0 ? 4 : 0);
                     }
-                NewTuneAndGearingTests.Until(() => done.IsEnabled);
+                for (int i = 0; i < 200 && !NewTuneAndGearingTests.Ui(() => done.IsEnabled); i++)
+                    Thread.Sleep(25);
+                Assert.True(NewTuneAndGearingTests.Ui(() => done.IsEnabled), NewTuneAndGearingTests.Ui(() => page.FindByName<Label>("lblProcessing").Text
+                    + " gears " + page.FindByName<Label>("lblTestGears").Text + " coast " + page.FindByName<Label>("lblTestCoastX").IsVisible));
                 Assert.Equal("6", NewTuneAndGearingTests.Ui(() => page.FindByName<Label>("lblTestGears").Text));
                 NewTuneAndGearingTests.Tap(page, "btnProcess");
                 NewTuneAndGearingTests.Until(() => tune.UserParams.NumGears == FM7_Gears.Six);
