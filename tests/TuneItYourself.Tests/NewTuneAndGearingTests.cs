@@ -21,38 +21,19 @@ namespace TuneItYourself.Tests
     [Collection("Device")]
     public class NewTuneAndGearingTests
     {
-        static readonly object _lock = new object();
-
         public NewTuneAndGearingTests() => StartDevice();
 
         internal static void StartDevice()
         {
-            lock (_lock)
-            {
-                if (!Forms.IsInitialized)
-                {
-                    var device = Path.Combine(Path.GetTempPath(), "tiy-test-device-" + Environment.ProcessId);
-                    Directory.CreateDirectory(Path.Combine(device, "Documents"));
-                    Environment.SetEnvironmentVariable("HOME", device);
-                    Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(device, ".config"));
-                    Forms.Init(new Android.App.Application(), null);
-                }
-                if (Application.Current == null)
-                    Looper.Main.Run(() => new App());
-                // The pages' help popups, seen once
-                foreach (var popup in new[] { PopupManager.CustomPopup.TuneMenuInfo, PopupManager.CustomPopup.GearTuningOptimisedInfo })
-                    App.SettingsSvc.DontShowPopupAgain((int)popup);
-            }
+            TestDevice.Start();
+            // The pages' help popups, seen once
+            foreach (var popup in new[] { PopupManager.CustomPopup.TuneMenuInfo, PopupManager.CustomPopup.GearTuningOptimisedInfo })
+                App.SettingsSvc.DontShowPopupAgain((int)popup);
         }
 
-        internal static T Ui<T>(Func<T> read) { T value = default(T); Looper.Main.Run(() => value = read()); return value; }
+        internal static T Ui<T>(Func<T> read) => TestDevice.Ui(read);
 
-        internal static void Until(Func<bool> done)
-        {
-            for (int i = 0; i < 200 && !Ui(done); i++)
-                Thread.Sleep(25);
-            Assert.True(Ui(done));
-        }
+        internal static void Until(Func<bool> done) => TestDevice.Until(done);
 
         internal static void Tap(Page page, string button) => Looper.Main.Run(() => page.FindByName<Button>(button).SendClicked());
 
@@ -181,7 +162,7 @@ namespace TuneItYourself.Tests
 namespace TuneItYourself.Tests
 {
     // The page listens on the telemetry port, so this run takes turns with the reader tests
-    [Collection("Telemetry port")]
+    [Collection("Device")]
     public class InitialRunTests
     {
         [Fact]
