@@ -74,7 +74,7 @@ namespace TuneItYourself.Tests
                     Assert.True(licensed.WaitFor("== MainPage"), licensed.Screen);
                     licensed.Type("tap \"menu_codriver.png\"", "tap btnCancel");
                     Assert.True(licensed.WaitFor("== CoDriverForm"), licensed.Screen);
-                    var drive = System.Threading.Tasks.Task.Run(() => DeviceRun.Drive("FM7", 10));
+                    var drive = System.Threading.Tasks.Task.Run(() => DeviceRun.Drive("FM7", 70, speedup: 8));
                     while (!drive.IsCompleted)
                     {
                         licensed.Type("show");
@@ -98,6 +98,9 @@ namespace TuneItYourself.Tests
                 Assert.True(device.WaitFor("btnTryIt"), device.Screen);
                 device.Type("tap btnTryIt", "tap btnCancel", "tap btnNext", "tap \"Forza Motorsport 2023\"", "tap btnNext");
                 Assert.True(device.WaitFor("Setup instructions for FM8"), device.Screen);
+                // A device with no network connection is told so first
+                if (device.WaitFor("Network Error", 2))
+                    device.Type("tap btnCancel");
                 Assert.True(device.WaitFor("Waiting to receive telemetry"), device.Screen);
                 // A datagram of another game's size is no success
                 DeviceRun.Drive("FM7", 0.5);

@@ -105,9 +105,9 @@ namespace TuneItYourself.Tests
         }
 
         /// <summary>
-        /// Plays the stand-in game to the app's port for the given seconds.
+        /// Plays the stand-in game to the app's port for the given seconds of the game, the given times faster.
         /// </summary>
-        public static void Drive(string game, double seconds, int carID = 0)
+        public static void Drive(string game, double seconds, int carID = 0, int speedup = 1)
         {
             var race = new Game.Race(game, carID == 0 ? Game.Race.DemoCar(game) : carID, 60);
             using (var udp = new UdpClient())
@@ -116,7 +116,7 @@ namespace TuneItYourself.Tests
                 {
                     var datagram = race.Next();
                     udp.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, TelemetryReader.Port));
-                    Thread.Sleep(1000 / 60);
+                    Thread.Sleep(1000 / 60 / speedup);
                 }
             }
         }
