@@ -71,9 +71,10 @@ namespace Android.StandIn
 		}
 
 		/// <summary>
-		/// Waits until the main thread has had nothing to do for a moment (at most a few seconds).
+		/// Waits until the main thread has had nothing to do for a moment (at most two seconds, as a stream of work, such as
+		/// telemetry, never leaves it idle).
 		/// </summary>
-		public void WaitQuiet(int quietMs = 150, int maxMs = 5000)
+		public void WaitQuiet(int quietMs = 150, int maxMs = 2000)
 		{
 			var end = DateTime.UtcNow.AddMilliseconds(maxMs);
 			while (DateTime.UtcNow < end)

@@ -169,6 +169,7 @@ namespace TuneItYourself.Tests
         public void InitialRun_StoresTheCarsDataFromTheGameInTheTune()
         {
             NewTuneAndGearingTests.StartDevice();
+            App.GameInterface = GameIDs.FM7;
             var tune = new CurrentTune { TuningMode = TuningModes.Initial };
             tune.UserParams.TuneName = "SR8";
             var page = NewTuneAndGearingTests.Ui(() => new GatherTelemetryForm(tune));
