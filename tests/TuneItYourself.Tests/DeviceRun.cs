@@ -41,6 +41,7 @@ namespace TuneItYourself.Tests
                 UseShellExecute = false,
             };
             start.Environment["TIY_DEVICE_DIR"] = Folder;
+            start.Environment["TIY_LAN_GATEWAY"] = "127.0.0.1";
             _process = Process.Start(start);
             _process.OutputDataReceived += (s, e) => { lock (_screen) _screen.AppendLine(e.Data); };
             _process.ErrorDataReceived += (s, e) => { lock (_screen) _screen.AppendLine(e.Data); };

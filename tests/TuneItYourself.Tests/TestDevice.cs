@@ -27,6 +27,8 @@ namespace TuneItYourself.Tests
                 AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(storage, true);
                 Environment.SetEnvironmentVariable("HOME", storage);
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(storage, ".config"));
+                // The app finds its own address through the gateway this setting names: this machine
+                Environment.SetEnvironmentVariable("TIY_LAN_GATEWAY", "127.0.0.1");
                 Forms.Init(null, null);
                 Looper.Main.Run(() => new App());
             }

@@ -115,8 +115,8 @@ namespace TuneItYourself.Helpers
             {
                 // Connecting a UDP socket sends no packet; it only makes the OS pick the outgoing
                 // interface, so LocalEndPoint then holds the address that would route to a
-                // 192.168.x.x gateway.
-                using (UdpClient c = new UdpClient("192.168.0.1", 12345))
+                // 192.168.x.x gateway (or to the one the TIY_LAN_GATEWAY setting names).
+                using (UdpClient c = new UdpClient(Environment.GetEnvironmentVariable("TIY_LAN_GATEWAY") ?? "192.168.0.1", 12345))
                 {
                     return (c.Client.LocalEndPoint as IPEndPoint)?.Address?.ToString();
                 }
