@@ -74,11 +74,11 @@ namespace TuneItYourself.Tests
                     Assert.True(licensed.WaitFor("== MainPage"), licensed.Screen);
                     licensed.Type("tap \"menu_codriver.png\"", "tap btnCancel");
                     Assert.True(licensed.WaitFor("== CoDriverForm"), licensed.Screen);
-                    var drive = System.Threading.Tasks.Task.Run(() => DeviceRun.Drive("FM7", 32));
+                    var drive = System.Threading.Tasks.Task.Run(() => DeviceRun.Drive("FM7", 45));
                     while (!drive.IsCompleted)
                     {
                         licensed.Type("show");
-                        System.Threading.Thread.Sleep(2000);
+                        System.Threading.Thread.Sleep(1000);
                     }
                     var screen = licensed.Finish();
                     Assert.True(System.Text.RegularExpressions.Regex.IsMatch(screen, "lblGear: \"[1-6]\""), screen);
