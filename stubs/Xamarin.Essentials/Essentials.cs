@@ -77,8 +77,6 @@ namespace Xamarin.Essentials
 
 	public static class Launcher
 	{
-		public static Task OpenAsync(string uri) => OpenAsync(new Uri(uri));
-
 		public static Task OpenAsync(Uri uri)
 		{
 			Console.WriteLine($"[launcher] opened {uri}");
@@ -90,8 +88,6 @@ namespace Xamarin.Essentials
 			await OpenAsync(uri);
 			return true;
 		}
-
-		public static Task<bool> TryOpenAsync(string uri) => TryOpenAsync(new Uri(uri));
 	}
 
 	/// <summary>
