@@ -84,6 +84,24 @@ namespace TuneItYourself.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task TuneMenu_TuneChassis_GoesOnAtTheSavedSuspensionStep()
+        {
+            NewTuneAndGearingTests.StartDevice();
+            CurrentTune tune = Tune(TuningSteps_Chassis.Suspension);
+            tune.UserParams.TuneName = "Under way";
+            await tune.Save();
+            TuneMenuPage menu = null;
+            Looper.Main.Run(() => Application.Current.MainPage = menu = new TuneMenuPage(tune));
+            Looper.Main.Run(() => Tree(menu).OfType<ImageButton>().Single(b => ((FileImageSource)b.Source).File == "tune_chassis.png").SendClicked());
+            TestDevice.Until(() => Application.Current.MainPage is TuneResultsForm);
+            var page = TestDevice.Ui(() => (TuneResultsForm)Application.Current.MainPage);
+            Looper.Main.WaitQuiet();
+            Assert.Equal("(In Progress) Tune Summary", TestDevice.Ui(() => page.PageTitle));
+            Assert.Equal("Start Suspension Analysis", TestDevice.Ui(() => page.FindByName<Button>("btnVehicleAnalysis").Text));
+            Assert.True(TestDevice.Ui(() => page.FindByName<Button>("btnSaveTune").IsVisible));
+        }
+
+        [Fact]
         public async System.Threading.Tasks.Task BrakingStep_ShowsWhatChanged_SkipUndoesItAndCompletesTheSavedTune()
         {
             CurrentTune tune = Tune(TuningSteps_Chassis.Brakes);

@@ -269,10 +269,10 @@ namespace TuneItYourself.Views
             // chassis - if user has entered chassis user values and tune is not done yet, skip right to results page
             if( _currentTune.TuningStep_Chassis != TuningSteps_Chassis.DataEntry && _currentTune.HasUserValues_Chassis)
             {                
-                // if tune is done, edit tune page
+                // if tune is done, edit tune page; if its analysis is under way, the partial tune
                 Application.Current.MainPage = new TuneResultsForm(_currentTune,
                                                   _currentTune.TuningStep_Chassis == TuningSteps_Chassis.TuneComplete ? TuneResultsForm.TuneState.CompletedTune :
-                                                  _currentTune.TuningStep_Chassis == TuningSteps_Chassis.DataEntry ? TuneResultsForm.TuneState.BaseTune : TuneResultsForm.TuneState.BaseTune);
+                                                  _currentTune.TuningStep_Chassis == TuningSteps_Chassis.TrackAnalysis ? TuneResultsForm.TuneState.BaseTune : TuneResultsForm.TuneState.PartialTune);
             }
             else
             {
