@@ -185,7 +185,7 @@ namespace TelemetryEngine.Telemetry
 			// jumps are treated as a reset and clear nothing.
 			if (diff > 1 && diff < 100)
 			{
-				for (int x = driver.LastSplitIndex; x < curIdx; x++)
+				for (int x = driver.LastSplitIndex + 1; x < curIdx; x++)
 				{
 					driver.Split.Remove(x);
 				}
