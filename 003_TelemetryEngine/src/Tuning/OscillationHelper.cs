@@ -173,6 +173,14 @@ namespace TelemetryEngine.Tuning
 
                     _lastCountPer100mPeak = peaksThisSample;
                 }
+                else
+                {
+                    _curLapDistance -= _segmentLengthMeters;
+                    _fl.Reset();
+                    _fr.Reset();
+                    _rl.Reset();
+                    _rr.Reset();
+                }
             }
 
             //Extra protection, initial 'cur lap distance' might get polluted on the first few samples of the lap
