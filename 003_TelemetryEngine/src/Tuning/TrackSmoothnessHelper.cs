@@ -86,7 +86,7 @@ namespace TelemetryEngine.Tuning
             if (offroadTotalPctLapInRange > 0)
                 SmoothnessRating_OffroadWeightedAvg = decimal.Round((offroadSumPctTimesRating / offroadTotalPctLapInRange) * 2, MidpointRounding.AwayFromZero) / 2;
 
-            if (TotalRecordedSectors > 0 && OscillationStats.Count > 0)
+            if (TotalRecordedSectors > 0 && OscillationStats.Count > 0 && OscillationRange > 0)
             {
                 // Ties are kept, so several bands sharing the top share give their ratings
                 // averaged.
@@ -109,7 +109,7 @@ namespace TelemetryEngine.Tuning
 
                 int offRoadpeakCount = 0;
                 decimal offRoadpeakSum = 0;
-                foreach (OscStats counter in OscillationStats.Where(e => e.PctLapInRange == maxPeakPct))
+                foreach (OscStats counter in OscillationStats.Where(e => e.Rating > 1 && e.PctLapInRange == maxPeakPct))
                 {
                     offRoadpeakCount++;
                     offRoadpeakSum += counter.Rating;
