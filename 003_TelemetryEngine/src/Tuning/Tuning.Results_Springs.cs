@@ -152,7 +152,9 @@ namespace TelemetryEngine.Tuning
 
                 // Check for fastest
                 if (bestLapStats.LapTime == 0 || data.LapTime < bestLapStats.LapTime)
-                    bestLapStats = data;
+                {
+                    if (i == 0) _fastestSpringValues.All = data; else _fastestSpringValues.NoRumble = data;
+                }
             }
         }
 
