@@ -39,6 +39,7 @@ namespace TelemetryEngine.Tuning
         decimal _lastEventTime = 0;
         decimal _otgLastSampleDT = 0;
         int _lastLapNumber = 0;
+        int _avgLapCount = 0;
         int _lastGear;
 
         decimal _rollingCircumferenceSum = 0;
@@ -211,6 +212,7 @@ namespace TelemetryEngine.Tuning
                 Springs = (TuningResults_Springs)Springs.Clone(),
                 _lastEventTime = _lastEventTime,
                 _lastLapNumber = _lastLapNumber,
+                _avgLapCount = _avgLapCount,
                 _minSlipValuesGroup = (TuningDataGroup_Slip)_minSlipValuesGroup.Clone(),
 
                 _lastGear = _lastGear,
@@ -408,6 +410,7 @@ namespace TelemetryEngine.Tuning
                 if (_lastLapNumber > 0) CompletedLapCount++;
 
                 TuningDataGroup_Slip sgSource = SlipValuesGroupForLap(_lastLapNumber);
+                if (_lastLapNumber >= (_bExcludFirstLapFromAvg ? 2 : 1)) _avgLapCount++;
 
                 for (int iDatagroup = 0; iDatagroup < 3; iDatagroup++)
                 {
@@ -432,13 +435,12 @@ namespace TelemetryEngine.Tuning
 
                     #region averages
 
-                    // The average sample count comes from the lap number, not from
-                    // CompletedLapCount. With the first lap excluded, lap 2 gives n=1 and lap 5
-                    // gives n=4. Skipped or repeated lap numbers therefore skew the weighting.
+                    // The average sample count is the number of laps averaged so far, not the
+                    // lap number. With the first lap excluded, lap 1 is not averaged.
                     if (_lastLapNumber >= (_bExcludFirstLapFromAvg ? 2 : 1))
                     {
 
-                        int nSamples = _lastLapNumber - (_bExcludFirstLapFromAvg ? 1 : 0);
+                        int nSamples = _avgLapCount;
 
                         UpdateAvgSlipStats(nSamples, slipSource.Acceleration, slipAvgSource.Acceleration);
                         UpdateAvgSlipStats(nSamples, slipSource.Braking, slipAvgSource.Braking);
