@@ -693,10 +693,10 @@ namespace TelemetryInterfaces.FM7.Packets
             if (this.Gear > telemetry.Car.NumGears) telemetry.Car.NumGears = (int)this.Gear;
 
             //Tyre lockups
-            telemetry.Car.FrontLeft.TyreIsLocked = this.WheelRotationSpeedRadians_FL < 0.1f && this.SpeedKPH > 0;
-            telemetry.Car.FrontRight.TyreIsLocked = this.WheelRotationSpeedRadians_FR < 0.1f && this.SpeedKPH > 0;
-            telemetry.Car.RearLeft.TyreIsLocked = this.WheelRotationSpeedRadians_RL < 0.1f && this.SpeedKPH > 0;
-            telemetry.Car.RearRight.TyreIsLocked = this.WheelRotationSpeedRadians_RR < 0.1f && this.SpeedKPH > 0;
+            telemetry.Car.FrontLeft.TyreIsLocked = Math.Abs(this.WheelRotationSpeedRadians_FL) < 0.1f && this.SpeedKPH > 0;
+            telemetry.Car.FrontRight.TyreIsLocked = Math.Abs(this.WheelRotationSpeedRadians_FR) < 0.1f && this.SpeedKPH > 0;
+            telemetry.Car.RearLeft.TyreIsLocked = Math.Abs(this.WheelRotationSpeedRadians_RL) < 0.1f && this.SpeedKPH > 0;
+            telemetry.Car.RearRight.TyreIsLocked = Math.Abs(this.WheelRotationSpeedRadians_RR) < 0.1f && this.SpeedKPH > 0;
 
             //Session info
 
