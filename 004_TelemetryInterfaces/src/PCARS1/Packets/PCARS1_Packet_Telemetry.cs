@@ -627,7 +627,7 @@ namespace TelemetryInterfaces.PCARS1.Packets
                             if (driverNamesByIndex.Length > i) driverNamesByIndex[i] = null;
 
                             // clear the position
-                            if (telemetry.RaceOrder.Length > (i + 1)) telemetry.RaceOrder[i + 1] = null;
+                            if (telemetry.RaceOrder.Length > i) telemetry.RaceOrder[i] = null;
                         }
                     }
 
