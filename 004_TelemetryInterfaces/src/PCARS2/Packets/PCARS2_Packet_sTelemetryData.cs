@@ -404,10 +404,10 @@ namespace TelemetryInterfaces.PCARS2.Packets {
         public float FullPositionY               => sFullPosition[1];
         public float FullPositionZ               => sFullPosition[2];
         /// <summary>
-        /// The raw byte is passed through unscaled; the wire value is a fraction of 127, so 127
+        /// The raw byte is scaled from 0..127 to 0..100; the wire value is a fraction of 127, so 127
         /// means 100 percent front.
         /// </summary>
-        public byte BrakeBiasPct                 => sBrakeBias;             // Brake percentage is BrakeBias / 127.0f
+        public byte BrakeBiasPct                 => (byte)(sBrakeBias / 1.27m); // Brake percentage is BrakeBias / 127.0f
         #endregion
 
         #region Population
