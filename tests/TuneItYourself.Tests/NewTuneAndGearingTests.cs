@@ -119,6 +119,19 @@ namespace TuneItYourself.Tests
         }
 
         [Fact]
+        public void SlowerRunAfterThreeRuns_FinalisesTheGearingWithTheBestRunsActuals()
+        {
+            CurrentTune tune = GearingTune();
+            foreach (decimal kph in new[] { 250M, 255M, 260M })
+                tune.UpdateGearingCalculator(TopSpeedRun(kph, 7150, 800));
+
+            tune.UpdateGearingCalculator(TopSpeedRun(240M, 7150, 800));
+            Assert.Equal(TuningSteps_Gearing.TuneComplete, tune.TuningStep_Gearing);
+            Assert.Equal(260M, tune.UserParams.ActualTopSpeed);
+            Assert.Equal(0, tune.UserParams.ActualTargetGearOnLimiterMS);
+        }
+
+        [Fact]
         public void GearsPage_OffersTheCarsGearCounts_RecomputesTheRatiosForTheTargetChosen()
         {
             CurrentTune tune = GearingTune();

@@ -688,8 +688,8 @@ namespace TuneItYourself.Models
                 if (bOptimised)
                 {
                     // Finalising copies the best values over the targets and actuals. The
-                    // actual-value writes at the end of this method then overwrite those actuals
-                    // with this run's values.
+                    // actual-value writes at the end of this method are then skipped, so those
+                    // actuals are kept.
                     this.UpdateGearingFinaliseFromBest(); //make sure we dont finalise on a run that made things worse..
                     trace.Add(string.Format("    - finalised to best results of target {0} @ {1}, actual {2} @ {3}"
                         , this.UserParams.TargetTopSpeed, this.UserParams.TargetTopSpeedRPM, this.UserParams.ActualTopSpeed, this.UserParams.ActualTopSpeedRPM));
@@ -709,12 +709,15 @@ namespace TuneItYourself.Models
 
                 // Actuals are written last, because the checks above compare against the previous
                 // run's stored values.
-                this.UserParams.ActualPeakRPM = actualPeakRPM;
-                //update user params with what they have managed to acheive
-                this.UserParams.ActualTopSpeed = actualTopSpeed;
-                this.UserParams.ActualTopSpeedRPM = actualTopSpeedRPM;
-                this.UserParams.ActualTopGear = actualTopGear;
-                this.UserParams.ActualTargetGearOnLimiterMS = msOnLimiter;
+                if (!bOptimised)
+                {
+                    this.UserParams.ActualPeakRPM = actualPeakRPM;
+                    //update user params with what they have managed to acheive
+                    this.UserParams.ActualTopSpeed = actualTopSpeed;
+                    this.UserParams.ActualTopSpeedRPM = actualTopSpeedRPM;
+                    this.UserParams.ActualTopGear = actualTopGear;
+                    this.UserParams.ActualTargetGearOnLimiterMS = msOnLimiter;
+                }
             }
             catch (Exception ex)
             {
