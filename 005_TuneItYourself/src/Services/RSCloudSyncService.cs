@@ -255,10 +255,9 @@ namespace TuneItYourself.Services
                     {
                         lock (_syncLock)
                         {
-                            // RemoveAt(0) assumes the head is still the tune just uploaded;
-                            // QueueUpload can remove and re-add entries while the upload is in
-                            // flight.
-                            _pendingUpload.RemoveAt(0);
+                            // Removed by reference, since QueueUpload can remove and re-add
+                            // entries while the upload is in flight.
+                            _pendingUpload.Remove(tune);
                             remaining = _pendingUpload.Count;
                         }
 
@@ -328,17 +327,21 @@ namespace TuneItYourself.Services
 
                     using (var svc = new TuneStorageService())
                     {
+                        bool stillQueued;
                         lock (_syncLock)
                         {
-                            _pendingDownload.RemoveAt(0);
+                            stillQueued = _pendingDownload.Remove(tune);
                             remaining = _pendingDownload.Count;
                         }
 
                         UpdateStatus($"Successfully downloaded tune \"{tune.TuneName}\".. ({remaining} remaining)");
 
-                        await svc.InsertOrUpdateFromServer(result.Item3);
+                        if (stillQueued)
+                        {
+                            await svc.InsertOrUpdateFromServer(result.Item3);
 
-                        OnSynced?.Invoke(null, tune.TuneID);
+                            OnSynced?.Invoke(null, tune.TuneID);
+                        }
                     }
 
                     await Task.Delay(TimeSpan.FromMilliseconds(250));
