@@ -359,7 +359,7 @@ namespace TuneItYourself.Views
             await tuningSession.TuningMethod.AddTelemetryData(fs);
             await tuningSession.TuningMethod.AddPlotPoint();
 
-            System.IO.FileStream fsResults = new System.IO.FileStream(filenameResults, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
+            System.IO.FileStream fsResults = new System.IO.FileStream(filenameResults, System.IO.FileMode.Create, System.IO.FileAccess.Write);
             await tuningSession.TuningMethod.SaveResult(fsResults);
 
             // The HTTP server is optional. It is told about the new result only when one exists,
