@@ -122,9 +122,8 @@ namespace TuneItYourself.Views
                 sliderWeather.Maximum = 3;
             }
 
-            // Setting Value below raises WeatherSlider_ValueChanged with the XAML start value as
-            // OldValue. When the stored weather is not 0, that call runs
-            // ApplyWeatherAdjustmentChange with the stored value.
+            // The field is set before the slider so the ValueChanged that Value raises rounds to
+            // the same number and returns early without reapplying the adjustment.
             _weatherAdjustment = _currentTune.UserParams.WeatherAdjustment;
             sliderWeather.Value = _weatherAdjustment;
 
@@ -425,7 +424,7 @@ namespace TuneItYourself.Views
             int value = (int)Math.Round(args.NewValue);
             // If rounding lands back on the previous whole value, the thumb is snapped back and
             // nothing is applied. For example, a drag from 1 to 1.3 rounds to 1.
-            if (value == args.OldValue)
+            if (value == _weatherAdjustment)
             {
                 if (sliderWeather.Value != value) {
                     // User clicked inbetween the max/min, perform a drag back to the previous value
