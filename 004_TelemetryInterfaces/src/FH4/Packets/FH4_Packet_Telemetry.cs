@@ -624,12 +624,12 @@ namespace TelemetryInterfaces.FH4.Packets
             // The gear count only grows and tracks the highest gear seen so far. Reverse (-1) and
             // neutral (0) never raise it.
             if (Gear > telemetry.Car.NumGears) telemetry.Car.NumGears = Gear;
-            // A wheel is taken as locked when it turns slower than 0.1 rad/s while the car is
-            // moving. A negative wheel speed also satisfies the test.
-            telemetry.Car.FrontLeft.TyreIsLocked = this.WheelRotationSpeedRadians_FL < 0.1f && this.SpeedKPH > 0; // This is a hack, use tyre pressure
-            telemetry.Car.FrontRight.TyreIsLocked = this.WheelRotationSpeedRadians_FR < 0.1f && this.SpeedKPH > 0; // This is a hack, use tyre pressure
-            telemetry.Car.RearLeft.TyreIsLocked = this.WheelRotationSpeedRadians_RL < 0.1f && this.SpeedKPH > 0; // This is a hack, use tyre pressure
-            telemetry.Car.RearRight.TyreIsLocked = this.WheelRotationSpeedRadians_RR < 0.1f && this.SpeedKPH > 0; // This is a hack, use tyre pressure
+            // A wheel is taken as locked when it turns slower than 0.1 rad/s, either way, while the
+            // car is moving.
+            telemetry.Car.FrontLeft.TyreIsLocked = Math.Abs(this.WheelRotationSpeedRadians_FL) < 0.1f && this.SpeedKPH > 0; // This is a hack, use tyre pressure
+            telemetry.Car.FrontRight.TyreIsLocked = Math.Abs(this.WheelRotationSpeedRadians_FR) < 0.1f && this.SpeedKPH > 0; // This is a hack, use tyre pressure
+            telemetry.Car.RearLeft.TyreIsLocked = Math.Abs(this.WheelRotationSpeedRadians_RL) < 0.1f && this.SpeedKPH > 0; // This is a hack, use tyre pressure
+            telemetry.Car.RearRight.TyreIsLocked = Math.Abs(this.WheelRotationSpeedRadians_RR) < 0.1f && this.SpeedKPH > 0; // This is a hack, use tyre pressure
 
             telemetry.SessionInfo.GameState = IsRaceOn ? GameStates.Playing : GameStates.Menu;
             telemetry.SessionInfo.RaceState = IsRaceOn ? RaceStates.Racing : RaceStates.Starting;

@@ -735,10 +735,10 @@ namespace TelemetryInterfaces.FM8.Packets
                 telemetry.Car.NumGears = (int)Gear;
             // A wheel counts as locked when it turns slower than 0.1 rad/s while the car has any
             // positive speed.
-            telemetry.Car.FrontLeft.TyreIsLocked = (WheelRotationSpeedRadians_FL < 0.1f && SpeedKPH > 0.0f);
-            telemetry.Car.FrontRight.TyreIsLocked = (WheelRotationSpeedRadians_FR < 0.1f && SpeedKPH > 0.0f);
-            telemetry.Car.RearLeft.TyreIsLocked = (WheelRotationSpeedRadians_RL < 0.1f && SpeedKPH > 0.0f);
-            telemetry.Car.RearRight.TyreIsLocked = (WheelRotationSpeedRadians_RR < 0.1f && SpeedKPH > 0.0f);
+            telemetry.Car.FrontLeft.TyreIsLocked = (Math.Abs(WheelRotationSpeedRadians_FL) < 0.1f && SpeedKPH > 0.0f);
+            telemetry.Car.FrontRight.TyreIsLocked = (Math.Abs(WheelRotationSpeedRadians_FR) < 0.1f && SpeedKPH > 0.0f);
+            telemetry.Car.RearLeft.TyreIsLocked = (Math.Abs(WheelRotationSpeedRadians_RL) < 0.1f && SpeedKPH > 0.0f);
+            telemetry.Car.RearRight.TyreIsLocked = (Math.Abs(WheelRotationSpeedRadians_RR) < 0.1f && SpeedKPH > 0.0f);
 
             // Session attributes
             if (IsRaceOn || CarID == 0)
