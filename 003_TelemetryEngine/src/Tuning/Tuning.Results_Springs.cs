@@ -26,6 +26,7 @@ namespace TelemetryEngine.Tuning
         /// sample.
         /// </summary>
         private bool                                     _bExcludFirstLapFromAvg = true;
+        private int                                      _avgLapCount = 0;
 
         /// <summary>
         /// The travel-limit state of each wheel at the previous sample. A hit is counted only on
@@ -85,6 +86,7 @@ namespace TelemetryEngine.Tuning
                 _fastestSpringValues = (TuningDataGroup_Springs)_fastestSpringValues.Clone(),
                 _lapSpringExtents = new Dictionary<int, TuningDataGroup_Springs>(),
                 _minMaxSpringValues = (TuningDataGroup_Springs)_minMaxSpringValues.Clone(),
+                _avgLapCount = _avgLapCount,
             };
 
             foreach (KeyValuePair<int, TuningDataGroup_Springs> pair in _lapSpringExtents)
@@ -121,6 +123,7 @@ namespace TelemetryEngine.Tuning
         public void UpdateForLapChange(Telemetry.Telemetry telemetry, int lastLapNumber)
         {
             var lastLapData = SpringsGroupForLap(lastLapNumber);
+            if (lastLapNumber >= ((_bExcludFirstLapFromAvg == true) ? 2 : 1)) _avgLapCount++;
 
             for (int i = 0; i < 2; i++)
             {
@@ -135,10 +138,8 @@ namespace TelemetryEngine.Tuning
                 // otherwise lap 1.
                 if (lastLapNumber >= ((_bExcludFirstLapFromAvg == true) ? 2 : 1))
                 {
-                    // Lap number turned into a sample count. With lap 1 excluded, lap 2 gives 1
-                    // and lap 5 gives 4. This assumes lap numbers arrive one after another without
-                    // gaps.
-                    int samples = lastLapNumber - ((_bExcludFirstLapFromAvg == true) ? 1 : 0);
+                    // The sample count is the number of laps averaged so far, not the lap number.
+                    int samples = _avgLapCount;
 
                     UpdateAvgSpringStats(samples, data.Acceleration, stats.Acceleration);
                     UpdateAvgSpringStats(samples, data.Braking        , stats.Braking);
