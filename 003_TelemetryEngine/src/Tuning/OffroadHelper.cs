@@ -86,6 +86,11 @@ namespace TelemetryEngine.Tuning
 #endif //DEBUG
                     _lastPeak = 0f;
                 }
+                else
+                {
+                    _curLapDistance -= _segmentLengthMeters;
+                    _lastPeak = 0f;
+                }
             }
 
             //Extra protection, initial 'cur lap distance' might get polluted on the first few samples of the lap
