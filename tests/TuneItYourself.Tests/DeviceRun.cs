@@ -60,7 +60,7 @@ namespace TuneItYourself.Tests
                 var root = tfm.Parent;
                 while (!File.Exists(Path.Combine(root.FullName, "TuneItYourself.sln")))
                     root = root.Parent;
-                return Path.Combine(root.FullName, "001_TuneItYourselfDroid", "bin", tfm.Parent.Name, tfm.Name, "TuneItYourself.Droid.dll");
+                return Path.Combine(root.FullName, "TuneItYourself.Droid", "bin", tfm.Parent.Name, tfm.Name, "TuneItYourself.Droid.dll");
             }
         }
 
