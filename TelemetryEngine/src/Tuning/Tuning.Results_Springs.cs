@@ -180,7 +180,7 @@ namespace TelemetryEngine.Tuning
                 }
 
                 var data      = (i == 0) ? lapData.All                : lapData.NoRumble;
-                var mvzm      = (i == 0) ? _minMaxSpringValues.All    : _minMaxSpringValues.NoRumble;
+                var minMaxGroup      = (i == 0) ? _minMaxSpringValues.All    : _minMaxSpringValues.NoRumble;
 
                 // Holds the lap time so far on every sample. The final time is written in
                 // UpdateForLapChange.
@@ -265,18 +265,18 @@ namespace TelemetryEngine.Tuning
                 dataSpringExtents.Update(IF_SpringValue, IR_SpringValue, OF_SpringValue, OR_SpringValue);
                 // The same values also go into the overall min/max group for this zone, across all
                 // laps.
-                mvzm.SpringsForTractionZone(tractionZone).Update(IF_SpringValue, IR_SpringValue, OF_SpringValue, OR_SpringValue);
+                minMaxGroup.SpringsForTractionZone(tractionZone).Update(IF_SpringValue, IR_SpringValue, OF_SpringValue, OR_SpringValue);
 
                 // Check Hard Braking & Acceleration
                 if (tractionDirection == TractionDirection.StraightLine_Acceleration && telemetry.Car.ThrottlePct >= 50)
                 {
                     data.HardAcceleration.Update(IF_SpringValue, IR_SpringValue, OF_SpringValue, OR_SpringValue);
-                    mvzm.HardAcceleration.Update(IF_SpringValue, IR_SpringValue, OF_SpringValue, OR_SpringValue);
+                    minMaxGroup.HardAcceleration.Update(IF_SpringValue, IR_SpringValue, OF_SpringValue, OR_SpringValue);
                 }
                 else if (tractionDirection == TractionDirection.StraightLine_Braking && telemetry.Car.BrakePct >= 50)
                 {
                     data.HardBraking.Update(IF_SpringValue, IR_SpringValue, OF_SpringValue, OR_SpringValue);
-                    mvzm.HardBraking.Update(IF_SpringValue, IR_SpringValue, OF_SpringValue, OR_SpringValue);
+                    minMaxGroup.HardBraking.Update(IF_SpringValue, IR_SpringValue, OF_SpringValue, OR_SpringValue);
                 }
 
                 // Stores this sample's limit state for the pass that ran. The NoRumble flags

@@ -490,15 +490,15 @@ namespace TelemetryEngine.Tuning
                 if (OffroadSpringTravelResults.ContainsKey(_lastLapNumber) && !OffroadExtents.ContainsKey(_lastLapNumber) && telemetry.Player?.LastLap?.LapTime > 0)
                 {
                     // calc averages as sub data
-                    float avgSprintVariance = 0;
+                    float avgPeakSpringTravel = 0;
                     // This is the mean spring travel for the lap, rounded to 2 places away from
                     // zero; an empty list gives 0.
-                    if (OffroadSpringTravelResults[_lastLapNumber].Count > 0) avgSprintVariance = OffroadSpringTravelResults[_lastLapNumber].Sum() / OffroadSpringTravelResults[_lastLapNumber].Count;
+                    if (OffroadSpringTravelResults[_lastLapNumber].Count > 0) avgPeakSpringTravel = OffroadSpringTravelResults[_lastLapNumber].Sum() / OffroadSpringTravelResults[_lastLapNumber].Count;
 
                     OffroadExtents.Add(_lastLapNumber, new TuningData_Offroad()
                     {
                         LapTime = telemetry.Player.LastLap.LapTime,
-                        PeakSpringTravelAvg = (decimal)Math.Round(avgSprintVariance, 2, MidpointRounding.AwayFromZero)
+                        PeakSpringTravelAvg = (decimal)Math.Round(avgPeakSpringTravel, 2, MidpointRounding.AwayFromZero)
                     });
                 }
 
@@ -515,8 +515,8 @@ namespace TelemetryEngine.Tuning
 
             #endregion
 
-            TractionZone ccSector_None = TractionZone.DeadZone;
-            TractionDirection ccDir_None = TractionDirection.None;
+            TractionZone tractionZone = TractionZone.DeadZone;
+            TractionDirection tractionDirection = TractionDirection.None;
 
             // north
             // rotate angle to start at 0deg and move clockwise  
@@ -538,28 +538,28 @@ namespace TelemetryEngine.Tuning
             // branch wins.
             if (angle >= 360 - rng_left_LR || angle <= rng_left_LR)
             {
-                ccSector_None = TractionZone.Braking;
-                ccDir_None = TractionDirection.StraightLine_Braking;
+                tractionZone = TractionZone.Braking;
+                tractionDirection = TractionDirection.StraightLine_Braking;
             }
             else if (angle >= rng_left_LR && angle <= (90 - rng_right_LR))
-            { ccSector_None = TractionZone.CornerEntry; ccDir_None = TractionDirection.LeftTurn; }
+            { tractionZone = TractionZone.CornerEntry; tractionDirection = TractionDirection.LeftTurn; }
             else if (angle >= (90 - rng_right_LR) && angle <= (90 + rng_center))
-            { ccSector_None = TractionZone.MidCorner; ccDir_None = TractionDirection.LeftTurn; }
+            { tractionZone = TractionZone.MidCorner; tractionDirection = TractionDirection.LeftTurn; }
             else if (angle >= (90 + rng_center) && angle < 180 - rng_left_LR)
-            { ccSector_None = TractionZone.CornerExit; ccDir_None = TractionDirection.LeftTurn; }
+            { tractionZone = TractionZone.CornerExit; tractionDirection = TractionDirection.LeftTurn; }
 
             else if (angle >= 180 - rng_left_LR && angle <= 180 + rng_left_LR)
             {
-                ccSector_None = TractionZone.Accelerating;
-                ccDir_None = TractionDirection.StraightLine_Acceleration;
+                tractionZone = TractionZone.Accelerating;
+                tractionDirection = TractionDirection.StraightLine_Acceleration;
             }
 
             else if (angle >= 180 + rng_left_LR && angle < 270 - rng_center)
-            { ccSector_None = TractionZone.CornerExit; ccDir_None = TractionDirection.RightTurn; }
+            { tractionZone = TractionZone.CornerExit; tractionDirection = TractionDirection.RightTurn; }
             else if (angle >= 270 - rng_center && angle <= 270 + rng_right_LR)
-            { ccSector_None = TractionZone.MidCorner; ccDir_None = TractionDirection.RightTurn; }
+            { tractionZone = TractionZone.MidCorner; tractionDirection = TractionDirection.RightTurn; }
             else if (angle >= 270 + rng_right_LR && angle <= 360 - rng_left_LR)
-            { ccSector_None = TractionZone.CornerEntry; ccDir_None = TractionDirection.RightTurn; }
+            { tractionZone = TractionZone.CornerEntry; tractionDirection = TractionDirection.RightTurn; }
             #endregion
 
             #region Sector adjusters
@@ -569,7 +569,7 @@ namespace TelemetryEngine.Tuning
             if (hypotenuse <= 0.2f)
             {
                 // almost nothing going on here
-                ccSector_None = TractionZone.DeadZone;
+                tractionZone = TractionZone.DeadZone;
             }
 
             #endregion
@@ -581,7 +581,7 @@ namespace TelemetryEngine.Tuning
             // and session time has not gone backwards. The interval between samples is then
             // attributed to that zone; a zone change, the first sample (_lastEventTime of 0) or a
             // session restart makes the gap unattributable.
-            if ((_lastEventTime == 0 || ccSector_None != LastTractionZone)
+            if ((_lastEventTime == 0 || tractionZone != LastTractionZone)
                 || telemetry.SessionInfo.ElapsedSessionTime < _lastEventTime)
             {
                 bCanMeasuredSlip = false;
@@ -590,19 +590,19 @@ namespace TelemetryEngine.Tuning
             // This is true when any of the four FM7 fields on the front-left wheel is non-zero,
             // and false only when all four are zero. The three blocks after it repeat the same
             // test for the other wheels.
-            bool atLeast1BuggedFlag = (telemetry.Car.FrontLeft.FM7_SpringTravelRatio == 0
+            bool frontLeftHasData = (telemetry.Car.FrontLeft.FM7_SpringTravelRatio == 0
                             && telemetry.Car.FrontLeft.FM7_TyreSlip == 0
                             && telemetry.Car.FrontLeft.FM7_TyreSlipAngle == 0
                             && telemetry.Car.FrontLeft.FM7_TyreSlipRatio == 0) ? false : true;
-            bool atLeast1BuggedFlag_alt = (telemetry.Car.FrontRight.FM7_SpringTravelRatio == 0
+            bool frontRightHasData = (telemetry.Car.FrontRight.FM7_SpringTravelRatio == 0
                             && telemetry.Car.FrontRight.FM7_TyreSlip == 0
                             && telemetry.Car.FrontRight.FM7_TyreSlipAngle == 0
                             && telemetry.Car.FrontRight.FM7_TyreSlipRatio == 0) ? false : true;
-            bool atLeast1BuggedFlag_alt2 = (telemetry.Car.RearLeft.FM7_SpringTravelRatio == 0
+            bool rearLeftHasData = (telemetry.Car.RearLeft.FM7_SpringTravelRatio == 0
                             && telemetry.Car.RearLeft.FM7_TyreSlip == 0
                             && telemetry.Car.RearLeft.FM7_TyreSlipAngle == 0
                             && telemetry.Car.RearLeft.FM7_TyreSlipRatio == 0) ? false : true;
-            bool atLeast1BuggedFlag_alt3 = (telemetry.Car.RearRight.FM7_SpringTravelRatio == 0
+            bool rearRightHasData = (telemetry.Car.RearRight.FM7_SpringTravelRatio == 0
                             && telemetry.Car.RearRight.FM7_TyreSlip == 0
                             && telemetry.Car.RearRight.FM7_TyreSlipAngle == 0
                             && telemetry.Car.RearRight.FM7_TyreSlipRatio == 0) ? false : true;
@@ -610,10 +610,10 @@ namespace TelemetryEngine.Tuning
             // If any wheel reports all four FM7 fields as zero, the cooldown is re-armed to the
             // full _otgDelayMs. Slip, spring and oscillation measurement then stays off until that
             // many milliseconds of session time pass with every wheel reporting data again.
-            if ((!atLeast1BuggedFlag
-               || !atLeast1BuggedFlag_alt
-               || !atLeast1BuggedFlag_alt2
-               || !atLeast1BuggedFlag_alt3)
+            if ((!frontLeftHasData
+               || !frontRightHasData
+               || !rearLeftHasData
+               || !rearRightHasData)
                 && telemetry.SessionInfo.ElapsedSessionTime > 0)
             {
                 // Trigger cooldown period and refresh time elapsed
@@ -650,7 +650,7 @@ namespace TelemetryEngine.Tuning
                         // set the lap time + the new slip duration to this
                         slip.LapTime = telemetry.Player.CurrentLap?.LapTime ?? 0;
 
-                        TuningData_SlipDuration durationData = slip.DurationsForTractionZone(ccSector_None);
+                        TuningData_SlipDuration durationData = slip.DurationsForTractionZone(tractionZone);
                         if (durationData != null)
                         {
                             decimal fl_sd = 0, rl_sd = 0, fr_sd = 0, rr_sd = 0;
@@ -660,7 +660,7 @@ namespace TelemetryEngine.Tuning
                             // In a right turn this mapping flips: front goes to its own side and
                             // rear goes to the opposite side. Both tyres slipping on one axle is
                             // credited to the *_f (both) bucket instead.
-                            if (ccDir_None.HasFlag(TractionDirection.LeftTurn))
+                            if (tractionDirection.HasFlag(TractionDirection.LeftTurn))
                             {
                                 if (fl_tyreSlipping && fr_tyreSlipping)
                                     fl_sd_f += nSeconds;
@@ -676,7 +676,7 @@ namespace TelemetryEngine.Tuning
                                 else if (rr_tyreSlipping)
                                     rr_sd += nSeconds;
                             }
-                            else if (ccDir_None.HasFlag(TractionDirection.RightTurn))
+                            else if (tractionDirection.HasFlag(TractionDirection.RightTurn))
                             {
                                 if (fl_tyreSlipping && fr_tyreSlipping)
                                     fl_sd_f += nSeconds;
@@ -692,7 +692,7 @@ namespace TelemetryEngine.Tuning
                                 else if (rr_tyreSlipping)
                                     rl_sd += nSeconds;
                             }
-                            else if (ccDir_None.HasFlag(TractionDirection.StraightLine_Acceleration) || ccDir_None.HasFlag(TractionDirection.StraightLine_Braking))
+                            else if (tractionDirection.HasFlag(TractionDirection.StraightLine_Acceleration) || tractionDirection.HasFlag(TractionDirection.StraightLine_Braking))
                             {
                                 fl_sd_f += fl_tyreSlipping && fr_tyreSlipping ? nSeconds : 0;
                                 rl_sd_f += rl_tyreSlipping && rr_tyreSlipping ? nSeconds : 0;
@@ -702,8 +702,8 @@ namespace TelemetryEngine.Tuning
                         }
                     }
                 }
-                Springs.Update(telemetry, localDriver, ccSector_None, ccDir_None);
-                _oscillationHelper.Update(telemetry, ccSector_None, ccDir_None, OscillationsResults, LapDistanceByLap);
+                Springs.Update(telemetry, localDriver, tractionZone, tractionDirection);
+                _oscillationHelper.Update(telemetry, tractionZone, tractionDirection, OscillationsResults, LapDistanceByLap);
                 OscillationsTotalDistanceM = _oscillationHelper.TotalDistanceM;
                 OscillationsTotalElapsedSec = _oscillationHelper.TotalElapsedSec;
                 OscillationsCount = (decimal)_oscillationHelper.TotalCount;
@@ -728,8 +728,8 @@ namespace TelemetryEngine.Tuning
 
             // feed back
             _lastEventTime = telemetry.SessionInfo.ElapsedSessionTime;
-            LastTractionZone = ccSector_None;
-            LastTractionDirection = ccDir_None;
+            LastTractionZone = tractionZone;
+            LastTractionDirection = tractionDirection;
         }
 
         public OptimisedTuningResult GetOptimisedResult(decimal cutOffPercent = 1.5M, decimal minLapTimeSec = 0, bool bForceCombineAllResults = false)

@@ -400,7 +400,7 @@ namespace TuneItYourself.Services
         /// <summary>
         /// Show a popup for the provided next chassis tuning step
         /// </summary>
-        public static void BeginShowPopupForNextChassisStepAsync(ContentPage page, TuningEngine.Enums.TuningSteps_Chassis step)
+        public static void BeginShowPopupForNextChassisStep(ContentPage page, TuningEngine.Enums.TuningSteps_Chassis step)
         {
             // Only these four steps map to a help popup; any other step shows nothing.
             // GearTuningProcessInfo and the completion popups have to be requested directly.

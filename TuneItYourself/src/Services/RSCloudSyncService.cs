@@ -116,8 +116,8 @@ namespace TuneItYourself.Services
 
         static TokenHelper CreateTokenHelper(string username, string password)
         {
-            var pgc = DependencyService.Get<IAppVersionAndBuild>();
-            return new TokenHelper(username, password, DeviceIDHelper.DeviceID, pgc?.GetAppCode() ?? "", pgc?.GetDisplayVersion() ?? "");
+            var appVersionAndBuild = DependencyService.Get<IAppVersionAndBuild>();
+            return new TokenHelper(username, password, DeviceIDHelper.DeviceID, appVersionAndBuild?.GetAppCode() ?? "", appVersionAndBuild?.GetDisplayVersion() ?? "");
         }
 
         #endregion
@@ -452,8 +452,8 @@ namespace TuneItYourself.Services
                             {
                                 // A tune already queued for download is not uploaded, so the newer
                                 // server copy is not overwritten by the older local one.
-                                var existingTune = _pendingDownload.Where(e => e.TuneID == dbSavedTune.TuneID).Any();
-                                if (!existingTune)
+                                var alreadyQueuedForDownload = _pendingDownload.Where(e => e.TuneID == dbSavedTune.TuneID).Any();
+                                if (!alreadyQueuedForDownload)
                                 {
                                     // This is just for syncing the tune states well
                                     CurrentTune currentTune = null;

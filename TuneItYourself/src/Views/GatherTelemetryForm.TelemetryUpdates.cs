@@ -144,7 +144,7 @@ namespace TuneItYourself.Views
                     bool bCanProcessResult = telemetry.TuningResults.IsFromTimeBasedLaps ? telemetry.TuningResults.ElapsedDrivingTime >= 60 : telemetry.TuningResults.CompletedLapCount > 0;
                     bool bAutoProcess = false;
 
-                    bool bShouldKillTimer;
+                    bool bWasCompleted;
                     bool bMinCompleted;
 
                     if (_currentTune.TuningMode == TuningModes.Chassis)
@@ -153,20 +153,20 @@ namespace TuneItYourself.Views
                         {
                             // Records whether the goal was already met before this update, so the
                             // completion sound plays only on the change from not met to met.
-                            bShouldKillTimer = lblTrackAnalysisCompleteOneLapX.IsVisible;
+                            bWasCompleted = lblTrackAnalysisCompleteOneLapX.IsVisible;
 
                             // Race-time-only goals are in seconds (120 here); otherwise the
                             // requested lap count is used, defaulting to 1.
-                            int iltc = _bUsingRaceTimeOnly ? 120 : _requestedLapCount ?? 1;
+                            int iMinRequired = _bUsingRaceTimeOnly ? 120 : _requestedLapCount ?? 1;
 
-                            bMinCompleted = _bUsingRaceTimeOnly ? telemetry.TuningResults.ElapsedDrivingTime >= iltc : telemetry.TuningResults.CompletedLapCount >= iltc;
+                            bMinCompleted = _bUsingRaceTimeOnly ? telemetry.TuningResults.ElapsedDrivingTime >= iMinRequired : telemetry.TuningResults.CompletedLapCount >= iMinRequired;
 
                             lblTrackAnalysisCompleteOneLap.IsVisible = !bMinCompleted;
                             lblTrackAnalysisCompleteOneLapX.IsVisible = bMinCompleted;
 
-                            if (lblTrackAnalysisCompleteOneLapX.IsVisible && !bShouldKillTimer)
+                            if (lblTrackAnalysisCompleteOneLapX.IsVisible && !bWasCompleted)
                             {
-                                PlayedCompletedAudio();
+                                PlayCompletedAudio();
                             }
 
                             // Auto-processing needs both the one-shot permission and the goal
@@ -176,18 +176,18 @@ namespace TuneItYourself.Views
                         }
                         else if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.RideHeight)
                         {
-                            bShouldKillTimer = lblRideHeightCompleteOneLapX.IsVisible;
+                            bWasCompleted = lblRideHeightCompleteOneLapX.IsVisible;
 
-                            int iltc = _bUsingRaceTimeOnly ? 120 : _requestedLapCount ?? 1;
+                            int iMinRequired = _bUsingRaceTimeOnly ? 120 : _requestedLapCount ?? 1;
 
-                            bMinCompleted = _bUsingRaceTimeOnly ? telemetry.TuningResults.ElapsedDrivingTime >= iltc : telemetry.TuningResults.CompletedLapCount >= iltc;
+                            bMinCompleted = _bUsingRaceTimeOnly ? telemetry.TuningResults.ElapsedDrivingTime >= iMinRequired : telemetry.TuningResults.CompletedLapCount >= iMinRequired;
 
                             lblRideHeightCompleteOneLap.IsVisible = !bMinCompleted;
                             lblRideHeightCompleteOneLapX.IsVisible = bMinCompleted;
 
-                            if (lblRideHeightCompleteOneLapX.IsVisible && !bShouldKillTimer)
+                            if (lblRideHeightCompleteOneLapX.IsVisible && !bWasCompleted)
                             {
-                                PlayedCompletedAudio();
+                                PlayCompletedAudio();
                             }
 
                             if (_bAllowAutoProcess && bMinCompleted)
@@ -195,20 +195,20 @@ namespace TuneItYourself.Views
                         }
                         else if (_currentTune.TuningStep_Chassis == TuningSteps_Chassis.Suspension)
                         {
-                            bShouldKillTimer = lblSuspensionCompleteTwoPlusLapsX.IsVisible;
+                            bWasCompleted = lblSuspensionCompleteTwoPlusLapsX.IsVisible;
 
                             // The suspension step asks for more: 180 seconds or, by default, 2
                             // laps.
-                            int iltc = _bUsingRaceTimeOnly ? 180 : _requestedLapCount ?? 2;
+                            int iMinRequired = _bUsingRaceTimeOnly ? 180 : _requestedLapCount ?? 2;
 
-                            bMinCompleted = _bUsingRaceTimeOnly ? telemetry.TuningResults.ElapsedDrivingTime >= iltc : telemetry.TuningResults.CompletedLapCount >= iltc;
+                            bMinCompleted = _bUsingRaceTimeOnly ? telemetry.TuningResults.ElapsedDrivingTime >= iMinRequired : telemetry.TuningResults.CompletedLapCount >= iMinRequired;
 
                             lblSuspensionCompleteTwoPlusLaps.IsVisible = !bMinCompleted;
                             lblSuspensionCompleteTwoPlusLapsX.IsVisible = bMinCompleted;
 
-                            if (lblSuspensionCompleteTwoPlusLapsX.IsVisible && !bShouldKillTimer)
+                            if (lblSuspensionCompleteTwoPlusLapsX.IsVisible && !bWasCompleted)
                             {
-                                PlayedCompletedAudio();
+                                PlayCompletedAudio();
                             }
 
                             if (_bAllowAutoProcess && bMinCompleted)
@@ -218,11 +218,11 @@ namespace TuneItYourself.Views
                         {
                             // Set but not used below; the brake step gates its sound on
                             // _bHardBraking instead.
-                            bShouldKillTimer = lblBrakingCompleteHotLapX.IsVisible;
+                            bWasCompleted = lblBrakingCompleteHotLapX.IsVisible;
 
-                            int iltc = _bUsingRaceTimeOnly ? 120 : _requestedLapCount ?? 1;
+                            int iMinRequired = _bUsingRaceTimeOnly ? 120 : _requestedLapCount ?? 1;
 
-                            bMinCompleted = _bUsingRaceTimeOnly ? telemetry.TuningResults.ElapsedDrivingTime >= iltc : telemetry.TuningResults.CompletedLapCount >= iltc;
+                            bMinCompleted = _bUsingRaceTimeOnly ? telemetry.TuningResults.ElapsedDrivingTime >= iMinRequired : telemetry.TuningResults.CompletedLapCount >= iMinRequired;
 
                             lblBrakingCompleteHotLap.IsVisible = !bMinCompleted;
                             lblBrakingCompleteHotLapX.IsVisible = bMinCompleted;
@@ -231,7 +231,7 @@ namespace TuneItYourself.Views
                             // change of state, so it can play on every lap change once both hold.
                             if (lblBrakingCompleteHotLapX.IsVisible && _bHardBraking)
                             {
-                                PlayedCompletedAudio();
+                                PlayCompletedAudio();
                             }
 
                             // Without a detected hard stop the brake step can never be processed,
@@ -378,11 +378,11 @@ namespace TuneItYourself.Views
 
                         if (btnProcess.IsEnabled)
                         {
-                            PlayedCompletedAudio();
+                            PlayCompletedAudio();
                         }
                         else if (bPlayTick)
                         {
-                            PlayedTickAudio();
+                            PlayTickAudio();
 
                         }
                     });

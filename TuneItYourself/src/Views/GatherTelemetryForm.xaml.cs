@@ -184,7 +184,7 @@ namespace TuneItYourself.Views
                 PopupManager.BeginShowPopup(this, PopupManager.CustomPopup.GearTuningInfo);
 
             else if (_currentTune.TuningMode == TuningModes.Chassis)
-                PopupManager.BeginShowPopupForNextChassisStepAsync(this, _currentTune.TuningStep_Chassis);
+                PopupManager.BeginShowPopupForNextChassisStep(this, _currentTune.TuningStep_Chassis);
 
             // Runs on every appearance, after the reader has started.
             NetworkHelper.iOS14NetworkPermissionsTrigger();
@@ -255,12 +255,12 @@ namespace TuneItYourself.Views
             });
         }
 
-        private void PlayedTickAudio()
+        private void PlayTickAudio()
         {
             App.Audio.Play(AudioHelper.Sound.Beep);
         }
 
-        private void PlayedCompletedAudio()
+        private void PlayCompletedAudio()
         {
             // The chime plays at most once for the lifetime of this page instance.
             if (!_bHasPlayedCompleted)

@@ -767,8 +767,8 @@ namespace TelemetryInterfaces.FM8.Packets
             // state on the Driver carries over between calls.
             if (!telemetry.Drivers.ContainsKey(playerKeyName))
             {
-                bool playerFound = true;
-                telemetry.Drivers.Add(playerKeyName, new Driver(playerKeyName, playerName, playerFound));
+                bool isPlayer = true;
+                telemetry.Drivers.Add(playerKeyName, new Driver(playerKeyName, playerName, isPlayer));
             }
             usDriver = telemetry.Drivers[playerKeyName];
             usDriver.CurrentLapNum = LapNumber;

@@ -166,7 +166,7 @@ namespace TuningEngine.Tune.Gearing {
         {
 			// Also used as the first gear's sweep start and the torque curve's lowest point, so
 			// changing it shifts both sheets.
-			int maxRPM = 800;
+			int minRPM = 800;
 
 			// Reset first, so a failed validation or exception never leaves Valid true from an
 			// earlier run.
@@ -177,12 +177,12 @@ namespace TuningEngine.Tune.Gearing {
 
 			try
 			{
-				decimal tempConv1 = (Unit == Units.Metric ? 2.20462262M : 1M);
-				decimal tempConv2 = (Unit == Units.Metric ? 1.609344M : 1M);
-				decimal tempConv4 = (Unit == Units.Metric ? 9549.29M : 5252.1131220325514944334896412M);
-				decimal tempConv5 = (Unit == Units.Metric ? 0.0254M : 1M);
-				decimal tempConv6 = (Unit == Units.Metric ? 39.3700787M : 1M);
-				decimal tempConv7 = (Unit == Units.Metric ? 1M : 1.35581795M);
+				decimal weightToLb = (Unit == Units.Metric ? 2.20462262M : 1M);
+				decimal mphToSpeedUnit = (Unit == Units.Metric ? 1.609344M : 1M);
+				decimal powerTorqueConstant = (Unit == Units.Metric ? 9549.29M : 5252.1131220325514944334896412M);
+				decimal lengthUnitPerInch = (Unit == Units.Metric ? 0.0254M : 1M);
+				decimal inchesPerLengthUnit = (Unit == Units.Metric ? 39.3700787M : 1M);
+				decimal torqueToNm = (Unit == Units.Metric ? 1M : 1.35581795M);
 				decimal kW_TO_Horsepower = 1.341022M;
 
 				decimal WeightInTons = (Unit == Units.Metric ? this._weight * 0.00110231M : this._weight * 0.000446429M);
@@ -195,23 +195,23 @@ namespace TuningEngine.Tune.Gearing {
 				decimal NumGears = this._targetNumGears;
 
 				// Estimated top speed from the power to weight ratio
-				decimal EstimatedTopSpeed = 234M * (decimal)Math.Pow((double)(this._power * (Unit == Units.Metric ? kW_TO_Horsepower : 1.0M) / (this._weight * tempConv1)), 0.33333333333333337) * tempConv2;
+				decimal EstimatedTopSpeed = 234M * (decimal)Math.Pow((double)(this._power * (Unit == Units.Metric ? kW_TO_Horsepower : 1.0M) / (this._weight * weightToLb)), 0.33333333333333337) * mphToSpeedUnit;
 
 				#region Gearing Sheet
 
 				#region Final drive
-				decimal FinalDriveRaw = TyreCircumference / tempConv5 * 60M * this._targetTopSpeedRPM / (EstimatedTopSpeed / tempConv2 * 12M * 5280M);
+				decimal FinalDriveRaw = TyreCircumference / lengthUnitPerInch * 60M * this._targetTopSpeedRPM / (EstimatedTopSpeed / mphToSpeedUnit * 12M * 5280M);
 				// Capped at 6 and rounded to two places; the rounded value feeds every later
 				// ratio, so the rounding is part of the result.
 				decimal FinalDrive = Math.Round(FinalDriveRaw > 6M ? 6M : FinalDriveRaw, 2);
 				#endregion /Final drive
 
-				decimal TyreCircumferenceIn = TyreCircumference * tempConv6;
-				decimal TyreDiameterIn = TyreDiameter / tempConv5;
+				decimal TyreCircumferenceIn = TyreCircumference * inchesPerLengthUnit;
+				decimal TyreDiameterIn = TyreDiameter / lengthUnitPerInch;
 				decimal RatioNumerator = this._targetTopSpeedRPM * TyreCircumferenceIn * 60M;
 
 				#region Top gear
-				decimal TopGear = Math.Round(TargetTopSpeed == 0.0M ? 0.8M : RatioNumerator / (TargetTopSpeed / tempConv2 * FinalDrive * 63360M), 2);
+				decimal TopGear = Math.Round(TargetTopSpeed == 0.0M ? 0.8M : RatioNumerator / (TargetTopSpeed / mphToSpeedUnit * FinalDrive * 63360M), 2);
 
 				// Floor on the top gear ratio; a very high target speed can never push it below
 				// 0.48.
@@ -223,10 +223,10 @@ namespace TuningEngine.Tune.Gearing {
 
 				#region First gear
 				decimal FirstGearBase = 2.8M + VehicleRatioPowerWeight / 32.174M / 100M;
-				decimal FirstGearRaw = RatioNumerator / (EstimatedTopSpeed / tempConv2 * 12M * 5280M);
+				decimal FirstGearRaw = RatioNumerator / (EstimatedTopSpeed / mphToSpeedUnit * 12M * 5280M);
 				// When the raw ratio exceeds 6 it is scaled by FirstGearBase / 6; otherwise the
 				// base ratio, 2.8 plus the power-to-weight term, is used as is.
-				decimal FirstGear = Math.Round(FirstGearRaw > 6M ? TyreCircumferenceIn * 60M * this._targetTopSpeedRPM / (EstimatedTopSpeed / tempConv2 * 12M * 5280M) * FirstGearBase / 6M : FirstGearBase, 2);
+				decimal FirstGear = Math.Round(FirstGearRaw > 6M ? TyreCircumferenceIn * 60M * this._targetTopSpeedRPM / (EstimatedTopSpeed / mphToSpeedUnit * 12M * 5280M) * FirstGearBase / 6M : FirstGearBase, 2);
 				#endregion /First gear
 
 				#region Gear spread calculations
@@ -239,7 +239,7 @@ namespace TuningEngine.Tune.Gearing {
 				{
 					// Later gears start at the RPM the engine drops to after an upshift, which is
 					// the redline scaled by the ratio of this gear to the previous one.
-					decimal StartRPM = gear == 1 ? maxRPM : this._targetTopSpeedRPM * (GearRatios[gear] / GearRatios[gear - 1]);
+					decimal StartRPM = gear == 1 ? minRPM : this._targetTopSpeedRPM * (GearRatios[gear] / GearRatios[gear - 1]);
 					decimal OverallRatio = FinalDrive * GearRatios[gear];
 
 					Decimal[] RPMSweep = new Decimal[32],
@@ -258,14 +258,14 @@ namespace TuningEngine.Tune.Gearing {
 
 					for (int x = 4; x <= 28; x++)
 					{
-						SpeedSweep[x] = RPMSweep[x] * TyreDiameterIn / (OverallRatio * 336M) * tempConv2;
+						SpeedSweep[x] = RPMSweep[x] * TyreDiameterIn / (OverallRatio * 336M) * mphToSpeedUnit;
 					}
 					#endregion /Calc pre-sweep values
 
 					// Each gear tops out an even speed step above the previous one, up to the top gear's speed
 					if (gear == 1)
 					{
-						decimal TopGearSpeed = this._targetTopSpeedRPM * TyreDiameterIn / (FinalDrive * TopGear * 336M) * tempConv2;
+						decimal TopGearSpeed = this._targetTopSpeedRPM * TyreDiameterIn / (FinalDrive * TopGear * 336M) * mphToSpeedUnit;
 						// NumGears is at least 4, so the divisor is never zero once validation has
 						// passed.
 						SpeedStep = (TopGearSpeed - SpeedSweep[28]) / (NumGears - 1M);
@@ -279,7 +279,7 @@ namespace TuningEngine.Tune.Gearing {
 
 						GearRatios[nextGear] = this._targetNumGears < nextGear ? 0.0M
 							: this._targetNumGears == nextGear ? TopGear
-							: Math.Round(RatioNumerator / ((SpeedSweep[28] + SpeedStep) / tempConv2 * FinalDrive * 63360M), 2);
+							: Math.Round(RatioNumerator / ((SpeedSweep[28] + SpeedStep) / mphToSpeedUnit * FinalDrive * 63360M), 2);
 					}
 				}
 				#endregion /Gear spread calculations
@@ -291,26 +291,26 @@ namespace TuningEngine.Tune.Gearing {
 				            E45 = new Decimal[32],
 				            F45 = new Decimal[32];
 
-				D45[4] = 800M;
+				D45[4] = minRPM;
 				D45[16] = this._torqueRPM;
 				D45[28] = this._powerRPM;
 				E45[16] = this._torque;
-				E45[28] = this._power * tempConv4 / D45[28];
+				E45[28] = this._power * powerTorqueConstant / D45[28];
 				F45[28] = this._power;
 
 				// C45 and C46 describe the line from zero up to peak torque; C47 and C48 describe
 				// the line from peak torque to peak power, and C47 is zero when the two RPMs
 				// match.
-				Decimal C45 = E45[16] * tempConv7 / (D45[16] / 60M),
-							C46 = E45[16] * tempConv7 + C45 * (-D45[16] / 60M),
-				     		C47 = D45[28] - D45[16] == 0.0M ? 0.0M : 60M * (E45[28] * tempConv7 - E45[16] * tempConv7) / (D45[28] - D45[16]),
-						    C48 = E45[16] * tempConv7 + C47 * (-D45[16] / 60M);
+				Decimal C45 = E45[16] * torqueToNm / (D45[16] / 60M),
+							C46 = E45[16] * torqueToNm + C45 * (-D45[16] / 60M),
+				     		C47 = D45[28] - D45[16] == 0.0M ? 0.0M : 60M * (E45[28] * torqueToNm - E45[16] * torqueToNm) / (D45[28] - D45[16]),
+						    C48 = E45[16] * torqueToNm + C47 * (-D45[16] / 60M);
 
 				for (int x = 5; x < 16; x++)
 				{
 					// The integer division runs before the cast, so the step drops its remainder:
 					// (4500 - 800) / 12 is 308 rather than 308.33.
-					D45[x] = D45[x - 1] + (Decimal)((this._torqueRPM - maxRPM) / 12);
+					D45[x] = D45[x - 1] + (Decimal)((this._torqueRPM - minRPM) / 12);
 				}
 
 				for (int x = 17; x < 28; x++)
@@ -320,19 +320,19 @@ namespace TuningEngine.Tune.Gearing {
 
 				for (int x = 4; x < 16; x++)
 				{
-					E45[x] = (C45 * (D45[x] / 60M) + C46) / tempConv7;
+					E45[x] = (C45 * (D45[x] / 60M) + C46) / torqueToNm;
 				}
 
 				for (int x = 17; x < 28; x++)
 				{
-					E45[x] = (C47 * (D45[x] / 60M) + C48) / tempConv7;
+					E45[x] = (C47 * (D45[x] / 60M) + C48) / torqueToNm;
 				}
 
 				// The torque curve values are computed but never copied to any property, so the
 				// ratios do not depend on them.
 				for (int x = 4; x < 28; x++)
 				{
-					F45[x] = D45[x] * E45[x] / tempConv4;
+					F45[x] = D45[x] * E45[x] / powerTorqueConstant;
 				}
 				#endregion /Torque Curve Sheet
 
