@@ -117,8 +117,7 @@ namespace RSCloudPublic.Sync
                 string accessToken = await TokenHelper.ResolveAccessToken();
                 if (string.IsNullOrEmpty(accessToken))
                 {
-                    HttpHelperResult<T> errResult = new HttpHelperResult<T>() { ErrorMessage = TokenHelper.LastErrorMessage ?? "Unknown Error", ResponseData = null, StatusCode = HttpStatusCode.Unauthorized, Success = false };
-                    return (false, errResult);
+                    return (false, new HttpHelperResult<T>() { ErrorMessage = TokenHelper.LastErrorMessage ?? "Unknown Error", ResponseData = null, StatusCode = HttpStatusCode.Unauthorized, Success = false });
                 }
 
                 // Create a new HTTP helper with the access token
@@ -137,8 +136,7 @@ namespace RSCloudPublic.Sync
             }
             catch (Exception ex)
             {
-                HttpHelperResult<T> errResult = new HttpHelperResult<T>() { ErrorMessage = ex.Message, ResponseData = null, StatusCode = HttpStatusCode.InternalServerError, Success = false };
-                return (false, errResult);
+                return (false, new HttpHelperResult<T>() { ErrorMessage = ex.Message, ResponseData = null, StatusCode = HttpStatusCode.InternalServerError, Success = false });
             }
         }
     }

@@ -720,9 +720,9 @@ namespace TelemetryInterfaces.FH4.Packets
             telemetry.SessionInfo.SessionNumPlayers = 1;
             // FD2 End
             telemetry.Car.OilPressureKPA = (decimal)(CurrentEngineRpm * 0.04f);
-            telemetry.Car.OilTempC = 120 + (decimal)Math.Floor(telemetry.Car.RPM * 0.002m);
+            telemetry.Car.OilTempC = 120 + Math.Floor(telemetry.Car.RPM * 0.002m);
             telemetry.Car.WaterPressureKPA = (decimal)(CurrentEngineRpm * 0.033f);
-            telemetry.Car.WaterTempC = 120 + (decimal)Math.Floor(telemetry.Car.RPM * 0.0005m);
+            telemetry.Car.WaterTempC = 120 + Math.Floor(telemetry.Car.RPM * 0.0005m);
             telemetry.Car.FuelPressureKPA = (decimal)(CurrentEngineRpm * 0.02f);
         }
 

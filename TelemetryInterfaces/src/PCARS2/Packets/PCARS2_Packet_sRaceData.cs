@@ -62,7 +62,7 @@ namespace TelemetryInterfaces.PCARS2.Packets
         /// In a timed session the low 15 bits count 5-minute units, so 0x8006 gives 6 * 5 = 30
         /// minutes. A lap race gives 0 here.
         /// </summary>
-        public Int32 SessionDurationMins { get { return IsTimedSession ? (Int32)((ushort)(sLapsTimeInEvent & 0x7FFF) * 5) : 0; } }
+        public Int32 SessionDurationMins { get { return IsTimedSession ? (ushort)(sLapsTimeInEvent & 0x7FFF) * 5 : 0; } }
 
         public void Populate(BinaryReader r)
         {
