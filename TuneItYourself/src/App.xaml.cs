@@ -27,7 +27,7 @@ namespace TuneItYourself
             Audio = new AudioHelper();
             Audio.Enabled = SettingsSvc.Settings.EnableAudioNotifications;
 
-            MainPage = (Page)new LauncherPage(SettingsSvc.Settings.SkipIntroVideo);
+            MainPage = new LauncherPage(SettingsSvc.Settings.SkipIntroVideo);
 
             // start RSCloudSync service if enabled in settings
             if (SettingsSvc.Settings.EnableRSCloudSync)

@@ -185,7 +185,7 @@ namespace TuneItYourself
             // Platform sizes are preferred. In the constructor the page has not been laid out yet,
             // so its own Width and Height may still be unset.
             int width = App.PlatformScreenWidth > 0 ? App.PlatformScreenWidth : (int)this.Width;
-            int height = App.PlatformScreenHeight > 0 ? (int)App.PlatformScreenHeight : (int)this.Height;
+            int height = App.PlatformScreenHeight > 0 ? App.PlatformScreenHeight : (int)this.Height;
 
             // Resize buttons and fonts if required
             int imgSize = 120; // default

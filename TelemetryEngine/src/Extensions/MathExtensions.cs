@@ -46,7 +46,7 @@ namespace TelemetryEngine.Extensions
 
 		public static (float x, float y) DegreesToXY(float degrees, float radius, float originX, float originY)
 		{
-			float theta = (float)DegreesToRadians(degrees);
+			float theta = DegreesToRadians(degrees);
 			float x = (float)System.Math.Cos(theta) * radius + originX;
 			// Y is negated so angles grow counterclockwise on a screen whose y axis points down.
 			float y = (float)System.Math.Sin(-theta) * radius + originY;

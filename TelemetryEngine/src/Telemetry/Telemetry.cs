@@ -111,9 +111,7 @@ namespace TelemetryEngine.Telemetry
 			}
 
 			// Lazy ordering; the caller gets rows sorted by position, ascending.
-			var orderedResults = listToSort.OrderBy(e => e.Position);
-
-			return orderedResults;
+			return listToSort.OrderBy(e => e.Position);
 		}
 
 		/// <summary>

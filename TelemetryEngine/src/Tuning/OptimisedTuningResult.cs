@@ -83,8 +83,7 @@ namespace TelemetryEngine.Tuning
             // fastest lap with the default 1.5% gives a cut-off of 101.5s, and a 101.6s lap is
             // dropped.
             TuningDataGroup_Springs fastestLap = LapSpringExtents.First();
-            decimal percent = cutOffPercent;
-            decimal cutOffLapTime = (fastestLap.All.LapTime * (1M + (percent / 100M)));
+            decimal cutOffLapTime = (fastestLap.All.LapTime * (1M + (cutOffPercent / 100M)));
 
             LapSpringExtents = LapSpringExtents.Where(e => e.All.LapTime <= cutOffLapTime).ToList();
         }
@@ -112,8 +111,7 @@ namespace TelemetryEngine.Tuning
                 return;
 
             TuningDataGroup_Slip fastestLap = LapSlipDurations.First();
-            decimal percent = cutOffPercent;
-            decimal cutOffLapTime = (fastestLap.Chassis.LapTime * (1M + (percent / 100M)));
+            decimal cutOffLapTime = (fastestLap.Chassis.LapTime * (1M + (cutOffPercent / 100M)));
 
             LapSlipDurations = LapSlipDurations.Where(e => e.Chassis.LapTime <= cutOffLapTime).ToList();
         }

@@ -69,7 +69,7 @@ namespace TelemetryEngine.Tuning
                 OscillationStats.Add(stat);
 
                 totalPctLapInRange += stat.PctLapInRange;
-                SumPctTimesRating += stat.Rating * (int)stat.PctLapInRange;
+                SumPctTimesRating += stat.Rating * stat.PctLapInRange;
                 // Off-road sums skip the two lowest bands, ratings 0.5 and 1.0.
                 if (i > 10)
                 {

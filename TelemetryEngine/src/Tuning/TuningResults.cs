@@ -286,7 +286,7 @@ namespace TelemetryEngine.Tuning
 
         public void Update(Telemetry.Telemetry telemetry)
         {
-            Driver localDriver = telemetry.Player as Driver;
+            Driver localDriver = telemetry.Player;
             if (localDriver == null) return;
             if (localDriver.CurrentLapNum <= 0)
             {
@@ -383,8 +383,7 @@ namespace TelemetryEngine.Tuning
                 {
                     // 1km/h = 0.277m/sec - calc m/sec
                     decimal mPerSec = ((telemetry.Car.SpeedKPH) / 3.6M);
-                    decimal mPerRevolution = 0;
-                    mPerRevolution = mPerSec / revsPerSec;
+                    decimal mPerRevolution = mPerSec / revsPerSec;
                     _rollingCircumferenceSum += mPerRevolution;
                     RollingCircumferenceSamples++;
                     // The published circumference waits for 25 samples so that early noisy

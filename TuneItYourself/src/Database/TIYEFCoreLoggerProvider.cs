@@ -28,8 +28,7 @@ namespace TuneItYourself.Database
                 {
                     // Returns a copy taken under the lock, so callers can enumerate it while other
                     // threads keep logging.
-                    var tmp = _recentHistory.ToList();
-                    return tmp;
+                    return _recentHistory.ToList();
                 }
             }
         }

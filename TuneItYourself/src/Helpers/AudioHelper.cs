@@ -26,9 +26,7 @@ namespace TuneItYourself.Helpers
             var assembly = typeof(App).GetTypeInfo().Assembly;
             // The resource name is namespace plus file name, so a sound must be an embedded
             // resource under Resources.
-            var stream = assembly.GetManifestResourceStream("TuneItYourself.Resources." + filename);
-
-            return stream;
+            return assembly.GetManifestResourceStream("TuneItYourself.Resources." + filename);
         }
         /// <summary>
         /// Loads each sound once. The file name is the enum name in lower case, e.g. Chime gives

@@ -259,9 +259,7 @@ namespace TuneItYourself.Models
 
             // A throwaway visibility object is used only to learn whether anything changed.
             TuneResultsVisibility visibility = new TuneResultsVisibility();
-            bool hasChanged = this.EnableVisibilityForChangedTuneValues(visibility);
-
-            return hasChanged;
+            return this.EnableVisibilityForChangedTuneValues(visibility);
         }
 
         /// <summary>
@@ -495,7 +493,6 @@ namespace TuneItYourself.Models
 
                 int targetTopSpeed = this.UserParams.TargetTopSpeed;
                 int targetTopSpeedRPM = this.UserParams.TargetTopSpeedRPM;
-                var targetTopGear = this.UserParams.TargetNumGears;
 
                 // A zero in any of these means the run produced nothing usable. Returning here
                 // leaves every stored value untouched, and the finally block still attaches the

@@ -472,8 +472,7 @@ namespace TuneItYourself.Services
                                     }
 
                                     // Add to pending uploads list
-                                    var pendingUpload = ToBindingModel(dbSavedTune, currentTune);
-                                    _pendingUpload.Add(pendingUpload);
+                                    _pendingUpload.Add(ToBindingModel(dbSavedTune, currentTune));
                                 }
                             }
                         }

@@ -248,8 +248,6 @@ namespace TuneItYourself.Views
             if (_step != InstructionStep.ConnectionTest)
                 return;
 
-            string msg = "Connection Successful!";
-
             Device.BeginInvokeOnMainThread(() =>
             {
                 // The check mark's visibility marks the first packet, so the chime plays once
@@ -258,7 +256,7 @@ namespace TuneItYourself.Views
                     App.Audio.Play(Helpers.AudioHelper.Sound.Chime);
 
                 activityIndicator.Color = Color.Green;
-                lblProcessing.Text = msg;
+                lblProcessing.Text = "Connection Successful!";
                 lblReceiveTelemetryX.IsVisible = true;
 
                 // Once data has arrived the Back button is hidden, leaving only Close.

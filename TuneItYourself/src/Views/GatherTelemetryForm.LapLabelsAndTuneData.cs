@@ -79,14 +79,13 @@ namespace TuneItYourself.Views
                     _currentTune.UserParams.TorqueRPM = (ushort)_lastTelemetry.TuningResults.PeakTorqueRPM;
                     _currentTune.UserParams.TyreCircumferenceM = _lastTelemetry.TuningResults.RollingCircumferenceM;
 
-                    var userParams = _currentTune.UserParams;
                     // Only a reading of 4 to 10 gears is taken as valid; anything else, including
                     // 0 or an overflowing value, falls back to six gears before the cast to
                     // FM7_Gears.
                     int numGears = (_lastTelemetry.TuningResults.NumGears >= 4 && _lastTelemetry.TuningResults.NumGears <= 10)
-                        ? (byte)_lastTelemetry.TuningResults.NumGears
+                        ? _lastTelemetry.TuningResults.NumGears
                         : 6;
-                    userParams.NumGears = (FM7_Gears)numGears;
+                    _currentTune.UserParams.NumGears = (FM7_Gears)numGears;
                     // The target gear count starts equal to the detected count, so gearing work
                     // begins from the car's current gearbox.
                     _currentTune.UserParams.TargetNumGears = _currentTune.UserParams.NumGears;

@@ -81,13 +81,11 @@ namespace TuneItYourself.Views
             // create an empty tune if this is a new tune (this is just a failsafe)
             if (_currentTune?.UserParams == null)
             {
-                var empty_tune_params = new UserParams()
+                _currentTune.UserParams = new UserParams()
                 {
                     TuneName = "New Tune",
                     GameID = App.GameInterface
                 };
-
-                _currentTune.UserParams = empty_tune_params;
             }
 
             PageTitle = TuneParams.TuneName;
@@ -163,7 +161,6 @@ namespace TuneItYourself.Views
                 buttonSize = 180; 
 
             // chassis
-            double chassisButtonColWidth = gridChassis.ColumnDefinitions[0].Width.Value;
             // Column 0 and row 2 hold the image button, so both are set to buttonSize to keep it
             // square; the XAML default of 128 applies until this runs.
             gridChassis.ColumnDefinitions[0].Width = buttonSize;

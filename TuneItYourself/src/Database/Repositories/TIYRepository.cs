@@ -223,8 +223,7 @@ namespace TuneItYourself.Database.Repositories
                     {
                         // Null tune data is hashed as an empty string, so every such record gets
                         // the same hash.
-                        string md5 = CalculateMD5(tune.SerialisedTuneData ?? "");
-                        tune.MD5Hash = md5;
+                        tune.MD5Hash = CalculateMD5(tune.SerialisedTuneData ?? "");
 
                         // Records missing a hash get their timestamps truncated to whole seconds,
                         // matching the precision newer saves store.
@@ -346,8 +345,7 @@ namespace TuneItYourself.Database.Repositories
         {
             using (MD5 md5 = System.Security.Cryptography.MD5.Create())
             {
-                byte[] BytesToHash = Encoding.UTF8.GetBytes(serialisedTuneDataJson);
-                byte[] hash = md5.ComputeHash(BytesToHash);
+                byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(serialisedTuneDataJson));
                 // 16 hash bytes become 32 lowercase hex characters once the dashes are stripped.
                 return BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
             }

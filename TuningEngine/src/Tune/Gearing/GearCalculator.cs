@@ -186,8 +186,7 @@ namespace TuningEngine.Tune.Gearing {
 				decimal kW_TO_Horsepower = 1.341022M;
 
 				decimal WeightInTons = (Unit == Units.Metric ? this._weight * 0.00110231M : this._weight * 0.000446429M);
-				decimal PowerInHP = this._power;
-				decimal VehicleRatioHPWeight = WeightInTons == 0.0M ? 0.0M : PowerInHP / WeightInTons;
+				decimal VehicleRatioHPWeight = WeightInTons == 0.0M ? 0.0M : this._power / WeightInTons;
 				decimal VehicleRatioPowerWeight = Unit == Units.Metric ? VehicleRatioHPWeight / 0.665803M : VehicleRatioHPWeight;
 				decimal TyreCircumference = (Unit == Units.Metric ? this._tyreCircumferenceM : this._tyreCircumferenceM / 0.0254M);
 				decimal TyreDiameter = TyreCircumference / 3.14159265358979M;
