@@ -399,8 +399,8 @@ namespace TuneItYourself.Models
             this.UserParams.TorqueRPM = 0;
             this.UserParams.TyreCircumferenceM = 0M;
             // Both gear counts are reset to 5.
-            this.UserParams.NumGears = (FM7_Gears)5;
-            this.UserParams.TargetNumGears = (FM7_Gears)5;
+            this.UserParams.NumGears = FM7_Gears.Five;
+            this.UserParams.TargetNumGears = FM7_Gears.Five;
         }
 
         public void ResetGearingAnalysis()

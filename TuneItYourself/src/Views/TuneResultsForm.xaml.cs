@@ -102,24 +102,24 @@ namespace TuneItYourself.Views
             if (_currentTune.UserParams.GameID == GameIDs.FM7) {
                 lblWeatherMin.Text = FormatWeatherAdjustment(FM7_Weather.Dry);
                 lblWeatherMax.Text = FormatWeatherAdjustment(FM7_Weather.Wet);
-                // Maximum is set before Value (at 210) so a stored value of up to 3 is not clamped
-                // by the XAML maximum, or a lower one, at the moment it is assigned.
-                sliderWeather.Maximum = 2;
+                // Maximum is set before Value (set below) so a stored value of up to 3 is not
+                // clamped by the XAML maximum, or a lower one, at the moment it is assigned.
+                sliderWeather.Maximum = (int)FM7_Weather.Wet;
             }
             else if (_currentTune.UserParams.GameID == GameIDs.FM8) {
                 lblWeatherMin.Text = FormatWeatherAdjustment(FM8_Weather.Dry);
                 lblWeatherMax.Text = FormatWeatherAdjustment(FM8_Weather.Wet);
-                sliderWeather.Maximum = 2;
+                sliderWeather.Maximum = (int)FM8_Weather.Wet;
             }
             else if (_currentTune.UserParams.GameID == GameIDs.FH5) {
                 lblWeatherMin.Text = FormatWeatherAdjustment(FH5_Weather.Summer);
                 lblWeatherMax.Text = FormatWeatherAdjustment(FH5_Weather.Spring);
-                sliderWeather.Maximum = 3;
+                sliderWeather.Maximum = (int)FH5_Weather.Spring;
             }
             else {
                 lblWeatherMin.Text = FormatWeatherAdjustment(FH4_Weather.Summer);
                 lblWeatherMax.Text = FormatWeatherAdjustment(FH4_Weather.Winter);
-                sliderWeather.Maximum = 3;
+                sliderWeather.Maximum = (int)FH4_Weather.Winter;
             }
 
             // The field is set before the slider so the ValueChanged that Value raises rounds to

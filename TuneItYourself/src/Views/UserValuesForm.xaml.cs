@@ -316,7 +316,7 @@ namespace TuneItYourself.Views
 
             // This check reads the GameID already stored on TuneParams. That value is not
             // overwritten from App.GameInterface until the save step further down. Roll center and
-            // anti-dive/anti-squat values are validated only for Forza_8; for any other game they
+            // anti-dive/anti-squat values are validated only for FM8; for any other game they
             // stay 0 and are saved as 0.
             if (TuneParams.GameID == GameIDs.FM8)
             {
