@@ -80,17 +80,13 @@ namespace TelemetryEngine.Tuning
 
                     resultStore[_lastLapNumber].Add(_lastPeak);
 
-                    _curLapDistance -= _segmentLengthMeters;
 #if DEBUG
                     System.Diagnostics.Debug.WriteLine(string.Format("{0}m -> peak count was {1} @ {2}m", _segmentLengthMeters, _lastPeak, (int)telemetry.Player.LapDistance));
 #endif //DEBUG
-                    _lastPeak = 0f;
                 }
-                else
-                {
-                    _curLapDistance -= _segmentLengthMeters;
-                    _lastPeak = 0f;
-                }
+
+                _curLapDistance -= _segmentLengthMeters;
+                _lastPeak = 0f;
             }
 
             //Extra protection, initial 'cur lap distance' might get polluted on the first few samples of the lap

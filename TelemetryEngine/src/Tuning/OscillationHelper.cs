@@ -143,8 +143,8 @@ namespace TelemetryEngine.Tuning
             // so a 53m reading leaves 3m.
             if(_curLapDistance >= _segmentLengthMeters)
             {
-                // Lap 0 is skipped, so distance covered before the first counted lap never
-                // produces segments.
+                // Lap 0 segments are not recorded, but their distance and counts are cleared like
+                // any other segment's.
                 if(_lastLapNumber > 0)
                 {
                     int peaksThisSample = Math.Max(Math.Max(Math.Max(_fl.CurrentCount, _fr.CurrentCount), _rl.CurrentCount), _rr.CurrentCount);
@@ -163,24 +163,16 @@ namespace TelemetryEngine.Tuning
 
                     _peakCountSamples = 1;
 
-                    _curLapDistance -= _segmentLengthMeters;
-                    // Per-segment counts start fresh, while each wheel's TotalCount keeps running
-                    // for the lifetime averages.
-                    _fl.Reset();
-                    _fr.Reset();
-                    _rl.Reset();
-                    _rr.Reset();
-
                     _lastCountPer100mPeak = peaksThisSample;
                 }
-                else
-                {
-                    _curLapDistance -= _segmentLengthMeters;
-                    _fl.Reset();
-                    _fr.Reset();
-                    _rl.Reset();
-                    _rr.Reset();
-                }
+
+                _curLapDistance -= _segmentLengthMeters;
+                // Per-segment counts start fresh, while each wheel's TotalCount keeps running
+                // for the lifetime averages.
+                _fl.Reset();
+                _fr.Reset();
+                _rl.Reset();
+                _rr.Reset();
             }
 
             //Extra protection, initial 'cur lap distance' might get polluted on the first few samples of the lap
