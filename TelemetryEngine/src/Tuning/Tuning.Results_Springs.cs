@@ -26,7 +26,6 @@ namespace TelemetryEngine.Tuning
         /// sample.
         /// </summary>
         private bool                                     _bExcludFirstLapFromAvg = true;
-        private int                                      _avgLapCount = 0;
 
         /// <summary>
         /// The travel-limit state of each wheel at the previous sample. A hit is counted only on
@@ -86,7 +85,6 @@ namespace TelemetryEngine.Tuning
                 _fastestSpringValues = (TuningDataGroup_Springs)_fastestSpringValues.Clone(),
                 _lapSpringExtents = new Dictionary<int, TuningDataGroup_Springs>(),
                 _minMaxSpringValues = (TuningDataGroup_Springs)_minMaxSpringValues.Clone(),
-                _avgLapCount = _avgLapCount,
             };
 
             foreach (KeyValuePair<int, TuningDataGroup_Springs> pair in _lapSpringExtents)
@@ -117,13 +115,12 @@ namespace TelemetryEngine.Tuning
         }
 
         /// <summary>
-        /// Call once when a lap ends, with the number of the finished lap, so the running averages
-        /// count each lap once.
+        /// Call once when a lap ends, with the number of the finished lap and the number of laps
+        /// averaged so far including it, so the running averages count each lap once.
         /// </summary>
-        public void UpdateForLapChange(Telemetry.Telemetry telemetry, int lastLapNumber)
+        public void UpdateForLapChange(Telemetry.Telemetry telemetry, int lastLapNumber, int averagedLapCount)
         {
             var lastLapData = SpringsGroupForLap(lastLapNumber);
-            if (lastLapNumber >= ((_bExcludFirstLapFromAvg == true) ? 2 : 1)) _avgLapCount++;
 
             for (int i = 0; i < 2; i++)
             {
@@ -139,7 +136,7 @@ namespace TelemetryEngine.Tuning
                 if (lastLapNumber >= ((_bExcludFirstLapFromAvg == true) ? 2 : 1))
                 {
                     // The sample count is the number of laps averaged so far, not the lap number.
-                    int samples = _avgLapCount;
+                    int samples = averagedLapCount;
 
                     UpdateAvgSpringStats(samples, data.Acceleration, stats.Acceleration);
                     UpdateAvgSpringStats(samples, data.Braking        , stats.Braking);
@@ -180,7 +177,7 @@ namespace TelemetryEngine.Tuning
                 }
 
                 var data      = (i == 0) ? lapData.All                : lapData.NoRumble;
-                var minMaxGroup      = (i == 0) ? _minMaxSpringValues.All    : _minMaxSpringValues.NoRumble;
+                var minMaxGroup = (i == 0) ? _minMaxSpringValues.All    : _minMaxSpringValues.NoRumble;
 
                 // Holds the lap time so far on every sample. The final time is written in
                 // UpdateForLapChange.

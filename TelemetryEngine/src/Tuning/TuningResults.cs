@@ -464,7 +464,7 @@ namespace TelemetryEngine.Tuning
                     #endregion
 
                 }
-                Springs.UpdateForLapChange(telemetry, _lastLapNumber);
+                Springs.UpdateForLapChange(telemetry, _lastLapNumber, _avgLapCount);
 
 
                 // Each completed lap gets at most one smoothness rating and one off-road entry.
