@@ -102,6 +102,14 @@ namespace TuneItYourself.Tests
         }
 
         [Fact]
+        public void SuspensionPage_BuiltWithoutATune_AsXamlAndNavigationDo()
+        {
+            RecommendationsForm_Suspension page = null;
+            Looper.Main.Run(() => page = new RecommendationsForm_Suspension());
+            Assert.NotNull(TestDevice.Ui(() => page.FindByName<Button>("btnStartAssessment")));
+        }
+
+        [Fact]
         public async System.Threading.Tasks.Task BrakingStep_ShowsWhatChanged_SkipUndoesItAndCompletesTheSavedTune()
         {
             CurrentTune tune = Tune(TuningSteps_Chassis.Brakes);

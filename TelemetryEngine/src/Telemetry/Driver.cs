@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 
 namespace TelemetryEngine.Telemetry
 {
@@ -113,9 +114,9 @@ namespace TelemetryEngine.Telemetry
                 Z = this.Z,
             };
 
-            // Only the dictionary is copied: the clone shares the same LapInfo objects, so a
-            // timing update on either driver changes the other's lap history.
-            clone._lapData = new Dictionary<int, LapInfo>(this._lapData);
+            // Each lap is cloned too, so a timing update on either driver leaves the other's lap
+            // history as it was.
+            clone._lapData = this._lapData.ToDictionary(lap => lap.Key, lap => (LapInfo)lap.Value.Clone());
 
             return clone;
         }

@@ -261,9 +261,10 @@ namespace TuneItYourself.Views
 		/// Empty Constructor, needed when using XAML and navigation. Do not remove
 		/// </summary>
 		public RecommendationsForm_Suspension()
-			: this(null, false)
 		{
-			// Empty constructor needed when using XAML and navigation. Do not remove.
+			// Empty constructor needed when using XAML and navigation. Do not remove. With no tune
+			// it only builds the controls: the set up constructor reads the tune at once.
+			InitializeComponent();
 		}
 
 		/// <summary>

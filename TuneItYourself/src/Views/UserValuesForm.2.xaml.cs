@@ -91,10 +91,12 @@ namespace TuneItYourself.Views
             {
                 // Remove row 13 before row 12: removing 12 first would shift the old row 13 down
                 // to index 12, so the second call would delete a different row. Only two of the 18
-                // row definitions go; the aero controls still sit in the grid here, they are not
-                // removed.
+                // row definitions go; the aero controls leave the grid with them, as when the
+                // switch is turned off, so turning it on adds them back.
                 gridUserValues.RowDefinitions.Remove(gridUserValues.RowDefinitions[13]);
                 gridUserValues.RowDefinitions.Remove(gridUserValues.RowDefinitions[12]);
+                foreach (View v in new View[] { labelMinFrontAero, valueMinFrontAero, labelMinRearAero, valueMinRearAero, labelMaxFrontAero, valueMaxFrontAero, labelMaxRearAero, valueMaxRearAero, labelAeroOptimisation, valueAeroOptimisation })
+                    gridUserValues.Children.Remove(v);
             }
             else
             {
@@ -156,45 +158,54 @@ namespace TuneItYourself.Views
             if (OriginalUOMValue != TuningConstants.UIUnits)
             {
                 ValueChangedHelper vc = new ValueChangedHelper();
+                // A field that is empty or not a number is left as typed and is not converted.
+                void ConvertField(Entry field, double factor, int decimals)
+                {
+                    if (double.TryParse(field.Text, out double value))
+                        vc.OnValueChanged(field, value * factor, decimals);
+                }
 
                 // Any previous value other than imperial is treated as metric, so a third unit
                 // option would be converted as if it were metric.
                 if (OriginalUOMValue == UIText.TXT_UOM_IMPERIAL) // UOM was Imperial, now Metric
                 {
                     // weights
-                    vc.OnValueChanged(valueWeight, Convert.ToDouble(valueWeight.Text) * UserValues.UserValueChanged_lbToKg, 1);
-                    // valueMinFrontAero and valueMaxFrontAero are converted even when aero is off
-                    // and their rows are hidden, so their text must still parse. The rear aero
-                    // fields are never converted.
-                    vc.OnValueChanged(valueMinFrontAero, Convert.ToDouble(valueMinFrontAero.Text) * UserValues.UserValueChanged_lbToKg, 1);
-                    vc.OnValueChanged(valueMaxFrontAero, Convert.ToDouble(valueMaxFrontAero.Text) * UserValues.UserValueChanged_lbToKg, 1);
+                    ConvertField(valueWeight, UserValues.UserValueChanged_lbToKg, 1);
+                    // The aero fields are converted even when aero is off and their rows are
+                    // hidden.
+                    ConvertField(valueMinFrontAero, UserValues.UserValueChanged_lbToKg, 1);
+                    ConvertField(valueMaxFrontAero, UserValues.UserValueChanged_lbToKg, 1);
+                    ConvertField(valueMinRearAero, UserValues.UserValueChanged_lbToKg, 1);
+                    ConvertField(valueMaxRearAero, UserValues.UserValueChanged_lbToKg, 1);
 
                     // ride heights
-                    vc.OnValueChanged(valueRideHeightFrontMin, Convert.ToDouble(valueRideHeightFrontMin.Text) * UserValues.UserValueChanged_inTomm, 0);
-                    vc.OnValueChanged(valueRideHeightFrontMax, Convert.ToDouble(valueRideHeightFrontMax.Text) * UserValues.UserValueChanged_inTomm, 0);
-                    vc.OnValueChanged(valueRideHeightRearMin, Convert.ToDouble(valueRideHeightRearMin.Text) * UserValues.UserValueChanged_inTomm, 0);
-                    vc.OnValueChanged(valueRideHeightRearMax, Convert.ToDouble(valueRideHeightRearMax.Text) * UserValues.UserValueChanged_inTomm, 0);
+                    ConvertField(valueRideHeightFrontMin, UserValues.UserValueChanged_inTomm, 0);
+                    ConvertField(valueRideHeightFrontMax, UserValues.UserValueChanged_inTomm, 0);
+                    ConvertField(valueRideHeightRearMin, UserValues.UserValueChanged_inTomm, 0);
+                    ConvertField(valueRideHeightRearMax, UserValues.UserValueChanged_inTomm, 0);
 
                     // roll centres
-                    vc.OnValueChanged(valueRollCenterFront, Convert.ToDouble(valueRollCenterFront.Text) * UserValues.UserValueChanged_inTomm, 0);
-                    vc.OnValueChanged(valueRollCenterRear, Convert.ToDouble(valueRollCenterRear.Text) * UserValues.UserValueChanged_inTomm, 0);
+                    ConvertField(valueRollCenterFront, UserValues.UserValueChanged_inTomm, 0);
+                    ConvertField(valueRollCenterRear, UserValues.UserValueChanged_inTomm, 0);
                 }
                 else // UOM was Metric, now Imperial
                 {
                     // weights
-                    vc.OnValueChanged(valueWeight, Convert.ToDouble(valueWeight.Text) * UserValues.UserValueChanged_kgTolb, 1);
-                    vc.OnValueChanged(valueMinFrontAero, Convert.ToDouble(valueMinFrontAero.Text) * UserValues.UserValueChanged_kgTolb, 1);
-                    vc.OnValueChanged(valueMaxFrontAero, Convert.ToDouble(valueMaxFrontAero.Text) * UserValues.UserValueChanged_kgTolb, 1);
+                    ConvertField(valueWeight, UserValues.UserValueChanged_kgTolb, 1);
+                    ConvertField(valueMinFrontAero, UserValues.UserValueChanged_kgTolb, 1);
+                    ConvertField(valueMaxFrontAero, UserValues.UserValueChanged_kgTolb, 1);
+                    ConvertField(valueMinRearAero, UserValues.UserValueChanged_kgTolb, 1);
+                    ConvertField(valueMaxRearAero, UserValues.UserValueChanged_kgTolb, 1);
 
                     // ride heights
-                    vc.OnValueChanged(valueRideHeightFrontMin, Convert.ToDouble(valueRideHeightFrontMin.Text) * UserValues.UserValueChanged_mmToin, 1);
-                    vc.OnValueChanged(valueRideHeightFrontMax, Convert.ToDouble(valueRideHeightFrontMax.Text) * UserValues.UserValueChanged_mmToin, 1);
-                    vc.OnValueChanged(valueRideHeightRearMin, Convert.ToDouble(valueRideHeightRearMin.Text) * UserValues.UserValueChanged_mmToin, 1);
-                    vc.OnValueChanged(valueRideHeightRearMax, Convert.ToDouble(valueRideHeightRearMax.Text) * UserValues.UserValueChanged_mmToin, 1);
+                    ConvertField(valueRideHeightFrontMin, UserValues.UserValueChanged_mmToin, 1);
+                    ConvertField(valueRideHeightFrontMax, UserValues.UserValueChanged_mmToin, 1);
+                    ConvertField(valueRideHeightRearMin, UserValues.UserValueChanged_mmToin, 1);
+                    ConvertField(valueRideHeightRearMax, UserValues.UserValueChanged_mmToin, 1);
 
                     // roll centres
-                    vc.OnValueChanged(valueRollCenterFront, Convert.ToDouble(valueRollCenterFront.Text) * UserValues.UserValueChanged_mmToin, 1);
-                    vc.OnValueChanged(valueRollCenterRear, Convert.ToDouble(valueRollCenterRear.Text) * UserValues.UserValueChanged_mmToin, 1);
+                    ConvertField(valueRollCenterFront, UserValues.UserValueChanged_mmToin, 1);
+                    ConvertField(valueRollCenterRear, UserValues.UserValueChanged_mmToin, 1);
                 }
             }
         }
@@ -308,8 +319,8 @@ namespace TuneItYourself.Views
             }
             else
             {
-                // After the off branch removes valueAeroOptimisation from the grid, its Parent is
-                // no longer a Grid. That is how this branch tells that the aero rows were taken
+                // After the off branch or SetValues removes valueAeroOptimisation from the grid, its
+                // Parent is no longer a Grid. That is how this branch tells that the aero rows were taken
                 // out and must be rebuilt; if the picker is still in a grid, nothing happens.
                 Grid parentGrid = valueAeroOptimisation.Parent as Grid;
 
@@ -322,15 +333,18 @@ namespace TuneItYourself.Views
                     erase_list[4] = valueMaxRearAero;
                     erase_list[5] = labelAeroOptimisation;
                     erase_list[6] = valueAeroOptimisation;
+                    erase_list[7] = labelMinFrontAero;
+                    erase_list[8] = valueMinFrontAero;
+                    erase_list[9] = labelMinRearAero;
 
-                    // These views are already out of the grid, and null slots are skipped, so the
-                    // loop only removes whatever is still attached.
+                    // These views are out of the grid and go back to the row and column they keep;
+                    // null slots are skipped.
                     foreach (View v in erase_list)
                     {
                         View me = v;
                         if (me != null)
                         {
-                            this.gridUserValues.Children.Remove(me);
+                            this.gridUserValues.Children.Add(me);
                         }
                     }
 
